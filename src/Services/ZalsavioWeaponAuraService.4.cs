@@ -8,7 +8,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using static Grimoire.ZalsavioCatalog;
 
 namespace Grimoire.Services;
 

@@ -1,12 +1,4 @@
-using Grimoire.Activities;
-using Grimoire.Cards;
-using Grimoire.Artifacts;
-using Grimoire.Client;
-using Grimoire.Collection;
-using Grimoire.Infrastructure;
-using Grimoire.Onboarding;
-using Grimoire.Progression;
-using Grimoire.Telemetry;
+using System;
 using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using StringComparer = System.StringComparer;
-using GrimoireRelicInventoryService = Grimoire.Services.RelicInventoryService;
 using BepInEx;
-using Grimoire.Bridge;
 using Grimoire.Models;
 using Grimoire.Services;
-using Grimoire.Theme;
 using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Grimoire.UI;
-using static Grimoire.UI.Widgets;
 using static System.Math;
 
 internal sealed partial class GrimoireUiHost : MonoBehaviour

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Grimoire.Core;
 using Grimoire.Models;
 using Grimoire.Services;
