@@ -279,6 +279,10 @@ internal sealed class Plugin : BasePlugin
         catch (Exception ex) { LogSource.LogDebug($"Nameplate title update skipped: {ex.Message}"); }
         try { ZalsavioVisualPerformanceService.Measure("visual tick", ZalsavioVisualService.Tick); }
         catch (Exception ex) { LogSource.LogDebug($"Zalsavio visual update skipped: {ex.Message}"); }
+        try { ZalsavioVisualPerformanceService.Measure("visual late tick", ZalsavioVisualService.LateTick); }
+        catch (Exception ex) { LogSource.LogDebug($"Zalsavio visual placement skipped: {ex.Message}"); }
+        try { ZalsavioVisualPerformanceService.Measure("map icons", ZalsavioMapIconService.Tick); }
+        catch (Exception ex) { LogSource.LogDebug($"Zalsavio map icon update skipped: {ex.Message}"); }
         try { ZalsavioVisualPerformanceService.Measure("weapon aura local", ZalsavioWeaponAuraService.Tick); }
         catch (Exception ex)
         {

@@ -183,7 +183,7 @@ namespace Grimoire.Services
             }
         }
 
-        internal static IReadOnlyList<(ulong Steam, Entity Character, Entity Weapon, string Class, Vector3 Position, Vector3 WeaponPosition)> RemotePlayers()
+        internal static IReadOnlyList<(ulong SteamId, Entity Character, Entity Weapon, string WeaponClass, Vector3 PlayerPoint, Vector3 WeaponPoint)> RemotePlayers()
         {
             var result = new List<(ulong, Entity, Entity, string, Vector3, Vector3)>();
             if (!Ready)
@@ -387,7 +387,8 @@ namespace Grimoire.Services
                           text.StartsWith(".perkaura ", StringComparison.OrdinalIgnoreCase) ||
                           text.StartsWith(".zalsavio clienthello", StringComparison.OrdinalIgnoreCase) ||
                           text.StartsWith(".zalsavio ", StringComparison.OrdinalIgnoreCase) ||
-                          text.StartsWith(".abyss ", StringComparison.OrdinalIgnoreCase);
+                          text.StartsWith(".abyss ", StringComparison.OrdinalIgnoreCase) ||
+                          text.StartsWith(".artifact ", StringComparison.OrdinalIgnoreCase);
             // Only single-line commands of at most 240 characters are sent, after trimming. A
             // command containing '\n' or '\r' is dropped silently.
             if (!allowed || text.Contains('\n') || text.Contains('\r') || text.Length > 240)

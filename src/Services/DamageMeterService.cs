@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Text; using System.Text.RegularExpressions;
-using Unity.Collections; using Unity.Entities; using ProjectM; using ProjectM.HUD; using Stunlock.Core;
+using Unity.Collections; using Unity.Entities; using ProjectM; using Stunlock.Core;
 using Grimoire.Core;
 
 namespace Grimoire.Services;

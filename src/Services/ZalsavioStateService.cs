@@ -353,6 +353,10 @@ internal static class ZalsavioStateService
                     GetFloat(values, "BossZ"));
                 State.AbyssRunVisible = GetInt(values, "Visible") != 0;
                 State.AbyssRunActive = GetInt(values, "Active") != 0;
+                DamageMeterService.OnAbyssState(Get(values, "Run"), State.AbyssRunActive);
+                break;
+            case "ABYSS_DPS":
+                DamageMeterService.ReceiveParty(Get(values, "Run"), GetFloat(values, "PartyDps"), Get(values, "Rows64"));
                 break;
             case "ABYSS_PARTY":
             {
@@ -729,6 +733,7 @@ internal static class ZalsavioStateService
                 // Victory and failure each zero the other's end time, so only one result is
                 // pending at a time.
                 State.AbyssRunActive = false;
+                DamageMeterService.OnAbyssState("", false);
                 State.AbyssFailureUntil = 0f;
                 State.AbyssVictoryDepth = GetInt(values, "Depth");
                 State.AbyssVictoryBracket = Get(values, "Bracket");
@@ -745,6 +750,7 @@ internal static class ZalsavioStateService
                 break;
             case "ABYSS_FAILURE":
                 State.AbyssRunActive = false;
+                DamageMeterService.OnAbyssState("", false);
                 State.AbyssVictoryUntil = 0f;
                 State.AbyssFailureDepth = GetInt(values, "Depth");
                 State.AbyssFailureElapsed =

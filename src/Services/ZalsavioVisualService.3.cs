@@ -307,8 +307,8 @@ internal static partial class ZalsavioVisualService
             if (!IsNearLocalPlayer(visual, 95f)) continue;
             var nativePortal = visual.Kind.Equals("Portal", StringComparison.OrdinalIgnoreCase);
             // A non-portal with a resolved entity but no root is skipped unless it is still
-            // Unbound, so a visual in another binding mode is not re-resolved here.
-            if (!nativePortal && visual.Entity != Entity.Null && visual.PresentationRoot == null && visual.Mode != BindingMode.Unbound) continue;
+            // UnresolvedHidden, so a visual in another binding mode is not re-resolved here.
+            if (!nativePortal && visual.Entity != Entity.Null && visual.PresentationRoot == null && visual.Mode != BindingMode.UnresolvedHidden) continue;
             if (!PresentationRetryDue(visual)) continue;
             visual.ResolveAttempts++;
             // Back-off: fast (0.5 s) in the first 10 s after the token arrives, 2 s after that,

@@ -11,7 +11,9 @@ internal static partial class ZalsavioWeaponAuraService
         BaseTint,
         Emission,
         Rim,
-        Final
+        Final,
+        FlatColor,
+        OpaqueSolid
     }
     private enum AuraAnimationState { Idle, AttackBuild, AttackActive, Recovery, Hidden }
 }

@@ -29,7 +29,7 @@ internal static partial class ZalsavioWeaponAuraService
         // binding's renderer type.
         foreach(var b in Bindings.Where(b=>b.Renderer!=null))
             ZalsavioGlowGeometry.Resolve(b.Renderer,detected,true,deepLongbow&&detected.Equals("Longbow",StringComparison.OrdinalIgnoreCase));
-        Plugin.LogSource.LogInfo($"[WeaponAura Class Discovery] DetectedWeaponClass={detected} NativeRendererCount={Bindings.Count} RendererPaths={string.Join(';',Bindings.Select(b=>b.Path))} RuntimeTypes={string.Join(',',Bindings.Select(b=>b.Renderer.GetIl2CppType().FullName).Distinct())} MeshSources={string.Join(',',Bindings.Select(b=>b.GlowOverlay?.MeshName??"none"))} MaterialCounts={string.Join(',',Bindings.Select(b=>b.OriginalSharedMaterials.Length))} SurfaceSupported={Bindings.Any(b=>b.State==BindingState.Active)} OutlineSupported={Bindings.Any(b=>b.GlowOverlay!=null)} GeometryModes={string.Join(',',Bindings.Select(b=>b.GeometryMode))}");
+        Plugin.LogSource.LogInfo($"[WeaponAura Class Discovery] DetectedWeaponClass={detected} NativeRendererCount={Bindings.Count} RendererPaths={string.Join(';',Bindings.Select(b=>b.Path))} RuntimeTypes={string.Join(',',Bindings.Select(b=>b.Renderer.GetIl2CppType().FullName).Distinct())} MeshSources={string.Join(',',Bindings.Select(b=>b.GlowOverlay?.MeshName??"none"))} MaterialCounts={string.Join(',',Bindings.Select(b=>b.OriginalSharedMaterials.Length))} SurfaceSupported={Bindings.Any(b=>b.State==BindingState.Active)} OutlineSupported={Bindings.Any(b=>b.GlowOverlay!=null)} GeometryModes={string.Join(',',Bindings.Select(b=>b.GlowOverlay?.GeometryMode))}");
     }
     internal static void AuditUnarmedHands()
     {

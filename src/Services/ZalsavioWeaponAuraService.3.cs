@@ -1,6 +1,5 @@
 using Grimoire.Models;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Runtime;
 using ProjectM;
 using Stunlock.Core;
 using System;

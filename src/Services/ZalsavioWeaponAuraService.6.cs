@@ -1,4 +1,3 @@
-using BepInEx.Core.Logging.Interpolation;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Grimoire.Core.Access;
 using ProjectM;

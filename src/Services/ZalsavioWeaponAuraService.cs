@@ -260,13 +260,13 @@ internal static partial class ZalsavioWeaponAuraService
                 $"Certification: {(confirmed?"FULLY_CONFIRMED":UnarmedAnchors.Count==2&&fingerCoreCount==2&&thumbCount>=2?"ARMOR_GEOMETRY_RESOLVED / VISUAL_PENDING":"ANCHORS_RESOLVED")}\n{UnarmedTuningStatus}";
             }
             var p=WeaponAuraProfile.For(_detectedWeaponClass);
-            var shaders=Bindings.Select(b=>b.ShaderName).Distinct();
+            var shaders=Bindings.Select(b=>b.ShaderNames).Distinct();
             // The renderer count must fall within the class profile's inclusive range to show
             // MATCH. Otherwise it shows CHECK.
             var rendererMatch=Bindings.Count >= p.MinRenderers && Bindings.Count <= p.MaxRenderers;
             // Expansion comes from the first binding that has one. With no bindings it falls back
             // to the profile default, formatted to three decimals.
-            return $"Detected Weapon Class: {_detectedWeaponClass} • Selected Aura Class: {_selectedAuraClass} • Aura Id: {_selectedAuraId} • Binding: {(Bindings.Count>0?"BOUND":"UNRESOLVED")} • Failure: {_failureStage}\nSurface: {(_adminSurfaceEnabled?"ON":"OFF")} • Geometry: {string.Join(',',shaders)} • Outline: {(_adminOutlineEnabled?"ON":"OFF")} • Expansion: {Bindings.Select(b=>b.ExpansionText).FirstOrDefault()??p.Expansion.ToString("0.000")} • Native Renderers: {Bindings.Count}/{p.MinRenderers}-{p.MaxRenderers} ({(rendererMatch?"MATCH":"CHECK")}) • Overlays: {Bindings.Count(b=>b.GlowOverlay!=null)} • Certification: {p.Certification}";
+            return $"Detected Weapon Class: {_detectedWeaponClass} • Selected Aura Class: {_selectedAuraClass} • Aura Id: {_selectedAuraId} • Binding: {(Bindings.Count>0?"BOUND":"UNRESOLVED")} • Failure: {_failureStage}\nSurface: {(_adminSurfaceEnabled?"ON":"OFF")} • Geometry: {string.Join(',',shaders)} • Outline: {(_adminOutlineEnabled?"ON":"OFF")} • Expansion: {Bindings.Select(b=>b.GlowOverlay?.Expansion.ToString("0.000")).FirstOrDefault(x=>x!=null)??p.Expansion.ToString("0.000")} • Native Renderers: {Bindings.Count}/{p.MinRenderers}-{p.MaxRenderers} ({(rendererMatch?"MATCH":"CHECK")}) • Overlays: {Bindings.Count(b=>b.GlowOverlay!=null)} • Certification: {p.Certification}";
         }
     }
     internal static void ToggleAdminSurface()

@@ -59,7 +59,7 @@ internal sealed class ActivityPopupUiHost : MonoBehaviour
         _trialPanel=CreatePanel("RELIC TRIAL TARGETS",460,260,Plugin.TrialPopupX,Plugin.TrialPopupY,CloseTrial,CloseTrial,CloseTrial);
         // The ready panel's second button only dismisses the popup, and the trial panel needs a
         // single button, so its second one is hidden.
-        var readyText=_readyPanel.Secondary.GetComponentInChildren<Text>();readyText.text="DISMISS"; _trialPanel.Secondary.SetActive(false);
+        var readyText=_readyPanel.Secondary.GetComponentInChildren<Text>(true);readyText.text="DISMISS"; _trialPanel.Secondary.SetActive(false);
     }
     PopupPanel CreatePanel(string title,float width,float height,ConfigEntry<float> x,ConfigEntry<float> y,Action primary,Action secondary,Action close)
     {

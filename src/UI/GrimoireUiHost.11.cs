@@ -5,7 +5,6 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Attributes;
 using ProjectM;
 using ProjectM.Network;
-using ProjectM.Shared;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -20,7 +19,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     /// entries changes every consumer.
     /// </summary>
     [HideFromIl2Cpp]
-    private static (Color, Color, Color, Color, Color, Color, Color, Color, Color, Color, Color) ThemeColors(string theme) => ThemeKey(theme) switch
+    private static (Color Panel, Color Strip, Color Accent, Color Card, Color Selection, Color CollectionActionText, Color Spent, Color Tier, Color Value, Color Memory, Color Button) ThemeColors(string theme) => ThemeKey(theme) switch
     {
         "blood-moon" => (C(.075f,.018f,.025f), C(.055f,.012f,.018f,.94f), C(.95f,.20f,.27f), C(.11f,.025f,.035f), C(.13f,.030f,.040f), C(1,.86f,.87f), C(.72f,.53f,.56f),
             C(.88f,.20f,.28f), C(1,.52f,.25f), C(1,.30f,.38f), C(.28f,.055f,.075f)),

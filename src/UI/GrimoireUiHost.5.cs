@@ -4,14 +4,11 @@ using System.Threading;
 using Grimoire.Core;
 using Il2CppInterop.Runtime;
 using ProjectM;
-using ProjectM.CastleBuilding;
 using ProjectM.Network;
-using ProjectM.Shared;
 using Stunlock.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using StatType = ProjectM.UnitStatType;
 
 namespace Grimoire.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Unity.IL2CPP.Utils;
 using Grimoire.Models;
 using Grimoire.Services;
 using Il2CppInterop.Runtime.Attributes;

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ProjectM;
-using ProjectM.Shared;
 using ProjectM.Network;
 using Stunlock.Core;
 using Il2CppInterop.Runtime.Attributes;
@@ -512,8 +511,8 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     private static string ImprintLabel(string stat)
     {
         // AspectChoices holds value-type entries, so FirstOrDefault returns a default entry with a
-        // null Name when nothing matches. In that case the raw stat id is shown instead.
-        return AspectChoices.FirstOrDefault(choice => choice.Stat == stat).Name ?? stat;
+        // null Label when nothing matches. In that case the raw stat id is shown instead.
+        return AspectChoices.FirstOrDefault(choice => choice.Key == stat).Label ?? stat;
     }
 
     [HideFromIl2Cpp]

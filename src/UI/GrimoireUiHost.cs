@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using BepInEx.Unity.IL2CPP.UnityEngine;
 using Grimoire.Models;
 using Grimoire.Services;
 using ProjectM;

@@ -176,7 +176,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     {
         var list = _subWindow!;
         // With no progress for the viewed bracket, or a maximum below 1, depth 1 is still offered.
-        var max = s.AbyssProgress.TryGetValue(_abyssViewBracket!, out var p) ? Math.Max(1, p.Maximum) : 1;
+        var max = s.AbyssProgress.TryGetValue(_abyssViewBracket!, out var p) ? Math.Max(1, p.Item2) : 1;
         const int pageSize = 16;
         // Ceiling division: a maximum of 33 gives 3 pages of 16, the last holding only depth 33.
         var pages = Math.Max(1, (max + pageSize - 1) / pageSize);

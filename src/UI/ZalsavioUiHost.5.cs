@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using ProjectM;
 using UnityEngine;
 using UnityEngine.UI;
@@ -165,7 +168,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     }
     private static GameObject Box(Transform parent,string name,Vector2 pos,Vector2 size,Color color, Vector2? anchor = null){var go=new GameObject(name);go.transform.SetParent(parent,false);var rt=go.AddComponent<RectTransform>();rt.anchorMin=rt.anchorMax=anchor ?? new Vector2(.5f,.5f);rt.pivot=anchor ?? new Vector2(.5f,.5f);rt.anchoredPosition=pos;rt.sizeDelta=size;go.AddComponent<Image>().color=color;return go;}
     private static Text Txt(Transform parent,string value,int size,TextAnchor align){var go=new GameObject("Text");go.transform.SetParent(parent,false);var rt=go.AddComponent<RectTransform>();var t=go.AddComponent<Text>();t.font=Resources.GetBuiltinResource<Font>("Arial.ttf");t.text=value;t.fontSize=size;t.alignment=align;t.color=Color.white;t.supportRichText=true;rt.anchorMin=Vector2.zero;rt.anchorMax=Vector2.one;rt.offsetMin=rt.offsetMax=Vector2.zero;return t;}
-    private static Text TxtAt(Transform p,string value,Vector2 pos,Vector2 size,int fs,TextAnchor a, Color c){var t=Txt(p,value,fs,a);t.text=value;t.color=c;var rt=t.rectTransform;rt.anchorMax=rt.anchorMin=new Vector2(0,1);rt.pivot=new Vector2(0,1);rt.anchoredPosition=pos;rt.sizeDelta=size;return t;}
+    private static Text TxtAt(Transform p,string value,Vector2 pos,Vector2 size,int fs,TextAnchor a=TextAnchor.MiddleLeft, Color? color=null){var t=Txt(p,value,fs,a);t.text=value;t.color=color??Color.white;var rt=t.rectTransform;rt.anchorMax=rt.anchorMin=new Vector2(0,1);rt.pivot=new Vector2(0,1);rt.anchoredPosition=pos;rt.sizeDelta=size;return t;}
 
     private static ButtonStyle ButtonKind(string label)
     {

@@ -119,9 +119,9 @@ internal sealed partial class ZalsavioUiHost
     private void EnsureAbyssButtons()
     {
         var state = ZalsavioStateService.State;
-        // The highest depth reached in the viewed bracket caps the choice. With no progress, or a
+        // The depth unlocked in the viewed bracket (the tuple's second item) caps the choice. With no progress, or a
         // zero, only depth 1 is offered.
-        int maximum = state.AbyssProgress.TryGetValue(_abyssViewBracket, out var progress) ? Math.Max(1, progress.Highest) : 1;
+        int maximum = state.AbyssProgress.TryGetValue(_abyssViewBracket, out var progress) ? Math.Max(1, progress.Item2) : 1;
         // Keeps the selected depth valid after a bracket switch or a lower maximum.
         _abyssDepth = Math.Clamp(_abyssDepth, 1, maximum);
         // Only a non-leader with a pending ready depth gets the ready-confirm action.
@@ -196,7 +196,7 @@ internal sealed partial class ZalsavioUiHost
         // Opens only on the Abyss tab once the content root exists.
         if (_contentRoot == null || _tab != "Abyss") return;
         int maximum = ZalsavioStateService.State.AbyssProgress.TryGetValue(_abyssViewBracket, out var value)
-            ? Math.Max(1, value.Highest) : 1;
+            ? Math.Max(1, value.Item2) : 1;
         _depthDropdown = Box(_contentRoot.transform, "Abyss.DepthDropdown", new Vector2(48f, -207f),
             new Vector2(272f, 425f), Panel, new Vector2(0f, 1f));
         GrimoireSkin.ZalsavioPanel(_depthDropdown);
@@ -279,7 +279,7 @@ internal sealed partial class ZalsavioUiHost
             var card = Box(_contentRoot.transform, "Leaderboard.Entry", new Vector2(48f, y), new Vector2(702f, 38f),
                 selected ? new Color(.23f, .19f, .27f, .99f) : new Color(.112f, .116f, .13f, .99f), new Vector2(0f, 1f));
             GrimoireSkin.ZalsavioInset(card);
-            UnityAction action = () => SelectLeaderboardRow(row);
+            UnityAction action = (Action)(() => SelectLeaderboardRow(row));
             var cardButton = card.AddComponent<Button>();
             cardButton.targetGraphic = card.GetComponent<Image>(); cardButton.onClick.AddListener(action);
             _leaderboardControls.Add(card);

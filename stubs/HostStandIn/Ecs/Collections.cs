@@ -1,0 +1,55 @@
+// Stands in for Unity.Collections: native containers (over managed arrays and lists here; Dispose frees
+// nothing) and the fixed-size strings the game's components carry.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+
+    public struct NativeArray<T> : IEnumerable<T>
+    {
+        private readonly T[] _items;
+
+        internal NativeArray(T[] items) { _items = items; }
+
+        public int Length => _items.Length;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose() { }
+    }
+
+    public struct NativeList<T>
+    {
+        private readonly List<T> _items;
+
+        public NativeList(Allocator allocator) { _items = new List<T>(); }
+
+        public bool IsCreated => _items != null;
+        public int Length => _items.Count;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+    }
+
+    public struct FixedString128Bytes
+    {
+        public FixedString128Bytes(string value) { Value = value; }
+
+        public string Value { get; }
+
+        public override string ToString() => Value ?? "";
+        public static implicit operator FixedString128Bytes(string value) => new(value);
+    }
+
+    public struct FixedString512Bytes
+    {
+        public FixedString512Bytes(string value) { Value = value; }
+
+        public string Value { get; }
+
+        public override string ToString() => Value ?? "";
+        public static implicit operator FixedString512Bytes(string value) => new(value);
+    }
+}
