@@ -158,12 +158,12 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
 
     private void BuildModalBackdrop(Transform canvas)
     {
-        // The backdrop is created once under the canvas and starts hidden. UpdateModalBackdrop
+        // The backdrop is created once under the given parent and starts hidden. UpdateModalBackdrop
         // decides when it shows.
         _modalBackdrop = new GameObject("Grimoire.ModalBackdrop");
         _modalBackdrop.transform.SetParent(canvas, false);
         RectTransform rect = _modalBackdrop.AddComponent<RectTransform>();
-        // Anchors at 0 and 1 with zero offsets stretch the backdrop over the whole canvas,
+        // Anchors at 0 and 1 with zero offsets stretch the backdrop over the whole parent,
         // whatever its size.
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;

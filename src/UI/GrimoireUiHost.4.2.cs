@@ -77,8 +77,8 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         );
     }
     /// <summary>
-    /// Mirrors Initialize: it unhooks the same three handlers and gives back any captured cursor
-    /// state. It is a no-op if the host never started.
+    /// Mirrors Initialize: it unhooks the same three handlers, gives back any captured cursor
+    /// state and destroys the canvas Build made. It is a no-op if the host never started.
     /// </summary>
     [HideFromIl2Cpp]
     internal void Shutdown()
@@ -90,6 +90,8 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         RelicStateService.NoticeReceived -= OnCombatNotice;
         RelicStateService.ActionMessageReceived -= OnActionReply;
         RestoreCursor();
+        if (_canvas != null)
+            Destroy(_canvas.gameObject);
     }
     /// <summary>
     /// Per-frame driver. It may be reached from more than one caller in a frame, so the frame-count

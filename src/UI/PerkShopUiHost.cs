@@ -85,7 +85,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
         GrimoireSkin.PerkShopTexture(_window);
         WindowDrag.Restore(_window, Plugin.PerkShopWindowX, Plugin.PerkShopWindowY);
         Label(_window.transform, "PERKSHOP", new(32, -18), new(400, 30), 20, GrimoireSkin.PerkShop);
-        Button(_window.transform, "REFRESH", new(Width - 204, -18), new(104, 30), Refresh);
+        Button(_window.transform, "REFRESH", new(Width - 204, -18), new(104, 30), () => RequestTab(true));
         _grip = Box(_window.transform, "DragGrip", new(Width - 92, -18), new(30, 30), new(.25f, .19f, .12f, .9f), new(0, 1));
         Label(_grip.transform, "⋮", Vector2.zero, new(30, 30), 19, Color.white, TextAnchor.MiddleCenter);
         Button(_window.transform, "×", new(Width - 54, -18), new(30, 30), ToggleWindow);
@@ -118,25 +118,19 @@ internal sealed class PerkShopUiHost : MonoBehaviour
     private void SelectTab(int tab)
     {
         _tab = tab; _selected = "";
-        switch (tab)
-        {
-            case 0: PerkShopStateService.Request("statlist " + PerkShopStateService.StatPage, "stats"); break;
-            // A finished catalog is shown as kept; REFRESH asks again.
-            case 1: if (!PerkShopStateService.PacksComplete) PerkShopStateService.RequestPackCatalog(); break;
-            case 2: PerkShopStateService.RequestBuffCatalog(); break;
-            case 3: PerkShopStateService.RequestStatusSnapshot(); break;
-            case 4: AuraShopStateService.Refresh(); break;
-        }
-        Render();
+        RequestTab(false);
     }
 
-    private void Refresh()
+    /// <summary>
+    /// A finished pack or buff catalog is shown as kept when its tab opens; REFRESH asks again.
+    /// </summary>
+    private void RequestTab(bool refresh)
     {
         switch (_tab)
         {
             case 0: PerkShopStateService.Request("statlist " + PerkShopStateService.StatPage, "stats"); break;
-            case 1: PerkShopStateService.RequestPackCatalog(); break;
-            case 2: PerkShopStateService.RequestBuffCatalog(true); break;
+            case 1: if (refresh || !PerkShopStateService.PacksComplete) PerkShopStateService.RequestPackCatalog(); break;
+            case 2: PerkShopStateService.RequestBuffCatalog(refresh); break;
             case 3: PerkShopStateService.RequestStatusSnapshot(); break;
             case 4: AuraShopStateService.Refresh(); break;
         }

@@ -86,6 +86,21 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         _canvas.renderMode = RenderMode.ScreenSpaceOverlay; _canvas.overrideSorting = true; _canvas.sortingOrder = short.MaxValue - 1;
         var scaler = root.GetComponent<CanvasScaler>(); scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize; scaler.referenceResolution = new Vector2(1920, 1080); scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand; DontDestroyOnLoad(root);
 
+        // The backdrop dims the screen and takes the clicks behind the sub-window. The window is
+        // moved in front of both below, so they draw above it.
+        _subBackdrop = Box(root.transform, "Zalsavio.SubBackdrop", Vector2.zero, Vector2.zero, new(0, 0, 0, .55f));
+        var backdrop = _subBackdrop.GetComponent<RectTransform>(); backdrop.anchorMin = Vector2.zero; backdrop.anchorMax = Vector2.one;
+        _subBackdrop.SetActive(false);
+        _subWindow = Box(root.transform, "Zalsavio.SubWindow", Vector2.zero, new(SubWidth, SubHeight), Panel);
+        GrimoireSkin.ZalsavioPanel(_subWindow);
+        _subSheetImage = _subWindow.GetComponent<Image>();
+        _subAccentBar = Box(_subWindow.transform, "AccentBar", new(18, -18), new(4, 50), GrimoireSkin.Zalsavio, new(0, 1)).GetComponent<Image>();
+        _subCategory = TxtAt(_subWindow.transform, "", new(32, -16), new(800, 18), 12, color: GrimoireSkin.Muted);
+        _subTitle = TxtAt(_subWindow.transform, "", new(32, -34), new(860, 36), 24);
+        _subContent = TxtAt(_subWindow.transform, "", new(32, -84), new(968, 450), 17, TextAnchor.UpperLeft);
+        Button(_subWindow.transform, "×", new(-18, -14), new(32, 32), CloseSubWindow, new(1, 1));
+        _subWindow.SetActive(false);
+
         // Centre anchored, as WindowDrag expects; the saved offset is applied on top.
         _window = Box(root.transform, "Zalsavio.Window", Vector2.zero, new(WindowWidth, WindowHeight), GrimoireSkin.Shell);
         GrimoireSkin.Window(_window, WindowWidth, WindowHeight, GrimoireSkin.Zalsavio);
@@ -104,21 +119,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         Button(_contentRoot.transform, "×", new(WindowWidth - RailWidth - 76, -14), new(36, 36), ToggleWindow);
         _body = TxtAt(_contentRoot.transform, "", new(48, -80), new(980, 560), 15, TextAnchor.UpperLeft); _body.raycastTarget = false;
         _window.SetActive(false);
-
-        // The backdrop dims the screen and takes the clicks behind the sub-window; both are siblings
-        // of the window, so they draw above it.
-        _subBackdrop = Box(root.transform, "Zalsavio.SubBackdrop", Vector2.zero, Vector2.zero, new(0, 0, 0, .55f));
-        var backdrop = _subBackdrop.GetComponent<RectTransform>(); backdrop.anchorMin = Vector2.zero; backdrop.anchorMax = Vector2.one;
-        _subBackdrop.SetActive(false);
-        _subWindow = Box(root.transform, "Zalsavio.SubWindow", Vector2.zero, new(SubWidth, SubHeight), Panel);
-        GrimoireSkin.ZalsavioPanel(_subWindow);
-        _subSheetImage = _subWindow.GetComponent<Image>();
-        _subAccentBar = Box(_subWindow.transform, "AccentBar", new(18, -18), new(4, 50), GrimoireSkin.Zalsavio, new(0, 1)).GetComponent<Image>();
-        _subCategory = TxtAt(_subWindow.transform, "", new(32, -16), new(800, 18), 12, color: GrimoireSkin.Muted);
-        _subTitle = TxtAt(_subWindow.transform, "", new(32, -34), new(860, 36), 24);
-        _subContent = TxtAt(_subWindow.transform, "", new(32, -84), new(968, 450), 17, TextAnchor.UpperLeft);
-        Button(_subWindow.transform, "×", new(-18, -14), new(32, 32), CloseSubWindow, new(1, 1));
-        _subWindow.SetActive(false);
+        _window.transform.SetAsFirstSibling();
     }
 
     /// <summary>

@@ -136,7 +136,7 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             break;
         case "server":
             var reply = em.CreateEntity();
-            em.AddComponentData(reply, new ChatMessageServerEvent { MessageText = rest, MessageType = ServerChatMessageType.System });
+            em.AddComponentData(reply, new ChatMessageServerEvent { MessageText = rest.Replace("\\n", "\n"), MessageType = ServerChatMessageType.System });
             break;
         case "dump":
             foreach (var root in GameObject.RootObjects) Dump(root, 0);
