@@ -4,7 +4,8 @@
 // printed as "> text" and removed, as the network layer would) and follows a script, one action a line,
 // from the file named as the first argument or from stdin:
 //   frames N | key <KeyCode> | click <label> | focus <text> | type <text> | mouse X Y | mousedown | mouseup
-//   cast | server <line> | dump | unload        (blank lines and lines starting with # are skipped)
+//   cast | hit <damage> [crit] | unequip | server <line> | dump | unload
+//   (blank lines and lines starting with # are skipped)
 using System;
 using System.IO;
 using System.Globalization;
@@ -63,6 +64,67 @@ em.AddComponentData(character, new EntityAbilityInput());
 var model = new GameObject("HYB_VampireMale");
 model.transform.position = new Vector3(position.x, position.y, position.z);
 world.CreateSystemManaged<HybridModelSystem>()._EntityToGameObject[character] = model;
+var weaponModel = WeaponModel(model, "Item_Model_Weapon_GreatSword_T08");
+// A training dummy beside the player, which "hit" strikes with the greatsword's primary attack.
+var dummyPrefab = new PrefabGUID(-1749304196);
+var slash = new PrefabGUID(-328302080);
+world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[dummyPrefab] = "CHAR_TargetDummy_Footman";
+world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[slash] = "AB_Vampire_GreatSword_Primary_Moving_Hit";
+var dummy = em.CreateEntity();
+em.AddComponentData(dummy, dummyPrefab);
+em.AddComponentData(dummy, new Health());
+em.AddComponentData(dummy, new LocalToWorld { Position = new float3(position.x, position.y, position.z + 2f) });
+// Two other players holding spears, one within the plug-in's 65-unit aura range and one beyond it.
+var spear = new PrefabGUID(1065194820);
+world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[spear] = "Item_Weapon_Spear_T08_Sanguine";
+foreach (var (steam, offset) in new[] { (76561198000000003UL, 20f), (76561198000000004UL, 100f) })
+{
+    var otherUser = em.CreateEntity();
+    em.AddComponentData(otherUser, new User { PlatformId = steam });
+    var at = new float3(position.x + offset, position.y, position.z);
+    var otherWeapon = em.CreateEntity();
+    em.AddComponentData(otherWeapon, spear);
+    em.AddComponentData(otherWeapon, new LocalToWorld { Position = at });
+    var other = em.CreateEntity();
+    em.AddComponentData(other, new PlayerCharacter { UserEntity = otherUser });
+    em.AddComponentData(other, new NetworkId());
+    em.AddComponentData(other, new LocalToWorld { Position = at });
+    em.AddComponentData(other, new Equipment { WeaponSlot = new EquipmentSlot { SlotEntity = new NetworkedEntity { _Entity = otherWeapon } } });
+    var otherModel = new GameObject("HYB_VampireFemale");
+    otherModel.transform.position = new Vector3(at.x, at.y, at.z);
+    WeaponModel(otherModel, "Item_Model_Weapon_Spear_T08");
+    world.GetExistingSystemManaged<HybridModelSystem>()._EntityToGameObject[other] = otherModel;
+}
+
+// The camera behind the player, the game's portal to the Shadow Realm near it, the HUD's name plates and target
+// panel for the nearer other player, and the minimap with the game's fallback icon marking the portal.
+var mainCamera = new GameObject("Main Camera").AddComponent<Camera>();
+mainCamera.transform.position = model.transform.position + new Vector3(0f, 12f, -10f);
+mainCamera.transform.rotation = Quaternion.LookRotation(model.transform.position - mainCamera.transform.position);
+var portalModel = new GameObject("TravelPortal_ShadowRealm");
+portalModel.transform.position = model.transform.position + new Vector3(10f, 0f, 10f);
+portalModel.AddComponent<Collider>();
+portalModel.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "TravelPortal_Mat" };
+var hud = new GameObject("HUDCanvas");
+hud.AddComponent<Canvas>();
+foreach (var holder in new[] { "CharacterHUDEntry", "TargetInfoPanel" })
+{
+    var plate = new GameObject(holder);
+    plate.transform.SetParent(hud.transform, false);
+    var nameComponent = plate.AddComponent<CharacterHUD_NameComponent>();
+    var nameText = new GameObject("Name");
+    nameText.transform.SetParent(plate.transform, false);
+    nameComponent.Text = nameText.AddComponent<TMPro.TextMeshProUGUI>();
+    nameComponent.Text.text = nameComponent._CachedName = "Mina";
+}
+var miniMap = new GameObject("MiniMap").AddComponent<MiniMapParent>();
+var fallbackMarker = new GameObject("MinimapMarker");
+fallbackMarker.transform.SetParent(miniMap.transform, false);
+var markerInstance = fallbackMarker.AddComponent<MinimapMarkerInstance>();
+markerInstance.RectTransform = fallbackMarker.AddComponent<RectTransform>();
+markerInstance.Key = new MapIconKey { MapIconDataPrefabGuid = new PrefabGUID(-1443504104) };
+miniMap.MinimapMarkerInstances.Add(markerInstance.Key, markerInstance);
+world.CreateSystemManaged<MiniMapHUDSystem>()._MiniMapParent = miniMap;
 
 var uiTickFrame = pluginType.GetField("_lastUiTickFrame", BindingFlags.NonPublic | BindingFlags.Static);
 var commandsBound = assembly.GetType("Grimoire.Services.CommandService").GetProperty("Ready", BindingFlags.NonPublic | BindingFlags.Static);
@@ -134,6 +196,20 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             input.CastInput = ButtonInputAction.Primary;
             em.SetComponentData(character, input);
             break;
+        case "hit":
+            // The combat text the game creates for a hit of the local character on the dummy: hit <damage> [crit].
+            var hit = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            em.AddComponentData(em.CreateEntity(), new ScrollingCombatTextMessage
+            {
+                Source = new NetworkedEntity { _Entity = character }, Target = new NetworkedEntity { _Entity = dummy }, SourceObjectType = slash,
+                Type = new PrefabGUID(hit.Contains("crit") ? 71612833 : 1185773513), Value = float.Parse(hit[0], CultureInfo.InvariantCulture),
+            });
+            break;
+        case "unequip":
+            // The game empties the weapon slot and hides the weapon's model.
+            em.SetComponentData(character, new Equipment());
+            weaponModel.SetActive(false);
+            break;
         case "server":
             var reply = em.CreateEntity();
             em.AddComponentData(reply, new ChatMessageServerEvent { MessageText = rest.Replace("\\n", "\n"), MessageType = ServerChatMessageType.System });
@@ -155,10 +231,29 @@ static string TextOf(GameObject gameObject) =>
     gameObject == null ? "" : gameObject.GetComponent<InputField>()?.text ??
     (gameObject.GetComponent<Text>() is { enabled: true } text ? text.text : gameObject.GetComponent<TMPro.TMP_Text>() is { enabled: true } tmp ? tmp.text : "");
 
+// A weapon's model as the game's hybrid model holds it: HybridModels/Weapon01_JNT/<name>, a mesh with the
+// game's lit material, in the character's hand.
+static GameObject WeaponModel(GameObject character, string name)
+{
+    var joint = new GameObject("Weapon01_JNT");
+    joint.transform.SetParent(new GameObject("HybridModels").transform, false);
+    joint.transform.parent.SetParent(character.transform, false);
+    var weapon = new GameObject(name);
+    weapon.transform.SetParent(joint.transform, false);
+    weapon.transform.localPosition = new Vector3(0.4f, 1.1f, 0.2f);
+    var mesh = new Mesh { name = name + "_Mesh", vertices = new[] { new Vector3(-0.05f, -0.8f, -0.05f), new Vector3(0.05f, 0.8f, 0.05f) } };
+    mesh.RecalculateBounds();
+    weapon.AddComponent<MeshFilter>().sharedMesh = mesh;
+    weapon.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Shader Graphs/Shader_MasterLit")) { name = name + "_Mat" };
+    return weapon;
+}
+
 static void Dump(GameObject gameObject, int depth)
 {
     if (!gameObject.activeInHierarchy) return;
     var text = TextOf(gameObject);
-    Console.WriteLine(new string(' ', depth * 2) + gameObject.name + (text.Length > 0 ? ": " + text.Replace("\n", "\\n") : ""));
+    var materials = gameObject.GetComponent<Renderer>() is { } renderer
+        ? " [" + string.Join(", ", renderer.sharedMaterials.Select(m => m == null ? "none" : $"{m.name} ({m.shader?.name})")) + "]" : "";
+    Console.WriteLine(new string(' ', depth * 2) + gameObject.name + materials + (text.Length > 0 ? ": " + text.Replace("\n", "\\n") : ""));
     for (var i = 0; i < gameObject.transform.childCount; i++) Dump(gameObject.transform.GetChild(i).gameObject, depth + 1);
 }
