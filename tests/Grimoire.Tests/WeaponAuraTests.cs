@@ -38,8 +38,9 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
         var model = new GameObject(name);
         model.transform.position = at;
         _models.Add(model);
-        var joint = new GameObject("HybridModels");
-        joint.transform.SetParent(model.transform, false);
+        var joint = new GameObject("Weapon01_JNT");
+        joint.transform.SetParent(new GameObject("HybridModels").transform, false);
+        joint.transform.parent.SetParent(model.transform, false);
         var item = new GameObject(weapon);
         item.transform.SetParent(joint.transform, false);
         item.transform.localPosition = new Vector3(0.4f, 1.1f, 0.2f);
@@ -61,7 +62,7 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
         var held = em.CreateEntity();
         em.AddComponentData(held, greatsword);
         em.AddComponentData(character, new Equipment { WeaponSlot = new EquipmentSlot { SlotEntity = new NetworkedEntity { _Entity = held } } });
-        var weapon = Model("HYB_VampireMale", Vector3.zero, "Weapon01_JNT/Item_Model_Weapon_GreatSword_T08");
+        var weapon = Model("HYB_VampireMale", Vector3.zero, "Item_Model_Weapon_GreatSword_T08");
 
         Client.Server("[ZALSAVIO:WEAPON_COSMETICS]|Unlocked64=Vm9pZGZvcmdlZEdyZWF0c3dvcmQ=;Selected64=R3JlYXRzd29yZDpWb2lkZm9yZ2VkR3JlYXRzd29yZA==");
         Client.Frames(30);
@@ -87,7 +88,7 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
             var other = em.CreateEntity();
             em.AddComponentData(other, new PlayerCharacter { UserEntity = user });
             em.AddComponentData(other, new LocalToWorld { Position = new float3(x, 0f, 0f) });
-            var weapon = Model("HYB_VampireFemale", new Vector3(x, 0f, 0f), "Weapon01_JNT/Item_Model_Weapon_Spear_T08");
+            var weapon = Model("HYB_VampireFemale", new Vector3(x, 0f, 0f), "Item_Model_Weapon_Spear_T08");
             models._EntityToGameObject[other] = weapon.transform.root.gameObject;
             Client.Server($"[ZALSAVIO:WEAPON_COSMETIC_REMOTE]|Steam={steam};Selected64=U3BlYXI6Vm9pZGZvcmdlZFNwZWFy",
                 $"[ZALSAVIO:WEAPON_COSMETIC_REMOTE_POSITION]|Steam={steam};Class=Spear;X={x};Y=0;Z=0");
