@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp = 2 }
 
     public struct NativeArray<T> : IEnumerable<T>
     {
@@ -14,7 +14,7 @@ namespace Unity.Collections
         internal NativeArray(T[] items) { _items = items; }
 
         public int Length => _items.Length;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -26,30 +26,24 @@ namespace Unity.Collections
     {
         private readonly List<T> _items;
 
-        public NativeList(Allocator allocator) { _items = new List<T>(); }
-
         public bool IsCreated => _items != null;
         public int Length => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
     }
 
     public struct FixedString128Bytes
     {
-        public FixedString128Bytes(string value) { Value = value; }
+        private string _value;
 
-        public string Value { get; }
-
-        public override string ToString() => Value ?? "";
-        public static implicit operator FixedString128Bytes(string value) => new(value);
+        public override string ToString() => _value ?? "";
+        public static implicit operator FixedString128Bytes(string value) => new() { _value = value };
     }
 
     public struct FixedString512Bytes
     {
-        public FixedString512Bytes(string value) { Value = value; }
-
-        public string Value { get; }
+        public string Value { get; private set; }
 
         public override string ToString() => Value ?? "";
-        public static implicit operator FixedString512Bytes(string value) => new(value);
+        public static implicit operator FixedString512Bytes(string value) => new() { Value = value };
     }
 }

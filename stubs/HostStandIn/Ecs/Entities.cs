@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Unity.Collections;
 
 namespace Unity.Entities
@@ -19,7 +18,6 @@ namespace Unity.Entities
         public bool Equals(Entity other) => Index == other.Index && Version == other.Version;
         public override bool Equals(object obj) => obj is Entity other && Equals(other);
         public override int GetHashCode() => Index * 397 ^ Version;
-        public override string ToString() => $"Entity({Index}:{Version})";
 
         public static bool operator ==(Entity a, Entity b) => a.Equals(b);
         public static bool operator !=(Entity a, Entity b) => !a.Equals(b);
@@ -108,13 +106,8 @@ namespace Unity.Entities
     {
         private readonly List<ComponentSystemBase> _systems = new();
 
-        public World(string name)
-        {
-            Name = name;
-            EntityManager = new EntityManager(new EntityStore());
-        }
+        public World(string name) { EntityManager = new EntityManager(new EntityStore()); }
 
-        public string Name { get; }
         public EntityManager EntityManager { get; }
         public bool IsCreated => true;
 
@@ -135,7 +128,6 @@ namespace Unity.Entities
 
         public abstract void Update();
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void OnDestroy() { }
     }
 
@@ -143,6 +135,6 @@ namespace Unity.Entities
     {
         public override void Update() => OnUpdate();
 
-        protected abstract void OnUpdate();
+        protected virtual void OnUpdate() { }
     }
 }

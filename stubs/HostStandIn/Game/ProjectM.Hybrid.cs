@@ -1,5 +1,4 @@
 // Stands in for the game's ProjectM.Hybrid: the system that keeps each entity's GameObject (its model).
-using System.Runtime.CompilerServices;
 using Unity.Entities;
 using UnityEngine;
 
@@ -10,8 +9,5 @@ namespace ProjectM.Hybrid
     public class HybridModelSystem : SystemBase
     {
         public Il2CppSystem.Collections.Generic.Dictionary<Entity, GameObject> _EntityToGameObject = new();
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        protected override void OnUpdate() { }
     }
 }

@@ -27,8 +27,6 @@ namespace ProjectM.UI
 
     public class CharacterHUD_NameComponent : MonoBehaviour
     {
-        public CharacterHUD_NameComponent(IntPtr pointer) : base(pointer) { }
-
         public TMPro.TextMeshProUGUI Text;
         public string _CachedName;
     }
@@ -40,8 +38,6 @@ namespace ProjectM.UI
 
     public class MapMarker : MonoBehaviour
     {
-        public MapMarker(IntPtr pointer) : base(pointer) { }
-
         public Image Icon;
         public RectTransform PositionRect;
         public MapIconData _IconData;
@@ -53,16 +49,12 @@ namespace ProjectM.UI
 
     public class MinimapMarkerInstance : MonoBehaviour
     {
-        public MinimapMarkerInstance(IntPtr pointer) : base(pointer) { }
-
         public MapIconKey Key;
         public RectTransform RectTransform;
     }
 
     public class MiniMapParent : MonoBehaviour
     {
-        public MiniMapParent(IntPtr pointer) : base(pointer) { }
-
         public Il2CppSystem.Collections.Generic.SortedList<MapIconKey, MinimapMarkerInstance> MinimapMarkerInstances = new();
     }
 
@@ -70,16 +62,10 @@ namespace ProjectM.UI
     {
         public MiniMapParent _MiniMapParent;
         public NativeList<MapIconRenderData> _MapIconRenderData;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        protected override void OnUpdate() { }
     }
 
     public class MapMenuMapper : SystemBase
     {
         public Matrix4x4 _WorldToAnchoredSpace = Matrix4x4.identity;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        protected override void OnUpdate() { }
     }
 }

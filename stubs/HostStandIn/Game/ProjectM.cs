@@ -1,5 +1,5 @@
 // Stands in for the game's client assembly ProjectM: the components the plug-in reads (plain structs) and
-// the client systems whose OnUpdate the plug-in patches. Each system overrides OnUpdate itself, so a
+// the client systems whose OnUpdate the plug-in patches. Each patched system overrides OnUpdate itself, so a
 // Harmony patch on it touches that system only. PrefabCollectionSystem names prefabs from a table the
 // host fills; AbilityInputSystem fires the local character's cast input, as the game does, by saying so.
 using System;
@@ -64,9 +64,6 @@ namespace ProjectM
     public class PrefabCollectionSystem : SystemBase
     {
         public PrefabLookupMap _PrefabLookupMap = new() { Names = new() };
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        protected override void OnUpdate() { }
     }
 
     public class ClientBootstrapSystem : SystemBase

@@ -12,6 +12,5 @@ namespace Stunlock.Core
         public bool Equals(PrefabGUID other) => GuidHash == other.GuidHash;
         public override bool Equals(object obj) => obj is PrefabGUID other && Equals(other);
         public override int GetHashCode() => GuidHash;
-        public override string ToString() => $"PrefabGuid({GuidHash})";
     }
 }

@@ -1,7 +1,6 @@
 // Stands in for Il2CppInterop.Runtime: Il2CppType.Of, the HideFromIl2Cpp attribute and ClassInjector,
-// which registers managed MonoBehaviour types with the IL2CPP runtime (here: notes them).
-using System.Collections.Generic;
-
+// which registers managed MonoBehaviour types with the IL2CPP runtime (here, with no IL2CPP runtime, it
+// has nothing to do).
 namespace Il2CppInterop.Runtime
 {
     public static class Il2CppType
@@ -12,7 +11,6 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.Attributes
 {
-    [System.AttributeUsage(System.AttributeTargets.Method | System.AttributeTargets.Property | System.AttributeTargets.Field | System.AttributeTargets.Event | System.AttributeTargets.Class)]
     public sealed class HideFromIl2CppAttribute : System.Attribute { }
 }
 
@@ -20,8 +18,6 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        internal static readonly HashSet<System.Type> Registered = new();
-
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => Registered.Add(typeof(T));
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
     }
 }

@@ -43,8 +43,6 @@ namespace Il2CppSystem.Reflection
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : System.Collections.Generic.List<T> { }
-
     public class Dictionary<TKey, TValue> : System.Collections.Generic.Dictionary<TKey, TValue> { }
 
     public class SortedList<TKey, TValue> : System.Collections.Generic.SortedList<TKey, TValue> { }

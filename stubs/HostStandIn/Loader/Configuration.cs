@@ -1,7 +1,6 @@
 // Stands in for BepInEx.Configuration: a plug-in's .cfg file in BepInEx's format ([Section], "## description",
-// "# Setting type/Default value" comments, "Key = Value"). Values read from the file that no entry has bound
-// yet are kept and handed to the entry that binds them; as in BepInEx, Bind and every changed Value save
-// the file (SaveOnConfigSet).
+// "Key = Value"). Values read from the file that no entry has bound yet are kept and handed to the entry that
+// binds them; as in BepInEx, Bind and every changed Value save the file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,18 +14,13 @@ namespace BepInEx.Configuration
     {
         private readonly List<ConfigEntryBase> _entries = new();
         private readonly Dictionary<(string Section, string Key), string> _orphans = new();
-        private readonly BepInPlugin _owner;
+        private readonly string _path;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
-            _owner = ownerMetadata;
+            _path = configPath;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
-
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
@@ -34,7 +28,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (_orphans.Remove((section, key), out var text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -42,7 +36,7 @@ namespace BepInEx.Configuration
         {
             _orphans.Clear();
             var section = "";
-            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            foreach (var raw in File.ReadAllLines(_path))
             {
                 var line = raw.Trim();
                 if (line.StartsWith("#")) continue;
@@ -56,63 +50,49 @@ namespace BepInEx.Configuration
             }
         }
 
-        public void Save()
+        internal void Save()
         {
-            var directory = Path.GetDirectoryName(ConfigFilePath);
-            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
             var text = new StringBuilder();
-            if (_owner != null)
-            {
-                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                text.AppendLine($"## Plugin GUID: {_owner.GUID}");
-                text.AppendLine();
-            }
-            var lines = _entries.Select(e => (e.Section, e.Key, Value: e.GetSerializedValue(), Entry: e))
-                .Concat(_orphans.Select(o => (o.Key.Section, o.Key.Key, o.Value, Entry: (ConfigEntryBase)null)));
+            var lines = _entries.Select(e => (e.Section, e.Key, Value: e.GetSerializedValue(), e.Description))
+                .Concat(_orphans.Select(o => (o.Key.Section, o.Key.Key, o.Value, Description: (string)null)));
             foreach (var section in lines.GroupBy(x => x.Section).OrderBy(x => x.Key, StringComparer.Ordinal))
             {
                 text.AppendLine($"[{section.Key}]");
                 text.AppendLine();
-                foreach (var (_, key, value, entry) in section)
+                foreach (var (_, key, value, description) in section)
                 {
-                    if (entry != null)
-                    {
-                        if (!string.IsNullOrEmpty(entry.Description)) text.AppendLine("## " + entry.Description);
-                        text.AppendLine("# Setting type: " + entry.SettingType.Name);
-                        text.AppendLine("# Default value: " + ConfigEntryBase.ToText(entry.DefaultValue));
-                    }
+                    if (!string.IsNullOrEmpty(description)) text.AppendLine("## " + description);
                     text.AppendLine($"{key} = {value}");
                     text.AppendLine();
                 }
             }
-            File.WriteAllText(ConfigFilePath, text.ToString());
+            File.WriteAllText(_path, text.ToString());
         }
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type settingType, object defaultValue, string description)
+        private protected ConfigEntryBase(ConfigFile file, string section, string key, Type settingType, string description)
         {
             ConfigFile = file;
             Section = section;
             Key = key;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public string Description { get; }
-        public abstract object BoxedValue { get; set; }
+        internal ConfigFile ConfigFile { get; }
+        internal string Section { get; }
+        internal string Key { get; }
+        internal Type SettingType { get; }
+        internal string Description { get; }
+        internal abstract object BoxedValue { get; set; }
 
-        public string GetSerializedValue() => ToText(BoxedValue);
+        internal string GetSerializedValue() => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
 
         // Reading the file: a value that does not parse is ignored, as in BepInEx.
-        public void SetSerializedValue(string value)
+        internal void SetSerializedValue(string value)
         {
             try
             {
@@ -123,13 +103,6 @@ namespace BepInEx.Configuration
                 Console.WriteLine($"[Warning:BepInEx] Config value of setting \"{Section}.{Key}\" could not be parsed and will be ignored: {value}");
             }
         }
-
-        internal static string ToText(object value) => value switch
-        {
-            bool b => b ? "true" : "false",
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => value?.ToString() ?? ""
-        };
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -137,7 +110,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, typeof(T), defaultValue, description)
+            : base(file, section, key, typeof(T), description)
         {
             _value = defaultValue;
         }
@@ -149,10 +122,10 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        internal override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }

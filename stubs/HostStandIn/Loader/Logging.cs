@@ -6,15 +6,15 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
     }
 }

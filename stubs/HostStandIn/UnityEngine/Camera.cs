@@ -1,13 +1,13 @@
 // Stands in for the Unity engine's Camera (perspective projection: 60 degree vertical field of view,
 // looking along its transform's forward, onto Screen.width x Screen.height) and Physics.OverlapSphere
 // (colliders whose transform lies within the radius).
-// Camera.main is the first enabled Game camera on an active GameObject named "Main Camera", or null.
+// Camera.main is the first enabled camera on an active GameObject named "Main Camera", or null.
 using System;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum CameraType { Game = 1 }
 
     public sealed class Camera : Behaviour
     {
@@ -16,7 +16,7 @@ namespace UnityEngine
         public CameraType cameraType => CameraType.Game;
 
         public static Camera main =>
-            GameObject.FindAll<Camera>(includeInactive: false).FirstOrDefault(c => c.enabled && c.cameraType == CameraType.Game && c.gameObject.name == "Main Camera");
+            GameObject.FindAll<Camera>(includeInactive: false).FirstOrDefault(c => c.enabled && c.gameObject.name == "Main Camera");
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Collide = 2 }
 
     public class Collider : Component
     {

@@ -1,14 +1,15 @@
-// Stands in for the Unity engine's UI-side engine types: Canvas (render mode, sorting, scale factor),
-// CanvasGroup, CanvasRenderer, Font and the text layout enums that UnityEngine.UI.Text uses.
+// Stands in for the Unity engine's UI-side engine types: Canvas (render mode, sorting; its scale factor stays 1
+// as nothing scales here), CanvasGroup, CanvasRenderer, Font and the text layout enums that UnityEngine.UI.Text
+// uses.
 // A root Canvas that is not WorldSpace makes its RectTransform span the screen (see Transform.cs).
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor => 1f;
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
     }
@@ -22,14 +23,14 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cull { get; set; }
+        public bool cull => false;
     }
 
     public sealed class Font : Object
     {
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 }

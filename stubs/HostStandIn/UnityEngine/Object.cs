@@ -12,8 +12,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -29,7 +28,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceId;
 
-        public override string ToString() => m_Destroyed ? "null" : $"{name} ({GetType().FullName})";
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
         public override int GetHashCode() => m_InstanceId;
 
@@ -49,30 +47,22 @@ namespace UnityEngine
         {
             var copy = (Object)MemberwiseClone();
             copy.m_InstanceId = --s_NextId;
-            copy.m_Destroyed = false;
             return copy;
         }
 
         // One scene: nothing is unloaded, so there is nothing to keep.
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
+        // The plug-in clones components: their GameObject is cloned with its children under parent, and the
+        // clone's counterpart of the component comes back.
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source is null)
-            {
-                var copy = (T)original.MemberwiseCloneForInstantiate();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            var component = (Component)(Object)original;
+            GameObject source = component.gameObject;
             GameObject clone = source.CloneTree(parent);
             clone.name = source.name + "(Clone)";
-            if (original is GameObject) return (T)(Object)clone;
-            int index = source.m_Components.IndexOf((Component)(Object)original);
-            return (T)(Object)clone.m_Components[index];
+            return (T)(Object)clone.m_Components[source.m_Components.IndexOf(component)];
         }
 
         public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object =>
@@ -93,7 +83,6 @@ namespace UnityEngine
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Il2CppArrayBase<T> GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
 
@@ -123,8 +112,6 @@ namespace UnityEngine
         private static readonly List<GameObject> s_Live = new();
         internal readonly List<Component> m_Components = new();
         private bool m_ActiveSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -160,28 +147,16 @@ namespace UnityEngine
         }
 
         private static bool NeedsRectTransform(Type type) =>
-            type.Namespace is "UnityEngine.UI" or "TMPro" || typeof(Canvas).IsAssignableFrom(type);
+            type == typeof(RectTransform) || type == typeof(Canvas) || type.Namespace is "UnityEngine.UI" or "TMPro";
 
         public T AddComponent<T>() where T : Component
         {
-            if (typeof(Transform).IsAssignableFrom(typeof(T)))
-            {
-                if (transform is T existing) return existing;
-                if (typeof(T) != typeof(RectTransform)) throw new InvalidOperationException("A GameObject has one Transform.");
-            }
-            else if (NeedsRectTransform(typeof(T)) && transform is not RectTransform) Attach(new RectTransform());
+            if (NeedsRectTransform(typeof(T)) && transform is not RectTransform) Attach(new RectTransform());
             if (transform is T rect) return rect;
-            T component = Create<T>();
+            // The plug-in's own MonoBehaviours have only the IL2CPP (IntPtr) constructor.
+            T component = typeof(T).GetConstructor(Type.EmptyTypes) is null ? (T)Activator.CreateInstance(typeof(T), IntPtr.Zero) : Activator.CreateInstance<T>();
             Attach(component);
             return component;
-        }
-
-        private static T Create<T>()
-        {
-            Type type = typeof(T);
-            if (type.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes) is not null)
-                return (T)Activator.CreateInstance(type, nonPublic: true);
-            return (T)Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new object[] { IntPtr.Zero }, null);
         }
 
         public T GetComponent<T>()
@@ -221,7 +196,6 @@ namespace UnityEngine
             foreach (GameObject g in s_Live.ToArray())
             {
                 if (!includeInactive && !g.activeInHierarchy) continue;
-                if (g is T self) yield return self;
                 foreach (Component c in g.m_Components.ToArray()) if (c is T match) yield return match;
             }
         }

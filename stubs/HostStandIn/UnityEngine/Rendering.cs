@@ -2,8 +2,7 @@
 // materials (property values by name), property blocks, textures, sprites, render textures, meshes,
 // renderers (mesh, skinned, line, trail, particle), lights, LOD groups, particle systems, Graphics/GL,
 // ImageConversion, Resources, asset bundles, and UnityEngine.Rendering's enums and GraphicsSettings.
-// Shader.Find finds any Shader created so far: the built-in ones below, the ones the host program creates
-// with new Shader(name, properties), and those an asset bundle hands out.
+// Shader.Find finds any Shader created so far: the built-in ones below and those an asset bundle hands out.
 // AssetBundle.LoadFromMemory reads the stand-in's bundle format: UTF-8 text, one asset per line
 // "asset path=shader name|property,property,..." (other lines are ignored); LoadAsset<Shader>(path) hands
 // back that shader. Bundle shader properties are Float unless named *Color (Color), *Mask/*Map/*Tex
@@ -16,10 +15,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum CompareFunction { LessEqual = 4, Always = 8 }
     public enum CullMode { Off, Front, Back }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
+    public enum ShadowCastingMode { Off, On }
 
     public class RenderPipelineAsset : Object
     {
@@ -49,7 +48,7 @@ namespace UnityEngine
                 ("_EmissiveColor", ShaderPropertyType.Color));
         }
 
-        public Shader(string name, params (string Name, ShaderPropertyType Type)[] properties)
+        internal Shader(string name, params (string Name, ShaderPropertyType Type)[] properties)
         {
             this.name = name;
             m_Properties = properties;
@@ -80,16 +79,15 @@ namespace UnityEngine
 
         public Shader shader { get; }
         public int passCount => 1;
-        public int renderQueue { get; set; } = 2000;
-        public Il2CppReferenceArray<string> shaderKeywords { get; private set; } = new string[0];
+        public int renderQueue { get; set; }
+        // Nothing here sets keywords.
+        public Il2CppReferenceArray<string> shaderKeywords => new string[0];
 
         public bool HasProperty(string name) => shader != null && shader.Declares(name);
 
         public void CopyPropertiesFromMaterial(Material source)
         {
             m_Values = new Dictionary<string, object>(source.m_Values);
-            renderQueue = source.renderQueue;
-            shaderKeywords = source.shaderKeywords.ToArray();
         }
 
         private T Get<T>(string name) => m_Values.TryGetValue(name, out object v) && v is T t ? t : default;
@@ -110,12 +108,12 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_Values[name] = value;
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum RenderTextureReadWrite { Linear = 1 }
+    public enum SpriteMeshType { FullRect }
 
     public class Texture : Object
     {
@@ -177,7 +175,7 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
+        public bool autoGenerateMips { get; set; }
         public bool Create() => m_Created = true;
         public bool IsCreated() => m_Created && this != null;
         public void Release() => m_Created = false;
@@ -186,16 +184,14 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, default);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new() { texture = texture };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, default);
+            new() { texture = texture };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new() { texture = texture, rect = rect };
+            new() { texture = texture };
     }
 
     public static class ImageConversion
@@ -279,11 +275,11 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Il2CppStructArray<Vector3> vertices { get; set; } = new Vector3[0];
-        public Il2CppStructArray<int> triangles { get; set; } = new int[0];
+        public Il2CppStructArray<int> triangles { get; set; }
         public int vertexCount => vertices.Length;
-        public int subMeshCount { get; set; } = 1;
-        public int blendShapeCount { get; set; }
-        public Bounds bounds { get; set; }
+        public int subMeshCount => 1;
+        public int blendShapeCount => 0;
+        public Bounds bounds { get; private set; }
 
         public void RecalculateBounds()
         {
@@ -368,7 +364,7 @@ namespace UnityEngine
     {
     }
 
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+    public enum SkinQuality { }
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
@@ -391,14 +387,15 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+        private readonly float m_Time, m_Value;
+        public Keyframe(float time, float value) { m_Time = time; m_Value = value; }
     }
 
     public sealed class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public Keyframe[] keys { get; }
+        private readonly Keyframe[] m_Keys;
+
+        public AnimationCurve(params Keyframe[] keys) { m_Keys = keys; }
     }
 
     public sealed class LineRenderer : Renderer
@@ -407,13 +404,13 @@ namespace UnityEngine
 
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, value); }
         public bool loop { get; set; }
-        public bool useWorldSpace { get; set; } = true;
+        public bool useWorldSpace { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
+        public float widthMultiplier { get; set; }
         public AnimationCurve widthCurve { get; set; } = new(new Keyframe(0, 1));
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
+        public Color endColor { get; set; }
 
         public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
@@ -434,17 +431,17 @@ namespace UnityEngine
     public sealed class TrailRenderer : Renderer
     {
         public bool emitting { get; set; } = true;
-        public float time { get; set; } = 5f;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
+        public float time { get; set; }
+        public float minVertexDistance { get; set; }
+        public float startWidth { get; set; }
+        public float endWidth { get; set; }
+        public Color startColor { get; set; }
+        public Color endColor { get; set; }
     }
 
     public sealed class ParticleSystem : Component
     {
-        private MinMaxGradient m_StartColor = new(Color.white);
+        private MinMaxGradient m_StartColor;
 
         public MainModule main => new(this);
 
@@ -462,21 +459,20 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public Color colorMin, colorMax;
-            public MinMaxGradient(Color color) { colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; }
+            private readonly Color m_Min, m_Max;
+            public MinMaxGradient(Color min, Color max) { m_Min = min; m_Max = max; }
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
+        public LightType type { get; set; }
+        public Color color { get; set; }
+        public float intensity { get; set; }
+        public float range { get; set; }
         public LightShadows shadows { get; set; }
     }
 

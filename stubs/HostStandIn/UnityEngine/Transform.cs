@@ -2,8 +2,8 @@
 // position/rotation/scale) and RectTransform layout geometry (anchors, pivot, sizeDelta, offsets, rect),
 // plus RectTransformUtility's pointer hit-tests.
 // Screen-space canvases: a root RectTransform that carries a Canvas not in WorldSpace spans the screen
-// (Screen.width x Screen.height divided by Canvas.scaleFactor), sits at the screen centre and is scaled by
-// scaleFactor, so world space equals screen pixels there and the camera argument is ignored.
+// (Screen.width x Screen.height), sits at the screen centre and has scale one, so world space equals screen
+// pixels there and the camera argument is ignored.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,9 +15,6 @@ namespace UnityEngine
         internal readonly List<Transform> m_Children = new();
         private Transform m_Parent;
         private Vector3 m_LocalPosition;
-
-        public Transform() { }
-        public Transform(IntPtr pointer) : base(pointer) { }
 
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         private Vector3 m_LocalScale = Vector3.one;
@@ -180,7 +177,7 @@ namespace UnityEngine
             get
             {
                 Vector2 size;
-                if (ScreenCanvas is Canvas canvas) size = new Vector2(Screen.width, Screen.height) / Mathf.Max(canvas.scaleFactor, 0.0001f);
+                if (ScreenCanvas is not null) size = new Vector2(Screen.width, Screen.height);
                 else
                 {
                     Rect p = ParentRect;
@@ -218,7 +215,7 @@ namespace UnityEngine
 
         public override Vector3 localScale
         {
-            get => ScreenCanvas is Canvas canvas ? Vector3.one * canvas.scaleFactor : base.localScale;
+            get => ScreenCanvas is not null ? Vector3.one : base.localScale;
             set => base.localScale = value;
         }
 

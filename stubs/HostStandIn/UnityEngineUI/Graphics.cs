@@ -7,8 +7,8 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : UIBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
-        public virtual bool raycastTarget { get; set; } = true;
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; }
 
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -39,14 +39,14 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = "";
         public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool supportRichText { get; set; } = true;
-        public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
-        public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
-        public float lineSpacing { get; set; } = 1f;
+        public int fontSize { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool supportRichText { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public float lineSpacing { get; set; }
         public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
+        public int resizeTextMinSize { get; set; }
+        public int resizeTextMaxSize { get; set; }
     }
 }

@@ -2,8 +2,8 @@
 // Host hooks: Button.onClick.Invoke() is a click (check Selectable.IsInteractable() and IsActive()
 // first); InputField.ActivateInputField() focuses a field (it becomes EventSystem.current's selected
 // GameObject, and isFocused is true while it stays selected and active); InputField.TypeText(s) types
-// s into the field as keystrokes: characters append up to characterLimit and raise onValueChanged; a
-// newline in a single-line field ends the edit instead (onEndEdit, focus dropped).
+// s into the field as keystrokes: characters append up to characterLimit; a newline ends the edit
+// instead (focus dropped).
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -18,27 +18,16 @@ namespace UnityEngine.UI
         public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
-
-        public static ColorBlock defaultColorBlock => new()
-        {
-            normalColor = new Color(1f, 1f, 1f, 1f),
-            highlightedColor = new Color(.96f, .96f, .96f, 1f),
-            pressedColor = new Color(.78f, .78f, .78f, 1f),
-            selectedColor = new Color(.96f, .96f, .96f, 1f),
-            disabledColor = new Color(.78f, .78f, .78f, .5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
-        };
     }
 
     public class Selectable : UIBehaviour
     {
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public ColorBlock colors { get; set; }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
 
         // As in Unity, a CanvasGroup above with interactable off makes the control not interactable.
-        public virtual bool IsInteractable()
+        public bool IsInteractable()
         {
             if (!interactable) return false;
             for (var t = transform; t != null; t = t.parent)
@@ -48,23 +37,18 @@ namespace UnityEngine.UI
             }
             return true;
         }
-
-        public virtual void Select() => EventSystem.Ensure().SetSelectedGameObject(gameObject);
     }
 
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
 
-        public ButtonClickedEvent onClick { get; set; } = new();
+        public ButtonClickedEvent onClick { get; } = new();
     }
 
     public class InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-
-        public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
+        public enum LineType { SingleLine }
 
         private string _text = "";
 
@@ -72,11 +56,9 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
         public LineType lineType { get; set; }
-        public OnChangeEvent onValueChanged { get; set; } = new();
-        public SubmitEvent onEndEdit { get; set; } = new();
 
-        // Setting the text shows it in textComponent, hides the placeholder while there is text and
-        // raises onValueChanged when it changed, as Unity's setter does.
+        // Setting the text shows it in textComponent and hides the placeholder while there is text, as
+        // Unity's setter does.
         public string text
         {
             get => _text;
@@ -84,11 +66,9 @@ namespace UnityEngine.UI
             {
                 value ??= "";
                 if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
-                if (value == _text) return;
                 _text = value;
                 if (textComponent != null) textComponent.text = value;
                 if (placeholder != null) placeholder.enabled = value.Length == 0;
-                onValueChanged.Invoke(value);
             }
         }
 
@@ -101,26 +81,18 @@ namespace UnityEngine.UI
             }
         }
 
-        public void ActivateInputField() => Select();
-
-        public void DeactivateInputField()
-        {
-            var system = EventSystem.current;
-            if (system != null && system.currentSelectedGameObject == gameObject) system.SetSelectedGameObject(null);
-        }
+        public void ActivateInputField() => EventSystem.Ensure().currentSelectedGameObject = gameObject;
 
         // Host hook (not Unity API): keystrokes into the focused field.
         public void TypeText(string keys)
         {
-            foreach (var key in keys ?? "")
+            foreach (var key in keys)
             {
-                if ((key == '\n' || key == '\r') && lineType != LineType.MultiLineNewline)
+                if (key == '\n' || key == '\r')
                 {
-                    DeactivateInputField();
-                    onEndEdit.Invoke(_text);
+                    if (EventSystem.current?.currentSelectedGameObject == gameObject) EventSystem.current.currentSelectedGameObject = null;
                     return;
                 }
-                if (characterLimit > 0 && _text.Length >= characterLimit) continue;
                 text = _text + key;
             }
         }

@@ -7,11 +7,11 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand }
 
         public ScaleMode uiScaleMode { get; set; }
-        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public Vector2 referenceResolution { get; set; }
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
     }
@@ -22,19 +22,19 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float scrollSensitivity { get; set; } = 1f;
+        public bool horizontal { get; set; }
+        public bool vertical { get; set; }
+        public MovementType movementType { get; set; }
+        public float scrollSensitivity { get; set; }
     }
 
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
+        public bool showMaskGraphic { get; set; }
     }
 
     public class LayoutElement : UIBehaviour
@@ -48,9 +48,9 @@ namespace UnityEngine.UI
 
     public class Shadow : BaseMeshEffect
     {
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, .5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
+        public Color effectColor { get; set; }
+        public Vector2 effectDistance { get; set; }
+        public bool useGraphicAlpha { get; set; }
     }
 
     public class Outline : Shadow
