@@ -33,8 +33,8 @@ namespace Grimoire.Services;
 /// - RELIC: Id plus the relic's values, named as the RelicUiState members they fill (RelicName64,
 ///   BossName64, Description64, Tier 0-3, Copies, Equipped, Mastery, Energy, Evolution64, Tags,
 ///   Affix, AffixRarity, AffixDescription64, AffixValue, the path names and descriptions as
-///   ...64, AspectStat, ExcludedImprintStatIds, cooldowns in seconds...). Lines with the same Id
-///   add to one relic.
+///   ...64, AspectStat, ExcludedImprintStatIds, cooldowns in seconds, SecondaryCooldownLabel64,
+///   ProcProgress, ProcRequired, ProcProgressLabel64...). Lines with the same Id add to one relic.
 /// - SET Name64; SYNERGY Name64, Resonance, EvolvedRelics, Description64, RelicA, RelicB;
 ///   CATALOG Name64, ResonanceName64, Description64, RelicA, RelicB, Enabled; ARCHETYPE Name64,
 ///   Count, Active; LEGENDARY DiscoveryState, Active, RelicA, RelicB, RelicAEvolved, RelicBEvolved,
@@ -345,6 +345,11 @@ internal static class RelicStateService
         r.MajorCooldownSeconds = GetInt(v, "MajorCooldownSeconds", r.MajorCooldownSeconds);
         r.ActiveEffectSeconds = GetInt(v, "ActiveEffectSeconds", r.ActiveEffectSeconds);
         r.ActiveEffectName = Get(v, "ActiveEffectName64", r.ActiveEffectName);
+        r.SecondaryCooldownSeconds = GetInt(v, "SecondaryCooldownSeconds", r.SecondaryCooldownSeconds);
+        r.SecondaryCooldownLabel = Get(v, "SecondaryCooldownLabel64", r.SecondaryCooldownLabel);
+        r.ProcProgress = GetInt(v, "ProcProgress", r.ProcProgress);
+        r.ProcRequired = GetInt(v, "ProcRequired", r.ProcRequired);
+        r.ProcProgressLabel = Get(v, "ProcProgressLabel64", r.ProcProgressLabel);
         r.Affix = Get(v, "Affix", r.Affix);
         r.AffixRarity = Get(v, "AffixRarity", r.AffixRarity);
         r.AffixDescription = Get(v, "AffixDescription64", r.AffixDescription);

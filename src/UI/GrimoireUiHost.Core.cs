@@ -420,6 +420,9 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     {
         if (_open) RenderCore();
         else RenderHud(RelicStateService.State);
+        // RenderCore raises the open dialogs; the confirmation bar belongs to the topmost of them,
+        // so it goes back above them or its prompt and buttons sit under the dialog.
+        if (_confirmationBar != null && _confirmationBar.activeSelf) _confirmationBar.transform.SetAsLastSibling();
     }
 
     /// <summary>

@@ -212,6 +212,9 @@ internal sealed class PerkShopUiHost : MonoBehaviour
             _rowKeys[i] = shown ? rows[i].Key : "";
             if (!shown) continue;
             _rowTexts[i].text = rows[i].Text;
+            // Aura rows only report status: SelectRow has nothing to do for them, so they take no
+            // clicks.
+            _rows[i].GetComponent<Button>().enabled = _tab <= 2;
             GrimoireSkin.LedgerEntry(_rows[i], rows[i].Selected);
         }
         _listBody.text = list;
@@ -220,7 +223,9 @@ internal sealed class PerkShopUiHost : MonoBehaviour
         _right.SetActive(_tab != 4);
         _buy.SetActive(_tab < 3);
         _buy.GetComponent<Button>().interactable = _selected.Length > 0;
-        _detailBody.text = _tab == 3 ? Snapshot() : Esc(PerkShopStateService.Detail);
+        // The service keeps one Detail for all three catalogs, so it is shown only for a row picked
+        // on this tab; otherwise another tab's entry would stay in the pane.
+        _detailBody.text = _tab == 3 ? Snapshot() : _selected.Length > 0 ? Esc(PerkShopStateService.Detail) : "Select an entry to see its live details.";
         _feedback.text = Esc(PerkShopStateService.Feedback);
     }
 

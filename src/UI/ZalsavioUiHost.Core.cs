@@ -154,9 +154,22 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         if (_tab == "Abyss") EnsureAbyssButtons(); else RemoveAbyssButtons();
         if (_tab == "Leaderboard") EnsureLeaderboardButtons(); else RemoveLeaderboardButtons();
         if (_tab != "Admin") { HideAdminControls(); return; }
+        // The admin pages take their labels, rows and selections from the state when built, so
+        // each render builds the page again; not while a text field has the typing, and typed
+        // text carries over.
+        string? command = null, site = null;
+        if (!IsTextInputFocused)
+        {
+            command = _adminInput?.text; site = _siteId?.text;
+            foreach (var c in _adminControls) if (c != null) Destroy(c);
+            _adminControls.Clear();
+        }
         var building = _adminControls.Count == 0;
         EnsureAdminControls();
-        if (building) BuildAdminInputs();
+        if (!building) return;
+        BuildAdminInputs();
+        if (command != null && _adminInput != null) _adminInput.text = command;
+        if (site != null && _siteId != null) _siteId.text = site;
     }
 
     string AbyssText(ZalsavioUiState s)

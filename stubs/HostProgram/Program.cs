@@ -126,6 +126,11 @@ markerInstance.Key = new MapIconKey { MapIconDataPrefabGuid = new PrefabGUID(-14
 miniMap.MinimapMarkerInstances.Add(markerInstance.Key, markerInstance);
 world.CreateSystemManaged<MiniMapHUDSystem>()._MiniMapParent = miniMap;
 
+// The game's keyboard actions, walking and interacting; a frame prints each whose enabled state changed.
+var gameActions = new[] { new UnityEngine.InputSystem.InputActionMap("Movement").AddAction("Move", "<Keyboard>/w"), new UnityEngine.InputSystem.InputActionMap("Gameplay").AddAction("Interact", "<Keyboard>/f") };
+foreach (var gameAction in gameActions) gameAction.Enable();
+var actionsEnabled = gameActions.Select(a => a.enabled).ToArray();
+
 var uiTickFrame = pluginType.GetField("_lastUiTickFrame", BindingFlags.NonPublic | BindingFlags.Static);
 var commandsBound = assembly.GetType("Grimoire.Services.CommandService").GetProperty("Ready", BindingFlags.NonPublic | BindingFlags.Static);
 var script = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
@@ -146,6 +151,9 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             {
                 Time.Advance(1f / 60f);
                 foreach (var system in frameSystems) system.Update();
+                for (var a = 0; a < gameActions.Length; a++)
+                    if (gameActions[a].enabled != actionsEnabled[a])
+                        Console.WriteLine($"[Game] Input action {gameActions[a].actionMap.name}/{gameActions[a].name} {((actionsEnabled[a] = gameActions[a].enabled) ? "enabled" : "disabled")}.");
                 if ((int)uiTickFrame.GetValue(null) == Time.frameCount) ticked++;
                 var sent = em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>(), ComponentType.ReadOnly<SendNetworkEventTag>());
                 foreach (var entity in sent.ToEntityArray(Allocator.Temp))

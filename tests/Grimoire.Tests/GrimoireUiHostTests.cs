@@ -206,6 +206,22 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
     }
 
     [Fact]
+    public void ImprintChoiceAsksAboveTheImprintWindowBeforeSending()
+    {
+        Client.Server("[RELIC:BEGIN]|Protocol=36;Sequence=2;Relics=1;ActiveSets=0;ActiveSynergies=0;SynergyCatalog=0;Archetypes=0;LegendaryResonances=0;Titles=0;Themes=0;ShopOffers=0;OnlineTitles=0;Loadouts=0",
+            "[RELIC:RELIC]|Id=frost_heart;RelicName64=" + B("Frost Heart") + ";Tier=3;Copies=3;Awakened=1;Mastery=10;Evolution64=" + B("Glacial Tyrant") + ";AspectUnlocked=1",
+            "[RELIC:END]");
+        Open("REQUIEM");
+        Client.Click("IMPRINT");
+        Client.Click("Spell Power +11%");
+        int Sibling(string name) => GameObject.AllObjects.First(g => g.name == name).transform.GetSiblingIndex();
+        Assert.True(Sibling("Grimoire.Confirmation") > Sibling("Grimoire.Imprint"));
+        Assert.DoesNotContain(Client.Sent, x => x.Contains("imprintchoose"));
+        Client.Click("CONFIRM");
+        Assert.Contains(".relic imprintchoose frost_heart SpellPower", Client.Sent);
+    }
+
+    [Fact]
     public void ShopEquipsAnOwnedThemeWithoutBuyingIt()
     {
         Open("SHOP");

@@ -123,7 +123,6 @@ public sealed class ZalsavioUiHostTests : IClassFixture<Client>
         Client.Click("NEXT SITE");
         Client.Click("SHOW RADIUS");
         Lines("[ZALSAVIO:ADMIN_SITE_RADIUS]|Action=Show;Radius=35");
-        Client.Click("PORTAL SITES");
         Client.Click("HIDE RADIUS");
         Client.Click("BLOCK HERE 5M");
         Client.Click("SHOW BLOCKS");
