@@ -481,7 +481,8 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         _notice = prompt;
         _confirmationUntil = Time.unscaledTime + 8f;
         if (_confirmationText != null) _confirmationText.text = Escape(prompt);
-        if (_confirmationBar != null) { _confirmationBar.SetActive(true); _confirmationBar.transform.SetAsLastSibling(); }
+        // Render lifts the shown bar above the open dialogs.
+        if (_confirmationBar != null) _confirmationBar.SetActive(true);
         Render();
     }
 

@@ -18,7 +18,6 @@ using ProjectM.Hybrid;
 using ProjectM.Network;
 using ProjectM.UI;
 using Stunlock.Core;
-using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -45,7 +44,8 @@ ComponentSystemBase[] frameSystems =
 };
 var em = world.EntityManager;
 var greatSword = new PrefabGUID(-774462329);
-world.CreateSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[greatSword] = "Item_Weapon_GreatSword_T08_Sanguine";
+var prefabNames = world.CreateSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names;
+prefabNames[greatSword] = "Item_Weapon_GreatSword_T08_Sanguine";
 var position = new float3(-1200f, 10f, -600f);
 var user = em.CreateEntity();
 em.AddComponentData(user, new LocalUser());
@@ -64,19 +64,19 @@ em.AddComponentData(character, new EntityAbilityInput());
 var model = new GameObject("HYB_VampireMale");
 model.transform.position = new Vector3(position.x, position.y, position.z);
 world.CreateSystemManaged<HybridModelSystem>()._EntityToGameObject[character] = model;
-var weaponModel = WeaponModel(model, "Item_Model_Weapon_GreatSword_T08");
+var weaponModel = HostActions.WeaponModel(model, "Item_Model_Weapon_GreatSword_T08");
 // A training dummy beside the player, which "hit" strikes with the greatsword's primary attack.
 var dummyPrefab = new PrefabGUID(-1749304196);
 var slash = new PrefabGUID(-328302080);
-world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[dummyPrefab] = "CHAR_TargetDummy_Footman";
-world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[slash] = "AB_Vampire_GreatSword_Primary_Moving_Hit";
+prefabNames[dummyPrefab] = "CHAR_TargetDummy_Footman";
+prefabNames[slash] = "AB_Vampire_GreatSword_Primary_Moving_Hit";
 var dummy = em.CreateEntity();
 em.AddComponentData(dummy, dummyPrefab);
 em.AddComponentData(dummy, new Health());
 em.AddComponentData(dummy, new LocalToWorld { Position = new float3(position.x, position.y, position.z + 2f) });
 // Two other players holding spears, one within the plug-in's 65-unit aura range and one beyond it.
 var spear = new PrefabGUID(1065194820);
-world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.Names[spear] = "Item_Weapon_Spear_T08_Sanguine";
+prefabNames[spear] = "Item_Weapon_Spear_T08_Sanguine";
 foreach (var (steam, offset) in new[] { (76561198000000003UL, 20f), (76561198000000004UL, 100f) })
 {
     var otherUser = em.CreateEntity();
@@ -92,7 +92,7 @@ foreach (var (steam, offset) in new[] { (76561198000000003UL, 20f), (76561198000
     em.AddComponentData(other, new Equipment { WeaponSlot = new EquipmentSlot { SlotEntity = new NetworkedEntity { _Entity = otherWeapon } } });
     var otherModel = new GameObject("HYB_VampireFemale");
     otherModel.transform.position = new Vector3(at.x, at.y, at.z);
-    WeaponModel(otherModel, "Item_Model_Weapon_Spear_T08");
+    HostActions.WeaponModel(otherModel, "Item_Model_Weapon_Spear_T08");
     world.GetExistingSystemManaged<HybridModelSystem>()._EntityToGameObject[other] = otherModel;
 }
 
@@ -149,19 +149,11 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             var count = int.Parse(rest);
             for (var i = 0; i < count; i++)
             {
-                Time.Advance(1f / 60f);
-                foreach (var system in frameSystems) system.Update();
+                HostActions.Frame(frameSystems, em, text => Console.WriteLine("> " + text));
                 for (var a = 0; a < gameActions.Length; a++)
                     if (gameActions[a].enabled != actionsEnabled[a])
                         Console.WriteLine($"[Game] Input action {gameActions[a].actionMap.name}/{gameActions[a].name} {((actionsEnabled[a] = gameActions[a].enabled) ? "enabled" : "disabled")}.");
                 if ((int)uiTickFrame.GetValue(null) == Time.frameCount) ticked++;
-                var sent = em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>(), ComponentType.ReadOnly<SendNetworkEventTag>());
-                foreach (var entity in sent.ToEntityArray(Allocator.Temp))
-                {
-                    Console.WriteLine("> " + em.GetComponentData<ChatMessageEvent>(entity).MessageText);
-                    em.DestroyEntity(entity);
-                }
-                Input.EndFrame();
             }
             Console.WriteLine($"[Host] frame {Time.frameCount}: Plugin.TickUi ran in {ticked} of {count} frames; CommandService bound: {commandsBound.GetValue(null)}");
             break;
@@ -169,15 +161,9 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             Input.PressKey(Enum.Parse<KeyCode>(rest, true));
             break;
         case "click":
-            var buttons = GameObject.AllObjects.Select(g => g.GetComponent<Button>())
-                .Where(b => b != null && b.IsActive() && b.IsInteractable())
-                .Select(b => (Button: b, Label: string.Join(" ", b.GetComponentsInChildren<Text>(false).Select(t => t.text)
-                    .Concat(b.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text)))))
-                .Where(b => b.Label.Contains(rest, StringComparison.OrdinalIgnoreCase)).ToArray();
-            var button = buttons.FirstOrDefault(b => b.Label.Trim().Equals(rest, StringComparison.OrdinalIgnoreCase));
-            if (button.Button == null) button = buttons.FirstOrDefault();
-            if (button.Button == null) Console.WriteLine($"[Host] no active, interactable button labelled \"{rest}\"");
-            else button.Button.onClick.Invoke();
+            var button = HostActions.FindButton(rest);
+            if (button == null) Console.WriteLine($"[Host] no active, interactable button labelled \"{rest}\"");
+            else button.onClick.Invoke();
             break;
         case "focus":
             var field = GameObject.AllObjects.Select(g => g.GetComponent<InputField>())
@@ -238,23 +224,6 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
 static string TextOf(GameObject gameObject) =>
     gameObject == null ? "" : gameObject.GetComponent<InputField>()?.text ??
     (gameObject.GetComponent<Text>() is { enabled: true } text ? text.text : gameObject.GetComponent<TMPro.TMP_Text>() is { enabled: true } tmp ? tmp.text : "");
-
-// A weapon's model as the game's hybrid model holds it: HybridModels/Weapon01_JNT/<name>, a mesh with the
-// game's lit material, in the character's hand.
-static GameObject WeaponModel(GameObject character, string name)
-{
-    var joint = new GameObject("Weapon01_JNT");
-    joint.transform.SetParent(new GameObject("HybridModels").transform, false);
-    joint.transform.parent.SetParent(character.transform, false);
-    var weapon = new GameObject(name);
-    weapon.transform.SetParent(joint.transform, false);
-    weapon.transform.localPosition = new Vector3(0.4f, 1.1f, 0.2f);
-    var mesh = new Mesh { name = name + "_Mesh", vertices = new[] { new Vector3(-0.05f, -0.8f, -0.05f), new Vector3(0.05f, 0.8f, 0.05f) } };
-    mesh.RecalculateBounds();
-    weapon.AddComponent<MeshFilter>().sharedMesh = mesh;
-    weapon.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Shader Graphs/Shader_MasterLit")) { name = name + "_Mat" };
-    return weapon;
-}
 
 static void Dump(GameObject gameObject, int depth)
 {

@@ -11,7 +11,6 @@ using Grimoire.Services;
 using ProjectM;
 using ProjectM.Network;
 using ProjectM.UI;
-using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
 using UnityEngine;
@@ -62,16 +61,7 @@ public sealed class Client : IDisposable
     internal static void Frames(int count)
     {
         for (var i = 0; i < count; i++)
-        {
-            Time.Advance(1f / 60f);
-            foreach (var system in Systems) system.Update();
-            foreach (var entity in Em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>(), ComponentType.ReadOnly<SendNetworkEventTag>()).ToEntityArray(Allocator.Temp))
-            {
-                Sent.Add(Em.GetComponentData<ChatMessageEvent>(entity).MessageText.ToString());
-                Em.DestroyEntity(entity);
-            }
-            Input.EndFrame();
-        }
+            HostActions.Frame(Systems, Em, Sent.Add);
     }
 
     internal static void Server(params string[] lines)
@@ -92,11 +82,7 @@ public sealed class Client : IDisposable
     /// </summary>
     internal static void Click(string label)
     {
-        var buttons = GameObject.AllObjects.Select(g => g.GetComponent<Button>())
-            .Where(b => b != null && b.IsActive() && b.IsInteractable())
-            .Select(b => (Button: b, Label: string.Join(" ", b.GetComponentsInChildren<Text>(false).Select(t => t.text)).Trim()))
-            .Where(b => b.Label.Contains(label, StringComparison.OrdinalIgnoreCase)).ToArray();
-        var button = buttons.FirstOrDefault(b => b.Label.Equals(label, StringComparison.OrdinalIgnoreCase)).Button ?? buttons.FirstOrDefault().Button;
+        var button = HostActions.FindButton(label);
         Assert.True(button != null, $"no button \"{label}\"");
         button.onClick.Invoke();
         Frames(1);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -7,9 +6,6 @@ using BepInEx.Logging;
 using Grimoire;
 using Grimoire.Services;
 using Grimoire.UI;
-using ProjectM.Network;
-using Unity.Collections;
-using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -18,7 +14,7 @@ namespace Grimoire.Tests;
 
 public sealed class PerkShopUiHostTests : IDisposable
 {
-    private readonly World _world = new("Client_0");
+    private readonly CommandWorld _world;
     private readonly PerkShopUiHost _host;
 
     public PerkShopUiHostTests()
@@ -27,10 +23,7 @@ public sealed class PerkShopUiHostTests : IDisposable
         var config = new ConfigFile(Path.Combine(Path.GetTempPath(), "perkshop-tests-" + Guid.NewGuid() + ".cfg"), false);
         Plugin.PerkShopWindowX = config.Bind("Appearance", "PerkShopWindowX", 0f);
         Plugin.PerkShopWindowY = config.Bind("Appearance", "PerkShopWindowY", 0f);
-        var em = _world.EntityManager;
-        var user = em.CreateEntity();
-        em.AddComponentData(user, new NetworkId());
-        CommandService.Bind(_world, user, em.CreateEntity());
+        _world = new CommandWorld();
         _host = new GameObject("Grimoire.Host").AddComponent<PerkShopUiHost>();
         _host.Initialize();
         _host.ToggleWindow();
@@ -51,14 +44,7 @@ public sealed class PerkShopUiHostTests : IDisposable
     private static void Click(string label) =>
         Window.GetComponentsInChildren<Button>(false).First(b => b.GetComponentInChildren<Text>().text.Contains(label)).onClick.Invoke();
 
-    private List<string> Sent()
-    {
-        var em = _world.EntityManager;
-        var sent = em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>()).ToEntityArray(Allocator.Temp).ToArray();
-        var texts = sent.Select(e => em.GetComponentData<ChatMessageEvent>(e).MessageText.ToString()).ToList();
-        foreach (var entity in sent) em.DestroyEntity(entity);
-        return texts;
-    }
+    private string[] Sent() => _world.Sent();
 
     [Fact]
     public void OpeningRequestsTheTabAndItsReplyShowsInTheWindow()

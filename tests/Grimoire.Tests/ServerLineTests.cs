@@ -5,9 +5,6 @@ using BepInEx.Logging;
 using Grimoire;
 using Grimoire.Models;
 using Grimoire.Services;
-using ProjectM.Network;
-using Unity.Collections;
-using Unity.Entities;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -17,17 +14,14 @@ namespace Grimoire.Tests;
 
 public sealed class ServerLineTests : IDisposable
 {
-    private readonly World _world = new("Client_0");
+    private readonly CommandWorld _world;
     private static ZalsavioUiState State => ZalsavioStateService.State;
 
     public ServerLineTests()
     {
         Plugin.LogSource ??= new ManualLogSource("ServerLineTests");
         Dispose();
-        var em = _world.EntityManager;
-        var user = em.CreateEntity();
-        em.AddComponentData(user, new NetworkId());
-        CommandService.Bind(_world, user, em.CreateEntity());
+        _world = new CommandWorld();
     }
 
     public void Dispose()
@@ -46,12 +40,7 @@ public sealed class ServerLineTests : IDisposable
         foreach (var line in lines) Assert.True(ZalsavioStateService.HandleLine(line));
     }
 
-    private string[] Sent()
-    {
-        var em = _world.EntityManager;
-        return em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>()).ToEntityArray(Allocator.Temp).ToArray()
-            .Select(e => em.GetComponentData<ChatMessageEvent>(e).MessageText.ToString()).ToArray();
-    }
+    private string[] Sent() => _world.Sent();
 
     [Fact]
     public void AuraSnapshotReachesStateOnlyThroughACompleteEndOfItsRevision()

@@ -6,9 +6,6 @@ using BepInEx.Logging;
 using Grimoire;
 using Grimoire.Services;
 using ProjectM;
-using ProjectM.Network;
-using Unity.Collections;
-using Unity.Entities;
 using UnityEngine;
 using Xunit;
 
@@ -51,14 +48,12 @@ public sealed class StartTests
 
 public sealed class CommandServiceTests : IDisposable
 {
-    private readonly World _world = new("Client_0");
+    private readonly CommandWorld _world;
 
     public CommandServiceTests()
     {
         Plugin.LogSource ??= new ManualLogSource("CommandServiceTests");
-        var user = _world.EntityManager.CreateEntity();
-        _world.EntityManager.AddComponentData(user, new NetworkId());
-        CommandService.Bind(_world, user, _world.EntityManager.CreateEntity());
+        _world = new CommandWorld();
     }
 
     public void Dispose()
@@ -67,14 +62,7 @@ public sealed class CommandServiceTests : IDisposable
         RelicStateService.Reset();
     }
 
-    private string[] Sent()
-    {
-        var em = _world.EntityManager;
-        var events = em.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>()).ToEntityArray(Allocator.Temp).ToArray();
-        var texts = events.Select(e => em.GetComponentData<ChatMessageEvent>(e).MessageText.ToString()).ToArray();
-        foreach (var entity in events) em.DestroyEntity(entity);
-        return texts;
-    }
+    private string[] Sent() => _world.Sent();
 
     [Fact]
     public void SendLetsOnlyAllowedSingleLineCommandsOfUpTo240CharactersThrough()

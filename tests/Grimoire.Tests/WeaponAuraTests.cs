@@ -32,23 +32,13 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
         Client.Frames(1);
     }
 
-    // A character model holding a weapon as the game's hybrid model does: HybridModels/Weapon01_JNT/<weapon>.
+    // A character model holding a weapon as the game's hybrid model does.
     private GameObject Model(string name, Vector3 at, string weapon)
     {
         var model = new GameObject(name);
         model.transform.position = at;
         _models.Add(model);
-        var joint = new GameObject("Weapon01_JNT");
-        joint.transform.SetParent(new GameObject("HybridModels").transform, false);
-        joint.transform.parent.SetParent(model.transform, false);
-        var item = new GameObject(weapon);
-        item.transform.SetParent(joint.transform, false);
-        item.transform.localPosition = new Vector3(0.4f, 1.1f, 0.2f);
-        var mesh = new Mesh { vertices = new[] { new Vector3(-0.05f, -0.8f, -0.05f), new Vector3(0.05f, 0.8f, 0.05f) } };
-        mesh.RecalculateBounds();
-        item.AddComponent<MeshFilter>().sharedMesh = mesh;
-        item.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Shader Graphs/Shader_MasterLit")) { name = "Native" };
-        return item;
+        return HostActions.WeaponModel(model, weapon);
     }
 
     [Fact]
@@ -72,7 +62,7 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
         Client.Server("[ZALSAVIO:WEAPON_COSMETICS]|Unlocked64=;Selected64=");
         Client.Frames(30);
         Assert.Equal(0, weapon.transform.childCount);
-        Assert.Equal("Native", weapon.GetComponent<Renderer>().sharedMaterial.name);
+        Assert.Equal("Item_Model_Weapon_GreatSword_T08_Mat", weapon.GetComponent<Renderer>().sharedMaterial.name);
     }
 
     [Fact]
