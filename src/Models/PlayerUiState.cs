@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Grimoire.Models;
 
 /// <summary>
-/// The defaults below hold until the server sends its own values. The collections are get-only, so
-/// they are cleared and refilled in place, and any reference a reader holds stays current.
+/// The defaults below hold until the server sends its own values. The collections are get-only and
+/// each complete frame brings a new state, so a reference a reader holds keeps the older frame.
 /// </summary>
 internal sealed class PlayerUiState
 {

@@ -52,11 +52,12 @@ internal static class NameplateTitleService
     private static void EnsureTitleIndex()
     {
         var source = RelicStateService.State.OnlineTitles;
-        // The state refills the same list in place on each snapshot, so the index keeps a copy of
-        // the entries it was built from and is rebuilt whenever they differ.
-        if (_titleIndexSource == null || !source.SequenceEqual(_titleIndexSource))
+        // The index is rebuilt only when the state hands over a new list instance, compared by
+        // reference. Changes made inside the same list are not picked up until a new list arrives
+        // or Reset runs.
+        if (!ReferenceEquals(source, _titleIndexSource))
         {
-            _titleIndexSource = source.ToArray();
+            _titleIndexSource = source;
             _titlesByName.Clear();
             foreach (var entry in source)
                 if (!string.IsNullOrWhiteSpace(entry.PlayerName))

@@ -42,8 +42,8 @@ namespace Grimoire.Services;
 ///   THEME Name64; OFFER Id, Name64, Category, Cost, Description64, RequiresRelic, DailyLimit,
 ///   WeeklyLimit, DailyUsed, WeeklyUsed, Eligible, Reason64; ONLINE_TITLE Player64, Title64,
 ///   Category, Rarity; LOADOUT Name64, RelicIds. One line per entry.
-/// - END: applies the frame when every count matches, otherwise drops it and State stays as it
-///   was.
+/// - END: when every count matches, sets State to a new PlayerUiState built from the frame, with
+///   the counts in its Expected* members; otherwise drops the frame and State stays as it was.
 ///
 /// Other kinds: CODEX Id, Page 0-3, Part, Text64 (part 1 replaces the page, later parts add to
 /// it); NOTICE Major, RelicName64, Message64; ACTION Severity, Message64; ERROR Message64.
@@ -57,7 +57,7 @@ internal static class RelicStateService
     /// </summary>
     internal static event Action<string, string>? ActionMessageReceived;
     /// <summary>
-    /// Replaced only by Reset; between resets the object stays and a frame fills it in place.
+    /// Replaced by each complete frame and by Reset, so readers fetch it anew rather than keep it.
     /// </summary>
     internal static PlayerUiState State { get; private set; } = new();
     internal static string? LastError { get; private set; }
@@ -189,12 +189,25 @@ internal static class RelicStateService
     }
 
     /// <summary>
-    /// Writes a complete frame into State. A value the frame leaves out keeps what State held, so
-    /// the model's defaults stand until the server sends its own.
+    /// Sets State to a new state built from a complete frame. A value the frame leaves out is the
+    /// model's default; the codex pages already received carry over from the old state.
     /// </summary>
     private static void Apply(Dictionary<string, string> p)
     {
-        var s = State;
+        var s = new PlayerUiState
+        {
+            ExpectedRelics = GetInt(p, "Relics"),
+            ExpectedSynergyCatalog = GetInt(p, "SynergyCatalog"),
+            ExpectedTitles = GetInt(p, "Titles"),
+            ExpectedThemes = GetInt(p, "Themes"),
+            ExpectedShopOffers = GetInt(p, "ShopOffers"),
+            ExpectedActiveSynergies = GetInt(p, "ActiveSynergies"),
+            ExpectedActiveSets = GetInt(p, "ActiveSets"),
+            ExpectedArchetypes = GetInt(p, "Archetypes"),
+            ExpectedLegendaryResonances = GetInt(p, "LegendaryResonances"),
+            ExpectedOnlineTitles = GetInt(p, "OnlineTitles"),
+            ExpectedLoadouts = GetInt(p, "Loadouts")
+        };
         var now = DateTime.UtcNow;
         s.ProtocolVersion = GetInt(p, "Protocol", s.ProtocolVersion);
         s.Sequence = GetLong(p, "Sequence", s.Sequence);
@@ -243,10 +256,9 @@ internal static class RelicStateService
         foreach (var relic in relics)
         {
             // Codex pages come on their own lines, so a relic keeps the pages already received.
-            if (s.Relics.TryGetValue(relic.Id, out var old))
+            if (State.Relics.TryGetValue(relic.Id, out var old))
                 relic.CodexPages = old.CodexPages;
         }
-        s.Relics.Clear();
         foreach (var relic in relics)
             s.Relics[relic.Id] = relic;
 
@@ -275,8 +287,6 @@ internal static class RelicStateService
             EffectText: Get(v, "Effect64"))));
         var titles = Rows("TITLE").ToArray();
         Refill(s.AvailableTitles, titles.Select(v => Get(v, "Title64")));
-        s.TitleCategories.Clear();
-        s.TitleRarities.Clear();
         foreach (var v in titles)
         {
             s.TitleCategories[Get(v, "Title64")] = Get(v, "Category");
@@ -301,6 +311,7 @@ internal static class RelicStateService
             Get(v, "Player64"), Get(v, "Title64"), Get(v, "Category"), Get(v, "Rarity"))));
         Refill(s.Loadouts, Rows("LOADOUT").Select(v => new LoadoutUiState(
             Get(v, "Name64"), GetList(v, "RelicIds") ?? Array.Empty<string>())));
+        State = s;
     }
 
     /// <summary>
@@ -371,11 +382,10 @@ internal static class RelicStateService
         FrameRows.Where(x => x.Kind == kind).Select(x => x.Values);
 
     /// <summary>
-    /// The model's collections are get-only, so they are cleared and refilled in place.
+    /// The model's collections are get-only, so the new state's lists are filled, not assigned.
     /// </summary>
     private static void Refill<T>(List<T> target, IEnumerable<T> items)
     {
-        target.Clear();
         target.AddRange(items);
     }
 

@@ -62,6 +62,7 @@ public sealed class RelicStateServiceTests : IDisposable
         var state = RelicStateService.State;
         Assert.Equal(1, _changed);
         Assert.Equal(36, state.ProtocolVersion);
+        Assert.Equal(2, state.ExpectedRelics);
         Assert.Equal("Vlad", state.PlayerName);
         Assert.False(state.IsAdmin);
         Assert.Contains("zalsavio", state.Capabilities);
