@@ -25,7 +25,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
     private readonly Text[] _rowTexts = new Text[Rows];
     private readonly string[] _rowKeys = new string[Rows];
     private Text _listBody, _detailBody, _pageText, _feedback;
-    private int _tab;
+    private int _tab, _rowPage;
     private string _selected = "";
     private bool _dragging;
     private Vector2 _lastPointer;
@@ -117,7 +117,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
 
     private void SelectTab(int tab)
     {
-        _tab = tab; _selected = "";
+        _tab = tab; _selected = ""; _rowPage = 0;
         RequestTab(false);
     }
 
@@ -139,17 +139,23 @@ internal sealed class PerkShopUiHost : MonoBehaviour
 
     /// <summary>
     /// Stats are paged by the server; packs (p2_, p10_, then the rest), buffs and status replies
-    /// are paged here over what the service already holds.
+    /// are paged here over what the service already holds. A stat page or pack group longer than
+    /// Rows is paged through by Rows first, as the buffs are.
     /// </summary>
     private void Page(int step)
     {
+        int count = _tab == 0 ? PerkShopStateService.Stats.Count : _tab == 1 ? PerkShopStateService.Packs.Count(x => PackGroup(x.Key) == PerkShopStateService.PackPage) : 0;
+        if (_rowPage + step >= 0 && (_rowPage + step) * Rows < count) { _rowPage += step; Render(); return; }
         switch (_tab)
         {
             case 0:
                 int page = PerkShopStateService.StatPage + step;
-                if (page >= 1 && page <= PerkShopStateService.StatPages) PerkShopStateService.Request("statlist " + page, "stats");
+                if (page >= 1 && page <= PerkShopStateService.StatPages) { _rowPage = 0; PerkShopStateService.Request("statlist " + page, "stats"); }
                 return;
-            case 1: PerkShopStateService.PackPage = Math.Clamp(PerkShopStateService.PackPage + step, 1, PerkShopStateService.PackPages); break;
+            case 1:
+                int group = PerkShopStateService.PackPage + step;
+                if (group >= 1 && group <= PerkShopStateService.PackPages) { _rowPage = 0; PerkShopStateService.PackPage = group; }
+                break;
             case 2: PerkShopStateService.RelicPage = Math.Clamp(PerkShopStateService.RelicPage + step, 1, BuffPages()); break;
             case 3: PerkShopStateService.StatusPage = Math.Clamp(PerkShopStateService.StatusPage + step, 1, PerkShopStateService.StatusPages); break;
             default: return;
@@ -162,6 +168,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
         string key = _rowKeys[row];
         if (string.IsNullOrEmpty(key) || _tab > 2) return;
         _selected = key;
+        PerkShopStateService.Detail = "Waiting for the server's details...";
         PerkShopStateService.Request(new[] { "statinfo ", "packinfo ", "buffinfo " }[_tab] + key, new[] { "statdetail", "packdetail", "buffdetail" }[_tab]);
         Render();
     }
@@ -186,7 +193,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
                 break;
             case 1:
                 PerkShopStateService.PackPage = Math.Clamp(PerkShopStateService.PackPage, 1, PerkShopStateService.PackPages);
-                rows.AddRange(PerkShopStateService.Packs.Where(x => PackGroup(x.Key) == PerkShopStateService.PackPage).Take(Rows).Select(x => (x.Key, Entry(x.Key, x.Label), x.Key == _selected)));
+                rows.AddRange(PerkShopStateService.Packs.Where(x => PackGroup(x.Key) == PerkShopStateService.PackPage).Select(x => (x.Key, Entry(x.Key, x.Label), x.Key == _selected)));
                 page = $"Page {PerkShopStateService.PackPage}/{PerkShopStateService.PackPages}" + (PerkShopStateService.PacksComplete ? "" : "  loading");
                 break;
             case 2:
@@ -203,6 +210,12 @@ internal sealed class PerkShopUiHost : MonoBehaviour
                 rows.AddRange(AuraShopStateService.Auras.Select(x => (x.Key, $"<b>{Esc(x.Key.ToUpperInvariant())} AURA</b>  <color=#a69e94>{(x.Value.Owned ? "Owned" : "Locked")} · {(x.Value.Active ? "On" : "Off")} · Lv {x.Value.Level}</color>", x.Value.Active)));
                 if (rows.Count == 0) list = AuraShopStateService.Available ? "No perk auras reported." : "Waiting for the perk aura status...";
                 break;
+        }
+        if (_tab < 2)
+        {
+            _rowPage = Math.Min(_rowPage, Math.Max(0, rows.Count - 1) / Rows);
+            if (rows.Count > Rows) page += $"  ·  {_rowPage * Rows + 1}-{Math.Min(rows.Count, _rowPage * Rows + Rows)} of {rows.Count}";
+            rows.RemoveRange(0, _rowPage * Rows);
         }
         if (_tab != 3 && _tab != 4 && rows.Count == 0) list = PerkShopStateService.SeenServer ? "Nothing listed." : "Waiting for the server's PerkShop reply...";
         for (int i = 0; i < Rows; i++)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Grimoire.Models;
 using Grimoire.Services;
 using UnityEngine;
@@ -26,6 +27,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     GameObject? _depthButton, _depthDropdown, _radiusRing, _abyssBounds;
     Material? _adminOverlayMaterial;
     InputField? _adminInput, _siteId, _siteArgs;
+    string _siteFill = "";
     AbyssLeaderboardUiState? _selectedLeaderboardRow;
     bool _advancedAdmin, _dragging;
     Vector2 _lastPointer;
@@ -153,14 +155,16 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         if (_tab == "Rewards") EnsureRewardButtons(); else RemoveRewardButtons();
         if (_tab == "Abyss") EnsureAbyssButtons(); else RemoveAbyssButtons();
         if (_tab == "Leaderboard") EnsureLeaderboardButtons(); else RemoveLeaderboardButtons();
+        if (_tab == "Codex") EnsureMutationCards(s); else RemoveMutationCards();
         if (_tab != "Admin") { HideAdminControls(); return; }
         // The admin pages take their labels, rows and selections from the state when built, so
-        // each render builds the page again; not while a text field has the typing, and typed
-        // text carries over.
+        // each render builds the page again; not while a text field has the typing. A command
+        // carries over while its field lives, the site field's text only where typed over the
+        // site it was filled with.
         string? command = null, site = null;
         if (!IsTextInputFocused)
         {
-            command = _adminInput?.text; site = _siteId?.text;
+            command = _adminInput != null ? _adminInput.text : null; site = _siteId != null && _siteId.text != _siteFill ? _siteId.text : null;
             foreach (var c in _adminControls) if (c != null) Destroy(c);
             _adminControls.Clear();
         }
@@ -186,6 +190,33 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
             $"Abyssal Keys  <color=#c475ff><b>{s.AbyssalKeys}</b></color>     Craft: {s.AbyssalKeyCoreCost} Cores\n" +
             $"Party: {(s.AbyssPartyExists ? $"{s.AbyssPartyMembers.Count} member(s), led by {s.AbyssPartyLeader}" : "none")} • {s.AbyssBracket} • up to Depth {s.AbyssPartyMaximum}" +
             (s.AbyssReadyDepth > 0 ? $"\nReady check: Depth {s.AbyssReadyDepth} ({s.AbyssReadySeconds}s)" : "") + run + entry;
+    }
+
+    /// <summary>
+    /// One card for each mutation the codex lists, built again on each render so they follow the
+    /// catalog; a click shows the mutation in the MutationDetail sub-window.
+    /// </summary>
+    void EnsureMutationCards(ZalsavioUiState s)
+    {
+        RemoveMutationCards();
+        var listed = s.Mutations.Where(x => x.Category.Equals("Active", StringComparison.OrdinalIgnoreCase) && x.Status.Equals("Enabled", StringComparison.OrdinalIgnoreCase)).ToArray();
+        for (var i = 0; i < listed.Length; i++)
+        {
+            var m = listed[i];
+            _mutationCards.Add(Button(_window!.transform, m.Name.ToUpperInvariant(), new(48 + i % 4 * 246, -622 - i / 4 * 44), new(236, 38), () =>
+            {
+                _selectedMutationName = m.Name; _selectedMutationCategory = m.Category; _selectedMutationDescription = m.Description;
+                OpenSubWindow("MutationDetail");
+            }));
+            _mutationLabels.Add(_mutationCards[i].GetComponentInChildren<Text>());
+            _mutationGlyphs.Add(TxtAt(_mutationCards[i].transform, "◆", new(12, 0), new(20, 38), 15, color: GrimoireSkin.Zalsavio));
+        }
+    }
+
+    void RemoveMutationCards()
+    {
+        foreach (var card in _mutationCards) if (card != null) Destroy(card);
+        _mutationCards.Clear(); _mutationLabels.Clear(); _mutationGlyphs.Clear();
     }
 
     string AdminPaneText(ZalsavioUiState s) => "<color=#d7b3ff><b>ZALSAVIO ADMIN</b></color>" + _adminView switch
@@ -214,7 +245,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         if (_adminView == "SpawnSites")
         {
             _siteId = InputBox(_contentRoot!.transform, "Site id", new(48, -652), new(404, 34));
-            _siteId.text = SelectedSiteId();
+            _siteId.text = _siteFill = SelectedSiteId();
             _adminControls.Add(_siteId.gameObject);
         }
         else if (_adminView == "Overview")

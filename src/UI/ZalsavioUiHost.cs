@@ -84,6 +84,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         RemoveTeleportButtons();
         RemoveAbyssButtons();
         RemoveLeaderboardButtons();
+        RemoveMutationCards();
         HideAdminControls();
         BuildSubWindow();
     }

@@ -58,7 +58,8 @@ public sealed class PerkShopUiHostTests : IDisposable
     [Fact]
     public void RowsAndButtonsSendTheirCommands()
     {
-        PerkShopStateService.HandleLine("=== Stat Keys Page 1/2 ===\nPhysicalPower [Physical Power +2%]");
+        PerkShopStateService.HandleLine("=== Stat Keys Page 1/2 ===" + string.Concat(Enumerable.Range(1, 9).Select(i => $"\nS{i} [S]")) + "\nPhysicalPower [Physical Power +2%]");
+        Click("▶");
         Click("PhysicalPower");
         PerkShopStateService.HandleLine("=== Stat: PhysicalPower ===\nCost: 50 Essence");
         Click("BUY");
@@ -74,9 +75,13 @@ public sealed class PerkShopUiHostTests : IDisposable
     public void PacksArePagedByKeyGroup()
     {
         Click("PACKS");
-        PerkShopStateService.HandleLine("=== Pack Keys (1/1) ===\np2_bruiser - Bruiser\np10_titan - Titan\nwarlord - Warlord");
+        PerkShopStateService.HandleLine("=== Pack Keys (1/1) ===\np2_bruiser - Bruiser\np10_titan - Titan\nwarlord - Warlord" + string.Concat(Enumerable.Range(1, 9).Select(i => $"\np2_x{i} - X")));
         Assert.Contains("Bruiser", Shown());
         Assert.DoesNotContain("Titan", Shown());
+        Click("▶");
+        Click("p2_x9");
+        Click("BUY");
+        Assert.Contains(".perk packbuy p2_x9", Sent());
         Click("▶");
         Click("▶");
         Assert.Contains("Warlord", Shown());

@@ -97,10 +97,12 @@ public sealed class ZalsavioUiHostTests : IClassFixture<Client>
     }
 
     [Fact]
-    public void CodexListsTheEnabledMutations()
+    public void CodexListsTheEnabledMutationsAndOpensTheirDetails()
     {
         Open("VOID CODEX");
         Assert.Contains("<b>VAMPIRIC</b>", Client.Screen());
+        Client.Click("VAMPIRIC");
+        Assert.Contains("VAMPIRIC</b></color></size>\n<color=#9fa8ad>ACTIVE MUTATION</color>\n\nHeals from damage dealt.", Client.Screen());
     }
 
     [Fact]
@@ -129,8 +131,9 @@ public sealed class ZalsavioUiHostTests : IClassFixture<Client>
         Client.Click("CAPTURE SPOT");
         Lines("[ZALSAVIO:ADMIN_SITE_FOCUS]|Id64=c2l0ZV9h");
         Client.Click("RUN SAFETY TEST");
+        Client.Click("RADIUS +5M");
         Assert.Equal(new[] { ".zalsavio siteradius site_b show", ".zalsavio siteradius site_b hide", ".zalsavio excludehere site_b 5",
-            ".zalsavio excludeshow site_b", ".zalsavio sitecapture", ".zalsavio sitecertify site_a" }, Client.Sent.Skip(1));
+            ".zalsavio excludeshow site_b", ".zalsavio sitecapture", ".zalsavio sitecertify site_a", ".zalsavio sitesetradius site_a 40" }, Client.Sent.Skip(1));
     }
 
     [Fact]
