@@ -7,6 +7,7 @@
 //   cast | hit <damage> [crit] | unequip | server <line> | dump | unload
 //   (blank lines and lines starting with # are skipped)
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Globalization;
 using System.Linq;
@@ -97,7 +98,8 @@ foreach (var (steam, offset) in new[] { (76561198000000003UL, 20f), (76561198000
 }
 
 // The camera behind the player, the game's portal to the Shadow Realm near it, the HUD's name plates and target
-// panel for the nearer other player, and the minimap with the game's fallback icon marking the portal.
+// panel for the nearer other player (their name text with a TextMeshPro font material, as the game's), and the
+// minimap with the game's fallback icon marking the portal.
 var mainCamera = new GameObject("Main Camera").AddComponent<Camera>();
 mainCamera.transform.position = model.transform.position + new Vector3(0f, 12f, -10f);
 mainCamera.transform.rotation = Quaternion.LookRotation(model.transform.position - mainCamera.transform.position);
@@ -115,6 +117,7 @@ foreach (var holder in new[] { "CharacterHUDEntry", "TargetInfoPanel" })
     var nameText = new GameObject("Name");
     nameText.transform.SetParent(plate.transform, false);
     nameComponent.Text = nameText.AddComponent<TMPro.TextMeshProUGUI>();
+    nameComponent.Text.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "Nameplate SDF Material" };
     nameComponent.Text.text = nameComponent._CachedName = "Mina";
 }
 var miniMap = new GameObject("MiniMap").AddComponent<MiniMapParent>();
@@ -133,6 +136,7 @@ var actionsEnabled = gameActions.Select(a => a.enabled).ToArray();
 
 var uiTickFrame = pluginType.GetField("_lastUiTickFrame", BindingFlags.NonPublic | BindingFlags.Static);
 var commandsBound = assembly.GetType("Grimoire.Services.CommandService").GetProperty("Ready", BindingFlags.NonPublic | BindingFlags.Static);
+var combatTexts = new List<Entity>();
 var script = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
 for (var line = script.ReadLine(); line != null; line = script.ReadLine())
 {
@@ -150,6 +154,9 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
             for (var i = 0; i < count; i++)
             {
                 HostActions.Frame(frameSystems, em, text => Console.WriteLine("> " + text));
+                // The game removes combat text after the frame that showed it.
+                foreach (var shown in combatTexts) em.DestroyEntity(shown);
+                combatTexts.Clear();
                 for (var a = 0; a < gameActions.Length; a++)
                     if (gameActions[a].enabled != actionsEnabled[a])
                         Console.WriteLine($"[Game] Input action {gameActions[a].actionMap.name}/{gameActions[a].name} {((actionsEnabled[a] = gameActions[a].enabled) ? "enabled" : "disabled")}.");
@@ -193,7 +200,8 @@ for (var line = script.ReadLine(); line != null; line = script.ReadLine())
         case "hit":
             // The combat text the game creates for a hit of the local character on the dummy: hit <damage> [crit].
             var hit = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            em.AddComponentData(em.CreateEntity(), new ScrollingCombatTextMessage
+            combatTexts.Add(em.CreateEntity());
+            em.AddComponentData(combatTexts[^1], new ScrollingCombatTextMessage
             {
                 Source = new NetworkedEntity { _Entity = character }, Target = new NetworkedEntity { _Entity = dummy }, SourceObjectType = slash,
                 Type = new PrefabGUID(hit.Contains("crit") ? 71612833 : 1185773513), Value = float.Parse(hit[0], CultureInfo.InvariantCulture),

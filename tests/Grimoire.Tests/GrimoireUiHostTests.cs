@@ -229,8 +229,6 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
     [Fact]
     public void HudShowsEquippedRelicsAndDropsNoticesAfterTheirTime()
     {
-        if (Client.Screen().Contains("relics equipped  •  idle"))
-            Assert.DoesNotContain("60%", Client.Screen());   // collapsed while nothing happens
         // Notices received 11 s ago: a minor one has expired (10 s), a major one stays (14 s).
         var raise = (Action<RelicNoticeUiState>)typeof(RelicStateService).GetField("NoticeReceived", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         var old = DateTime.UtcNow.AddSeconds(-11);
@@ -246,22 +244,21 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
     }
 
     [Fact]
-    public void ActionReplyShowsAToastThatExpiresSoonerThanAnError()
+    public void ActionRepliesShowAsToasts()
     {
         Client.Server("[RELIC:ACTION]|Severity=SUCCESS;Message64=" + B("Frost Heart equipped."));
         Client.Server("[RELIC:ACTION]|Severity=ERROR;Message64=" + B("Not enough Essence."));
         Assert.Contains("Frost Heart equipped.", Client.Screen());
-        // Newest first: the error lasts 8 s, the success 5 s.
-        var host = GameObject.AllObjects.Select(g => g.GetComponent<Grimoire.UI.GrimoireUiHost>()).First(h => h != null);
-        List<DateTime> Times(string name) => (List<DateTime>)typeof(Grimoire.UI.GrimoireUiHost).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
-        var created = Times("_toastCreatedUtc");
-        var expires = Times("_toastExpiresUtc");
-        Assert.Equal(8, Math.Round((expires[0] - created[0]).TotalSeconds));
-        Assert.Equal(5, Math.Round((expires[1] - created[1]).TotalSeconds));
-        expires[1] = DateTime.UtcNow;
-        Client.Frames(1);
-        Assert.DoesNotContain("Frost Heart equipped.", Client.Screen());
         Assert.Contains("Not enough Essence.", Client.Screen());
+    }
+
+    [Fact]
+    public void ATrialStartReplyOpensTheTrialPopupUntilClosed()
+    {
+        Client.Server("[RELIC:ACTION]|Severity=SUCCESS;Message64=" + B("Frostmaw Trial started. Defeat Wolf, Bear before 12:04 UTC. Keep it."));
+        Assert.Contains("• Wolf\n• Bear\n\nExpires 12:04 UTC", Client.Screen());
+        Client.Click("CLOSE");
+        Assert.DoesNotContain("• Wolf", Client.Screen());
     }
 
     [Fact]

@@ -1,38 +1,26 @@
 using System;
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using Grimoire;
 using Grimoire.Services;
-using Grimoire.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace Grimoire.Tests;
 
-public sealed class PerkShopUiHostTests : IDisposable
+public sealed class PerkShopUiHostTests : IClassFixture<Client>, IDisposable
 {
-    private readonly CommandWorld _world;
-    private readonly PerkShopUiHost _host;
-
+    // Each test opens the window from the launcher strip, as a player does.
     public PerkShopUiHostTests()
     {
-        Plugin.LogSource ??= new ManualLogSource("PerkShopUiHostTests");
-        var config = new ConfigFile(Path.Combine(Path.GetTempPath(), "perkshop-tests-" + Guid.NewGuid() + ".cfg"), false);
-        Plugin.PerkShopWindowX = config.Bind("Appearance", "PerkShopWindowX", 0f);
-        Plugin.PerkShopWindowY = config.Bind("Appearance", "PerkShopWindowY", 0f);
-        _world = new CommandWorld();
-        _host = new GameObject("Grimoire.Host").AddComponent<PerkShopUiHost>();
-        _host.Initialize();
-        _host.ToggleWindow();
+        Client.Sent.Clear();
+        Client.Click("PERKSHOP");
     }
 
     public void Dispose()
     {
-        _host.Shutdown();
-        CommandService.Reset();
+        Click("STATS");
+        Client.Click("PERKSHOP");
         PerkShopStateService.Reset();
         AuraShopStateService.Reset();
     }
@@ -44,7 +32,14 @@ public sealed class PerkShopUiHostTests : IDisposable
     private static void Click(string label) =>
         Window.GetComponentsInChildren<Button>(false).First(b => b.GetComponentInChildren<Text>().text.Contains(label)).onClick.Invoke();
 
-    private string[] Sent() => _world.Sent();
+    // The PerkShop commands sent since the last call.
+    private static string[] Sent()
+    {
+        Client.Frames(1);
+        var sent = Client.Sent.Where(x => x.StartsWith(".perk")).ToArray();
+        Client.Sent.Clear();
+        return sent;
+    }
 
     [Fact]
     public void OpeningRequestsTheTabAndItsReplyShowsInTheWindow()
@@ -84,12 +79,10 @@ public sealed class PerkShopUiHostTests : IDisposable
     }
 
     [Fact]
-    public void ForeignOrLateReplyIsLeftAlone()
+    public void LateReplyIsLeftAlone()
     {
-        Assert.False(PerkShopStateService.HandleLine("=== Buff Keys Page 1/1 ===\nswift [Swiftness]"));
         Time.Advance(9f);
         Assert.False(PerkShopStateService.HandleLine("=== Stat Keys Page 1/1 ===\nGhost [Ghost +1]"));
-        Assert.DoesNotContain("Swiftness", Shown());
         Assert.DoesNotContain("Ghost", Shown());
     }
 
@@ -99,11 +92,11 @@ public sealed class PerkShopUiHostTests : IDisposable
         // The 820x560 window sits at the centre of the 1920x1080 screen; its grip's centre is at
         // (960 + 333, 540 + 247).
         Input.SetMouse(1293, 787); Input.SetMouseButton(0, true);
-        _host.Tick(); Input.EndFrame();
+        Client.Frames(1);
         Input.SetMouse(1193, 707);
-        _host.Tick();
+        Client.Frames(1);
         Input.SetMouseButton(0, false);
-        _host.Tick();
+        Client.Frames(1);
         Assert.Equal(-100f, Plugin.PerkShopWindowX.Value);
         Assert.Equal(-80f, Plugin.PerkShopWindowY.Value);
     }

@@ -145,3 +145,23 @@ public sealed class StartAndDispatchTests : IClassFixture<Client>
         Client.Key(KeyCode.F7);
     }
 }
+
+public sealed class UnloadTests : IClassFixture<Client>
+{
+    private readonly Client _client;
+
+    public UnloadTests(Client client) => _client = client;
+
+    [Fact]
+    public void AfterUnloadFramesRebuildNothingAndServerLinesReachTheGameChat()
+    {
+        _client.Dispose();   // Plugin.Unload
+        var (console, output) = (Console.Out, new StringWriter());
+        Console.SetOut(output);
+        try { Client.Server("[RELIC:ERROR]|Message64=T2xk"); }
+        finally { Console.SetOut(console); }
+        Assert.Contains("[Chat] [RELIC:ERROR]|Message64=T2xk", output.ToString());
+        // A frame that ran Plugin.TickUi would have built the Grimoire host and its canvases again.
+        Assert.DoesNotContain(GameObject.AllObjects, g => g.name.StartsWith("Grimoire") && g.GetComponent<Canvas>() != null);
+    }
+}

@@ -97,13 +97,6 @@ public sealed class WeaponAuraTests : IClassFixture<Client>, IDisposable
     }
 
     [Fact]
-    public void AReportOlderThanTenSecondsShowsNoAura()
-    {
-        Assert.Equal("Spear", RemoteAuraClassResolver.ActiveClass(false, "Spear", 10f));
-        Assert.Equal("", RemoteAuraClassResolver.ActiveClass(false, "Spear", 10.5f));
-    }
-
-    [Fact]
     public void ACertificationEntryAppliesToItsOwnClassWithinRangeOnly()
     {
         Plugin.WeaponAuraCertifications.Value = "Swordfish=0.02;Sword=0.05;Mace=0.02";

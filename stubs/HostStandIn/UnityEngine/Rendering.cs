@@ -4,9 +4,8 @@
 // ImageConversion, Resources, asset bundles, and UnityEngine.Rendering's enums and GraphicsSettings.
 // Shader.Find finds any Shader created so far: the built-in ones below and those an asset bundle hands out.
 // AssetBundle.LoadFromMemory reads the stand-in's bundle format: UTF-8 text, one asset per line
-// "asset path=shader name|property,property,..." (other lines are ignored); LoadAsset<Shader>(path) hands
-// back that shader. Bundle shader properties are Float unless named *Color (Color), *Mask/*Map/*Tex
-// (Texture) or _UseSource (Vector).
+// "asset path=shader name|property:Type,property:Type,..." with a ShaderPropertyType name as Type (other
+// lines are ignored); LoadAsset<Shader>(path) hands back that shader.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +45,8 @@ namespace UnityEngine
                 ("_Metallic", ShaderPropertyType.Range), ("_EmissionColor", ShaderPropertyType.Color));
             new Shader("Shader Graphs/Shader_MasterLit", ("_BaseColor", ShaderPropertyType.Color), ("_MaskMap", ShaderPropertyType.Texture),
                 ("_EmissiveColor", ShaderPropertyType.Color));
+            new Shader("TextMeshPro/Distance Field", ("_FaceColor", ShaderPropertyType.Color), ("_OutlineColor", ShaderPropertyType.Color),
+                ("_OutlineWidth", ShaderPropertyType.Range));
         }
 
         internal Shader(string name, params (string Name, ShaderPropertyType Type)[] properties)
@@ -250,17 +251,11 @@ namespace UnityEngine
                 int eq = line.IndexOf('='), bar = line.IndexOf('|');
                 if (eq <= 0 || bar < eq) continue;
                 var properties = line[(bar + 1)..].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(p => (p, PropertyType(p))).ToArray();
+                    .Select(p => p.Split(':')).Select(p => (p[0], Enum.Parse<ShaderPropertyType>(p[1]))).ToArray();
                 bundle.m_Assets[line[..eq].Trim()] = new Shader(line[(eq + 1)..bar].Trim(), properties);
             }
             return bundle;
         }
-
-        private static ShaderPropertyType PropertyType(string property) =>
-            property.EndsWith("Color") ? ShaderPropertyType.Color
-            : property.EndsWith("Mask") || property.EndsWith("Map") || property.EndsWith("Tex") ? ShaderPropertyType.Texture
-            : property == "_UseSource" ? ShaderPropertyType.Vector
-            : ShaderPropertyType.Float;
 
         public T LoadAsset<T>(string name) where T : Object => m_Assets.TryGetValue(name, out Object asset) && asset is T t ? t : null;
 
