@@ -131,7 +131,9 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     private int _legendaryCatalogPage;
     private int _affixCatalogPage;
     private float _nextRefresh;
+    private bool _refreshScheduled;
     private float _nextCooldownRender;
+    private bool _countingDown;
     private float _nextGlowRender;
     private bool _cursorVisible;
     private CursorLockMode _cursorLock;
@@ -158,12 +160,12 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
 
     private void BuildModalBackdrop(Transform canvas)
     {
-        // The backdrop is created once under the given parent and starts hidden. UpdateModalBackdrop
+        // The backdrop is created once under the canvas and starts hidden. UpdateModalBackdrop
         // decides when it shows.
         _modalBackdrop = new GameObject("Grimoire.ModalBackdrop");
         _modalBackdrop.transform.SetParent(canvas, false);
         RectTransform rect = _modalBackdrop.AddComponent<RectTransform>();
-        // Anchors at 0 and 1 with zero offsets stretch the backdrop over the whole parent,
+        // Anchors at 0 and 1 with zero offsets stretch the backdrop over the whole canvas,
         // whatever its size.
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;

@@ -156,14 +156,17 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             ApplyTheme(RelicStateService.State.SelectedTheme);
             Render();
         }
+        // A confirmation left unanswered past _confirmationUntil is dropped and its bar hidden.
+        if (_pendingAction != null && Time.unscaledTime > _confirmationUntil)
+            CancelPendingAction();
         // Cooldown and effect countdowns are shown in whole seconds, so a redraw once a second is
-        // enough, and only while some relic is actually counting down.
+        // enough, while some relic is counting down and once more after the last one ends.
         if (Plugin.HudEnabled.Value && Time.unscaledTime >= _nextCooldownRender)
         {
             _nextCooldownRender = Time.unscaledTime + 1f;
-            if (RelicStateService.State.Relics.Values.Any(x =>
-                    HasActiveCooldown(x) || ActiveEffectRemaining(x) > 0
-                ))
+            if (_countingDown | (_countingDown = RelicStateService.State.Relics.Values.Any(x =>
+                    HasActiveCooldown(x) || ActiveEffectRemaining(x) > 0 || CooldownRemaining(x, x.SecondaryCooldownSeconds) > 0
+                )))
             {
                 if (_open)
                     Render();
@@ -295,7 +298,11 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             _nextRefresh = Time.unscaledTime + (_open
                 ? Mathf.Max(1.5f, Plugin.OpenRefreshSeconds.Value)
                 : ClosedRefreshInterval());
-            CommandService.Refresh();
+            if (_refreshScheduled)
+                CommandService.RefreshManual();
+            else
+                CommandService.Refresh();
+            _refreshScheduled = false;
         }
     }
 

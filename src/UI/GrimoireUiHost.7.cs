@@ -34,6 +34,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     private void BuildCollectionControls(Transform parent)
     {
         _collectionSearch = InputBox(parent, new Vector2(14, -4), new Vector2(340, 34), "Search relics"); _collectionControls.Add(_collectionSearch.gameObject);
+        _collectionSearch.onValueChanged.AddListener((UnityEngine.Events.UnityAction<string>)(_ => { _collectionPage = 0; Render(); }));
         _collectionControls.Add(Button(parent, "◀", new Vector2(364, -4), 44, () => ChangeCollectionPage(-1)));
         _collectionControls.Add(Button(parent, "▶", new Vector2(414, -4), 44, () => ChangeCollectionPage(1)));
         _collectionPageLabel = Txt(parent, "PAGE 1/1", 12, new Vector2(467, -9), new Vector2(105, 24)); _collectionPageLabel.alignment = TextAnchor.MiddleCenter; _collectionControls.Add(_collectionPageLabel.gameObject);

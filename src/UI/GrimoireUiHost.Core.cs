@@ -146,12 +146,12 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         BuildActivityPages();
         _panel.SetActive(_open);
 
-        // The modal windows, their backdrop and the confirmation bar live inside the window, so
-        // they move with it and a click on them never counts as a click outside the window.
-        BuildModalBackdrop(_panel.transform);
-        BuildDialogs(_panel.transform);
+        // The modal windows, their backdrop and the confirmation bar live under the canvas beside
+        // the window; the backdrop dims the whole canvas while one of them shows.
+        BuildModalBackdrop(canvas);
+        BuildDialogs(canvas);
         BuildToasts(canvas);
-        _confirmationBar = Box(_panel.transform, new Vector2(0, -290), new Vector2(760, 100), new Vector2(.5f, .5f));
+        _confirmationBar = Box(canvas, new Vector2(0, -290), new Vector2(760, 100), new Vector2(.5f, .5f));
         _confirmationBar.name = "Grimoire.Confirmation";
         GrimoireSkin.ReliquaryInset(_confirmationBar);
         _confirmationText = Txt(_confirmationBar.transform, string.Empty, 15, new Vector2(20, -12), new Vector2(720, 40));
@@ -497,11 +497,11 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
     }
 
     /// <summary>
-    /// Brings the next state request forward so an action's result shows soon; CommandService
-    /// still throttles the request itself.
+    /// Brings the next state request forward so an action's result shows soon; Tick sends it as a
+    /// manual refresh, whose 1.25 s throttle it waits out, instead of the 10 s automatic one.
     /// </summary>
     [HideFromIl2Cpp]
-    private void ScheduleRefresh() => _nextRefresh = Mathf.Min(_nextRefresh, Time.unscaledTime + 1f);
+    private void ScheduleRefresh() { _nextRefresh = Mathf.Min(_nextRefresh, Time.unscaledTime + 1.25f); _refreshScheduled = true; }
 
     /// <summary>
     /// ClosedRefreshSeconds clamped to 5–20 s; while the HUD shows equipped relics it refreshes

@@ -138,6 +138,8 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
         Client.Click("Ember Crown");
         Client.Click("UNEQUIP");
         Assert.Equal(new[] { ".relic equip frost_heart", ".relic unequip ember_crown" }, Client.Sent.Where(x => x.Contains("equip")));
+        GameObject.AllObjects.Select(g => g.GetComponent<InputField>()).First(f => f != null && f.IsActive()).TypeText("frost");
+        Assert.Null(HostActions.FindButton("Ember Crown"));   // the search filters at once
     }
 
     [Fact]
@@ -185,8 +187,11 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
         Assert.False(Client.Shows("Grimoire.Confirmation"));
         Assert.True(Client.Shows("Grimoire.Window"));
         Client.Click("BUY COPY");
+        Client.Frames(481);   // the prompt's 8 s run out
+        Assert.False(Client.Shows("Grimoire.Confirmation"));
+        Client.Click("BUY COPY");
         Client.Click("CONFIRM");
-        Assert.Equal(new[] { ".artifact buyweapon Sword" }, Client.Sent);
+        Assert.Equal(new[] { ".artifact buyweapon Sword" }, Client.Sent.Where(x => x.StartsWith(".artifact")));
         Client.Key(KeyCode.Escape);
         Assert.False(Client.Shows("Grimoire.Window"));
     }
@@ -241,6 +246,11 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
         Client.Frames(1);
         Assert.DoesNotContain("Minor spark", Client.Screen());
         Assert.Contains("Major surge", Client.Screen());
+        Client.Server("[RELIC:BEGIN]|Protocol=36;Relics=1", "[RELIC:RELIC]|Id=ember_crown;Equipped=1;SecondaryCooldownSeconds=2", "[RELIC:END]");
+        Client.Frames(60);
+        RelicStateService.State.Relics["ember_crown"].CooldownReceivedUtc = DateTime.UtcNow.AddSeconds(-2);
+        Client.Frames(60);
+        Assert.Contains("Cooldown READY", Client.Screen());   // redrawn once after the last countdown
         Client.Click("COMBAT HUD");
         Assert.False(Client.Shows("Grimoire.CombatHud"));
     }

@@ -3,7 +3,7 @@
 // first); InputField.ActivateInputField() focuses a field (it becomes EventSystem.current's selected
 // GameObject, and isFocused is true while it stays selected and active); InputField.TypeText(s) types
 // s into the field as keystrokes: characters append up to characterLimit; a newline ends the edit
-// instead (focus dropped).
+// instead (focus dropped). A change of the text raises onValueChanged with the new text.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -49,6 +49,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum LineType { SingleLine }
+        public class OnChangeEvent : UnityEvent<string> { }
 
         private string _text = "";
 
@@ -56,9 +57,10 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
         public LineType lineType { get; set; }
+        public OnChangeEvent onValueChanged { get; } = new();
 
-        // Setting the text shows it in textComponent and hides the placeholder while there is text, as
-        // Unity's setter does.
+        // Setting the text shows it in textComponent, hides the placeholder while there is text and,
+        // when the text changed, raises onValueChanged, as Unity's setter does.
         public string text
         {
             get => _text;
@@ -66,9 +68,11 @@ namespace UnityEngine.UI
             {
                 value ??= "";
                 if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
+                if (value == _text) return;
                 _text = value;
                 if (textComponent != null) textComponent.text = value;
                 if (placeholder != null) placeholder.enabled = value.Length == 0;
+                onValueChanged.Invoke(value);
             }
         }
 
