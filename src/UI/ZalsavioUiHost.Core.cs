@@ -27,7 +27,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     GameObject? _depthButton, _depthDropdown, _radiusRing, _abyssBounds;
     Material? _adminOverlayMaterial;
     InputField? _adminInput, _siteId, _siteArgs;
-    string _siteFill = "";
+    string _siteFill = "", _mutationSignature = "";
     AbyssLeaderboardUiState? _selectedLeaderboardRow;
     bool _advancedAdmin, _dragging;
     Vector2 _lastPointer;
@@ -193,13 +193,16 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     }
 
     /// <summary>
-    /// One card for each mutation the codex lists, built again on each render so they follow the
-    /// catalog; a click shows the mutation in the MutationDetail sub-window.
+    /// One card for each mutation the codex lists, built again when the listed mutations change;
+    /// a click shows the mutation in the MutationDetail sub-window.
     /// </summary>
     void EnsureMutationCards(ZalsavioUiState s)
     {
-        RemoveMutationCards();
         var listed = s.Mutations.Where(x => x.Category.Equals("Active", StringComparison.OrdinalIgnoreCase) && x.Status.Equals("Enabled", StringComparison.OrdinalIgnoreCase)).ToArray();
+        string signature = string.Join("|", listed.Select(x => $"{x.Name}:{x.Category}:{x.Description}"));
+        if (_mutationCards.Count > 0 && signature == _mutationSignature) return;
+        RemoveMutationCards();
+        _mutationSignature = signature;
         for (var i = 0; i < listed.Length; i++)
         {
             var m = listed[i];
