@@ -139,10 +139,11 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             Plugin.GrimoireWindowY
         );
         // A left click outside the open panel closes it, unless the click lands on the launcher
-        // strip. The early return skips key handling, so the same frame cannot also reopen the
+        // strip or on the backdrop, which covers the canvas under an open pop-up or confirmation
+        // bar. The early return skips key handling, so the same frame cannot also reopen the
         // panel.
         if (_open && _panel is not null && Input.GetMouseButtonDown(0)
-            && !IsPointerInside(_panel) && !IsPointerOverLauncherStrip)
+            && !IsPointerInside(_panel) && !IsPointerOverLauncherStrip && !IsPointerInside(_modalBackdrop))
         {
             Toggle();
             return;

@@ -190,6 +190,8 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
         Client.Frames(481);   // the prompt's 8 s run out
         Assert.False(Client.Shows("Grimoire.Confirmation"));
         Client.Click("BUY COPY");
+        Input.SetMouse(1900, 20); Input.SetMouseButton(0, true); Client.Frames(1); Input.SetMouseButton(0, false);
+        Assert.True(Client.Shows("Grimoire.Confirmation"));   // a press on the backdrop closes nothing
         Client.Click("CONFIRM");
         Assert.Equal(new[] { ".artifact buyweapon Sword" }, Client.Sent.Where(x => x.StartsWith(".artifact")));
         Client.Key(KeyCode.Escape);
