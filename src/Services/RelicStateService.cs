@@ -262,17 +262,17 @@ internal static class RelicStateService
         foreach (var relic in relics)
             s.Relics[relic.Id] = relic;
 
-        Refill(s.ActiveSets, Rows("SET").Select(v => Get(v, "Name64")));
-        Refill(s.ActiveSynergies, Rows("SYNERGY").Select(v => new SynergyUiState(
+        s.ActiveSets.AddRange(Rows("SET").Select(v => Get(v, "Name64")));
+        s.ActiveSynergies.AddRange(Rows("SYNERGY").Select(v => new SynergyUiState(
             Get(v, "Name64"), GetBool(v, "Resonance"), GetInt(v, "EvolvedRelics"),
             Get(v, "Description64"), Get(v, "RelicA"), Get(v, "RelicB"))));
-        Refill(s.SynergyCatalog, Rows("CATALOG").Select(v => new SynergyCatalogUiState(
+        s.SynergyCatalog.AddRange(Rows("CATALOG").Select(v => new SynergyCatalogUiState(
             Get(v, "Name64"), Get(v, "ResonanceName64"), Get(v, "Description64"),
             Get(v, "RelicA"), Get(v, "RelicB"), GetBool(v, "Enabled"))));
-        Refill(s.Archetypes, Rows("ARCHETYPE").Select(v => new ArchetypeUiState(
+        s.Archetypes.AddRange(Rows("ARCHETYPE").Select(v => new ArchetypeUiState(
             Get(v, "Name64"), GetInt(v, "Count"), GetBool(v, "Active"))));
         // The known relics are "" rather than null when hidden: the screens call Equals on them.
-        Refill(s.LegendaryResonances, Rows("LEGENDARY").Select(v => new LegendaryResonanceUiState(
+        s.LegendaryResonances.AddRange(Rows("LEGENDARY").Select(v => new LegendaryResonanceUiState(
             Id: "",
             DiscoveryState: Get(v, "DiscoveryState"),
             Active: GetBool(v, "Active"),
@@ -286,14 +286,14 @@ internal static class RelicStateService
             HintText: Get(v, "Hint64"),
             EffectText: Get(v, "Effect64"))));
         var titles = Rows("TITLE").ToArray();
-        Refill(s.AvailableTitles, titles.Select(v => Get(v, "Title64")));
+        s.AvailableTitles.AddRange(titles.Select(v => Get(v, "Title64")));
         foreach (var v in titles)
         {
             s.TitleCategories[Get(v, "Title64")] = Get(v, "Category");
             s.TitleRarities[Get(v, "Title64")] = Get(v, "Rarity");
         }
-        Refill(s.AvailableThemes, Rows("THEME").Select(v => Get(v, "Name64")));
-        Refill(s.ShopOffers, Rows("OFFER").Select(v => new ShopOfferUiState(
+        s.AvailableThemes.AddRange(Rows("THEME").Select(v => Get(v, "Name64")));
+        s.ShopOffers.AddRange(Rows("OFFER").Select(v => new ShopOfferUiState(
             Id: Get(v, "Id"),
             Name: Get(v, "Name64"),
             Category: Get(v, "Category"),
@@ -307,9 +307,9 @@ internal static class RelicStateService
             WeeklyUsed: GetInt(v, "WeeklyUsed"),
             Eligible: GetBool(v, "Eligible"),
             EligibilityReason: Get(v, "Reason64"))));
-        Refill(s.OnlineTitles, Rows("ONLINE_TITLE").Select(v => new OnlineTitleUiState(
+        s.OnlineTitles.AddRange(Rows("ONLINE_TITLE").Select(v => new OnlineTitleUiState(
             Get(v, "Player64"), Get(v, "Title64"), Get(v, "Category"), Get(v, "Rarity"))));
-        Refill(s.Loadouts, Rows("LOADOUT").Select(v => new LoadoutUiState(
+        s.Loadouts.AddRange(Rows("LOADOUT").Select(v => new LoadoutUiState(
             Get(v, "Name64"), GetList(v, "RelicIds") ?? Array.Empty<string>())));
         State = s;
     }
@@ -380,14 +380,6 @@ internal static class RelicStateService
 
     private static IEnumerable<Dictionary<string, string>> Rows(string kind) =>
         FrameRows.Where(x => x.Kind == kind).Select(x => x.Values);
-
-    /// <summary>
-    /// The model's collections are get-only, so the new state's lists are filled, not assigned.
-    /// </summary>
-    private static void Refill<T>(List<T> target, IEnumerable<T> items)
-    {
-        target.AddRange(items);
-    }
 
     private static void Merge(Dictionary<string, string> target, Dictionary<string, string> values)
     {

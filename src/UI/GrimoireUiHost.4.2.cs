@@ -165,9 +165,11 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         if (Plugin.HudEnabled.Value && Time.unscaledTime >= _nextCooldownRender)
         {
             _nextCooldownRender = Time.unscaledTime + 1f;
-            if (_countingDown | (_countingDown = RelicStateService.State.Relics.Values.Any(x =>
+            bool wasCountingDown = _countingDown;
+            _countingDown = RelicStateService.State.Relics.Values.Any(x =>
                     HasActiveCooldown(x) || ActiveEffectRemaining(x) > 0 || CooldownRemaining(x, x.SecondaryCooldownSeconds) > 0
-                )))
+                );
+            if (_countingDown || wasCountingDown)
             {
                 if (_open)
                     Render();
