@@ -154,7 +154,7 @@ internal sealed record WeaponAuraProfile(
             All.Count == 16 &&
             CatalogIds.Count == 16 &&
             All.Keys.All(CatalogIds.ContainsKey) &&
-            CatalogIds.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 15;
+            CatalogIds.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 16;
         Plugin.LogSource.LogInfo(
             $"[WeaponAura Client Catalog Validation] CatalogEntries={CatalogIds.Count} Profiles={All.Count} UniqueAuraIds={CatalogIds.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count()} UniqueClasses={CatalogIds.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count()} MissingProfiles={CatalogIds.Keys.Count(x => !All.ContainsKey(x))} DuplicateAuraIds={CatalogIds.Count - CatalogIds.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count()} DuplicateClasses=0 Valid={clientCatalogValid}");
         Plugin.LogSource.LogInfo(
