@@ -158,9 +158,9 @@ internal static partial class ZalsavioVisualService
             var u = x / (float)(size - 1) * 2f - 1f;
             var v = y / (float)(size - 1) * 2f - 1f;
             var distance = Mathf.Sqrt(u * u + v * v);
-            // The first edge is larger than the second, so the value is 1 inside 0.78 and falls to
-            // 0 at 1.02: a soft-edged disc.
-            var circle = Mathf.SmoothStep(1.02f, .78f, distance);
+            // The distance is mapped to 0..1 between 0.78 and 1.02, so the value is 1 inside 0.78
+            // and falls to 0 at 1.02: a soft-edged disc.
+            var circle = Mathf.SmoothStep(1f, 0f, Mathf.InverseLerp(.78f, 1.02f, distance));
             // A band peaking at distance 0.82 and fading to zero 0.16 either side adds a brighter
             // rim near the disc's edge.
             var swallow = Mathf.Clamp01(1f - Mathf.Abs(distance - .82f) / .16f);
