@@ -36,6 +36,8 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
                     return true;
                 if (IsPointerInside(_evolutionPanel))
                     return true;
+                if (IsPointerInside(_aspectPanel))
+                    return true;
                 if (IsPointerInside(_synergyCatalogPanel))
                     return true;
                 if (IsPointerInside(_legendaryCatalogPanel))

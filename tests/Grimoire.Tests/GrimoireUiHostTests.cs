@@ -206,6 +206,14 @@ public sealed class GrimoireUiHostTests : IClassFixture<Client>
             "[RELIC:END]");
         Open("REQUIEM");
         Client.Click("IMPRINT");
+        Input.SetMouse(1000, 880); Input.SetMouseButton(0, true); Client.Frames(1);
+        Input.SetMouse(652, 880); Client.Frames(1); Input.SetMouseButton(0, false);
+        Input.SetMouse(1350, 540);   // over the imprint window, beside the main window dragged left
+        Client.Frames(40);
+        CommandService.TryGetLocal(out var em, out var character);
+        em.SetComponentData(character, new EntityAbilityInput { CastInput = ButtonInputAction.Primary });
+        Client.Frames(1);
+        Assert.True(em.GetComponentData<EntityAbilityInput>(character).Interrupt);
         Client.Click("Spell Power +11%");
         int Sibling(string name) => GameObject.AllObjects.First(g => g.name == name).transform.GetSiblingIndex();
         Assert.True(Sibling("Grimoire.Confirmation") > Sibling("Grimoire.Imprint"));
