@@ -311,7 +311,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         string[] labels = ["CAPTURE SPOT","NEXT SITE",state.RadiusVisible?"HIDE RADIUS":"SHOW RADIUS","RADIUS -5M","RADIUS +5M","BLOCK HERE 2M","BLOCK HERE 5M",state.SpawnExclusionsVisible?"HIDE BLOCKS":"SHOW BLOCKS","SET ARRIVAL","CLEAR ARRIVAL","TEST ARRIVAL","RUN SAFETY TEST","CONFIRM ARENA","APPROVE + LIVE","OPEN BREACH","STOP TEST","CLEAR BLOCKS"];
         Action[] actions =
         [
-            CaptureSiteFocus,NextSite,ToggleCurrentRadius,() => AdjustRadius(-5),() => AdjustRadius(5),
+            CaptureSiteFocus,NextSite,ToggleCurrentRadius,() => AdjustSelectedRadius(-5),() => AdjustSelectedRadius(5),
             () => PrepareExclusion(2),() => PrepareExclusion(5),ToggleSpawnExclusions,
             () => SendAdmin($"sitesetarrival {SelectedSiteId()}"),() => SendAdmin($"sitesetarrival {SelectedSiteId()} clear"),() => SendAdmin($"sitearrivaltest {SelectedSiteId()}"),() => SendAdmin($"sitecertify {SelectedSiteId()}"),() => SendAdmin($"siteconfirmarena {SelectedSiteId()}"),() => SendAdmin($"siteapprove {SelectedSiteId()}"),() => SendAdmin($"siteopenbreach {SelectedSiteId()}"),() => SendAdmin("sitecertabort"),
             () => SendAdmin("excludeclear")

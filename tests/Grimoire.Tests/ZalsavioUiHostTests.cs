@@ -133,7 +133,7 @@ public sealed class ZalsavioUiHostTests : IClassFixture<Client>
         Client.Click("RUN SAFETY TEST");
         Client.Click("RADIUS +5M");
         Assert.Equal(new[] { ".zalsavio siteradius site_b show", ".zalsavio siteradius site_b hide", ".zalsavio excludehere site_b 5",
-            ".zalsavio excludeshow site_b", ".zalsavio sitecapture", ".zalsavio sitecertify site_a", ".zalsavio sitesetradius site_a 40" }, Client.Sent.Skip(1));
+            ".zalsavio excludeshow site_b", ".zalsavio sitecapture", ".zalsavio sitecertify site_a", ".zalsavio sitesetradius site_a 40", ".zalsavio sites" }, Client.Sent.Skip(1));
     }
 
     [Fact]
