@@ -397,10 +397,10 @@ internal static class GrimoireSkin
         }
         // A selected gallery tile always uses the Reliquary colour. In every other case the mark
         // follows the given accent.
-        var mountainRuby = gallery && selected ? Reliquary : accent;
+        var markColor = gallery && selected ? Reliquary : accent;
         // The alpha steps are 0.96 when selected, 0.30 for an unselected gallery tile and 0.48 for
         // any other unselected tile.
-        mark.GetComponent<Image>().color = new(mountainRuby.r, mountainRuby.g, mountainRuby.b, selected ? 0.96f : gallery ? 0.30f : 0.48f);
+        mark.GetComponent<Image>().color = new(markColor.r, markColor.g, markColor.b, selected ? 0.96f : gallery ? 0.30f : 0.48f);
     }
 
     internal static void OrnatePanel(GameObject panel, Color accent)

@@ -220,7 +220,7 @@ namespace Grimoire.UI
             if (_onlineTitlesText != null) _onlineTitlesText.color = colors.Item6;
             if (_synergyCatalogText != null) _synergyCatalogText.color = colors.Item6;
             if (_legendaryCatalogText != null) _legendaryCatalogText.color = colors.Item6;
-            bool oldTarkov = ThemeKey(theme) == "reliquary-violet";
+            bool reliquaryTheme = ThemeKey(theme) == "reliquary-violet";
             for (int i = 0; i < _themedButtonImages.Count; i++)
             {
                 Image image = _themedButtonImages[i];
@@ -229,10 +229,10 @@ namespace Grimoire.UI
                 // whatever the theme.
                 bool sideRail = _sideRail != null && image.transform.parent == _sideRail.transform;
                 bool utilityStrip = _controlStrip != null && image.transform.parent == _controlStrip.transform;
-                GrimoireSkin.ReliquaryAction(image, oldTarkov && !sideRail && !utilityStrip);
+                GrimoireSkin.ReliquaryAction(image, reliquaryTheme && !sideRail && !utilityStrip);
                 // Styled buttons that have a sprite are tinted white so the sprite shows in its
                 // own colors. All other buttons take the theme's button color.
-                image.color = oldTarkov && !sideRail && !utilityStrip && image.sprite != null
+                image.color = reliquaryTheme && !sideRail && !utilityStrip && image.sprite != null
                     ? Color.white
                     : colors.Item11;
             }
@@ -344,15 +344,15 @@ namespace Grimoire.UI
                 // The scale is clamped again here, so a hand-edited config value outside 0.7..1.4
                 // cannot push the panel off screen.
                 float visualScale = Mathf.Clamp(Plugin.HudScale.Value, 0.7f, 1.4f);
-                float scaledHeight = rt.sizeDelta.y;
+                float panelHeight = rt.sizeDelta.y;
                 Vector2 next = rt.anchoredPosition + delta;
                 // The right edge allows for the scaled panel width. At scale 1.4, x stops at 1920
                 // - 458 * 1.4 = 1278.8. Math.Max keeps the upper bound from falling below the
                 // lower bound of 8.
-                next.x = Mathf.Clamp(next.x, 8f, Math.Max(8f, 1920f - (458f * visualScale)));
+                next.x = Mathf.Clamp(next.x, 8f, Math.Max(8f, 1920f - (HudWidth * visualScale)));
                 // The lower bound uses the panel's current height times the scale. That keeps the
                 // bottom edge at least 8 units above the canvas floor.
-                next.y = Mathf.Clamp(next.y, -1072f + (scaledHeight * visualScale), -8f);
+                next.y = Mathf.Clamp(next.y, -1072f + (panelHeight * visualScale), -8f);
                 rt.anchoredPosition = next;
                 Plugin.HudX.Value = next.x;
                 Plugin.HudY.Value = next.y;
