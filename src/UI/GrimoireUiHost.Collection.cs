@@ -46,7 +46,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             _collectionRowIds[i] = active ? page[i].Id : string.Empty;
             if (!active) continue;
             var relic = page[i];
-            string privateMarks = (relic.Awakened ? " ✦" : "") + (relic.Affix != "None" ? " ⬡" : "") + (SynergyColor(state, relic.Id) is not null ? " ◈" : "") + (relic.Corrupted ? " ☠" : "");
+            string statusMarks = (relic.Awakened ? " ✦" : "") + (relic.Affix != "None" ? " ⬡" : "") + (SynergyColor(state, relic.Id) is not null ? " ◈" : "") + (relic.Corrupted ? " ☠" : "");
             // Names over 25 characters are cut to 24 plus an ellipsis, so a shortened name is
             // never longer than 25 visible characters.
             string displayName = relic.RelicName.Length > 25 ? relic.RelicName[..24] + "…" : relic.RelicName;
@@ -58,7 +58,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             // Relics with no copies hide their name, meta line and art, so undiscovered relics
             // reveal nothing but a placeholder.
             _collectionRowLabels[i].text = relic.Copies > 0 ? $"<color={color}><b>{Escape(displayName)}</b></color>" : "Undiscovered relic";
-            _collectionRowMetaLabels[i].text = relic.Copies > 0 ? $"{Tier(relic.Tier).ToUpperInvariant()}  •  M{relic.Mastery}{(relic.Equipped ? "  •  EQUIPPED" : "")}{privateMarks}" : "LOCKED  •  DEFEAT BOSS";
+            _collectionRowMetaLabels[i].text = relic.Copies > 0 ? $"{Tier(relic.Tier).ToUpperInvariant()}  •  M{relic.Mastery}{(relic.Equipped ? "  •  EQUIPPED" : "")}{statusMarks}" : "LOCKED  •  DEFEAT BOSS";
             _collectionRowIcons[i].text = relic.Copies <= 0 ? "?" : RelicEmblem(relic);
             Sprite? rowArt = relic.Copies <= 0 ? null : RelicIconArt.Get(relic.Id);
             _collectionRowIconArts[i].sprite = rowArt;
@@ -278,7 +278,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             x.KnownRelicB.Equals(relic.Id, StringComparison.OrdinalIgnoreCase));
         if (partner is null)
             return $"{Head("Evolution Complete")}\nPath: {Escape(relic.Evolution)}\nContinue mastering Evolved partners to reveal a Legendary Resonance.";
-        string signalState = partner.Active ? "ACTIVE" :
+        string resonanceState = partner.Active ? "ACTIVE" :
             partner.DiscoveryState.Equals("Discovered", StringComparison.OrdinalIgnoreCase) ? "DISCOVERED" :
             partner.DiscoveryState.ToUpperInvariant();
         // The partner is whichever side of the pair is not this relic.
@@ -287,7 +287,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
             : partner.KnownRelicA;
         string partnerName = string.IsNullOrWhiteSpace(partnerId) ? "???" : RelicDisplayName(state, partnerId);
         string name = string.IsNullOrWhiteSpace(partner.Name) ? "Legendary Resonance" : partner.Name;
-        return $"{Head("Evolution Complete")}\nPath: {Escape(relic.Evolution)}\n<color=#ffd966>{Escape(name)} — {Escape(signalState)}</color>\nPartner: {Escape(partnerName)}  •  Both equipped: {(partner.RelicAEquipped && partner.RelicBEquipped ? "✓" : "✕")}";
+        return $"{Head("Evolution Complete")}\nPath: {Escape(relic.Evolution)}\n<color=#ffd966>{Escape(name)} — {Escape(resonanceState)}</color>\nPartner: {Escape(partnerName)}  •  Both equipped: {(partner.RelicAEquipped && partner.RelicBEquipped ? "✓" : "✕")}";
     }
 
     private static string CompactTime(int seconds)

@@ -191,8 +191,8 @@ namespace Grimoire.UI
             {
                 // While tab 5 is open with a shop offer hovered, the tooltip uses a fixed
                 // near-black color instead of the theme color.
-                bool flashBrighter = _open && _tab == 5 && !string.IsNullOrWhiteSpace(_hoveredShopOfferId);
-                _tooltipPanel.GetComponent<Image>().color = flashBrighter
+                bool shopOfferHovered = _open && _tab == 5 && !string.IsNullOrWhiteSpace(_hoveredShopOfferId);
+                _tooltipPanel.GetComponent<Image>().color = shopOfferHovered
                     ? new Color(0.008f, 0.006f, 0.014f, 1f)
                     : new Color(colors.Item2.r, colors.Item2.g, colors.Item2.b, 1f);
             }

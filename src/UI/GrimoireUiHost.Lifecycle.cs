@@ -523,7 +523,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
 
         // A change of either hovered id triggers a re-render so row highlights follow the pointer.
         // Only a change in the HUD id restarts the HUD hover timer.
-        bool signatureChanged = !string.Equals(
+        bool hoverChanged = !string.Equals(
             hoveredCollectionRelicId,
             _hoveredCollectionRelicId,
             StringComparison.OrdinalIgnoreCase
@@ -542,7 +542,7 @@ internal sealed partial class GrimoireUiHost : MonoBehaviour
         }
         _hoveredCollectionRelicId = hoveredCollectionRelicId;
         _hoveredHudRelicId = hoveredHudRelicId;
-        if (signatureChanged)
+        if (hoverChanged)
             Render();
 
         if (!string.IsNullOrWhiteSpace(hoveredCollectionRelicId))

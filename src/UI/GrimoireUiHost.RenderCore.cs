@@ -87,16 +87,16 @@ internal sealed partial class GrimoireUiHost
 
         var showingArtifacts = _tab == 4;
         // The relic selector with its prev/next buttons appears only on loadouts, hunts and admin.
-        var showingSelectorBuild = _tab is 1 or 2 or 6;
+        var showingRelicSelector = _tab is 1 or 2 or 6;
         if (_selectedLabel != null)
         {
-            _selectedLabel.gameObject.SetActive(showingSelectorBuild);
+            _selectedLabel.gameObject.SetActive(showingRelicSelector);
         }
         if (_artifactTopLabel != null)
         {
             // Shown on the journal, armory and shop tabs, which have neither the collection nor
             // the selector.
-            _artifactTopLabel.gameObject.SetActive(!showingRelicCollection && !showingSelectorBuild);
+            _artifactTopLabel.gameObject.SetActive(!showingRelicCollection && !showingRelicSelector);
             _artifactTopLabel.text = _tab switch
             {
                 3 => _journalSettingsOpen ? "DISPLAY SETTINGS  /  HUD & ACCESSIBILITY" : "JOURNAL  /  TITLES, THEMES & HISTORY",
@@ -108,11 +108,11 @@ internal sealed partial class GrimoireUiHost
         }
         if (_selectedPrevButton != null)
         {
-            _selectedPrevButton.SetActive(showingSelectorBuild);
+            _selectedPrevButton.SetActive(showingRelicSelector);
         }
         if (_selectedNextButton != null)
         {
-            _selectedNextButton.SetActive(showingSelectorBuild);
+            _selectedNextButton.SetActive(showingRelicSelector);
         }
         foreach (var control in _buildControls)
         {
