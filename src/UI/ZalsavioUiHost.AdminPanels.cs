@@ -156,7 +156,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
         ];
         // The grid is four columns 207 wide, with rows 38 apart. Index 5 sits in column 1, row 1,
         // at x=255, y=-520.
-        for (var i = 0; i < labels.Length; i++) { int index = i; _adminControls.Add(Button(_window.transform, labels[i], new(48 + (i % 4) * 207, -482 - (i / 4) * 38), new(197, 32), actions[index])); }
+        for (var i = 0; i < labels.Length; i++) { _adminControls.Add(Button(_window.transform, labels[i], new(48 + (i % 4) * 207, -482 - (i / 4) * 38), new(197, 32), actions[i])); }
     }
 
     string AdminAuraClass()
@@ -298,10 +298,9 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
     {
         for (var i = 0; i < labels.Length; i++)
         {
-            // Each action is taken by its own copied index at build time. Actions must be at least
+            // Each action is taken by its index at build time. Actions must be at least
             // as many as labels.
-            int index = i;
-            _adminControls.Add(Button(_window.transform, labels[i], new Vector2(48 + (i % 6) * 138, -520 - (i / 6) * 42), new(128, 34), actions[index]));
+            _adminControls.Add(Button(_window.transform, labels[i], new Vector2(48 + (i % 6) * 138, -520 - (i / 6) * 42), new(128, 34), actions[i]));
         }
     }
 
@@ -316,7 +315,7 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
             () => SendAdmin($"sitesetarrival {SelectedSiteId()}"),() => SendAdmin($"sitesetarrival {SelectedSiteId()} clear"),() => SendAdmin($"sitearrivaltest {SelectedSiteId()}"),() => SendAdmin($"sitecertify {SelectedSiteId()}"),() => SendAdmin($"siteconfirmarena {SelectedSiteId()}"),() => SendAdmin($"siteapprove {SelectedSiteId()}"),() => SendAdmin($"siteopenbreach {SelectedSiteId()}"),() => SendAdmin("sitecertabort"),
             () => SendAdmin("excludeclear")
         ];
-        for (var i = 0; i < labels.Length; i++) { int index = i; _adminControls.Add(Button(_window.transform, labels[i], new Vector2(48 + (i % 6) * 138, -520 - (i / 6) * 42), new(128, 34), actions[index])); }
+        for (var i = 0; i < labels.Length; i++) { _adminControls.Add(Button(_window.transform, labels[i], new Vector2(48 + (i % 6) * 138, -520 - (i / 6) * 42), new(128, 34), actions[i])); }
     }
 
     string SelectedSiteId()
