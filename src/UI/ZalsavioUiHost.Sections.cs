@@ -35,7 +35,7 @@ internal sealed partial class ZalsavioUiHost
                     _ => "ACTIVE WAVES"
                 };
                 // Same mapping as PortalLevel. An unknown tier shows level 0.
-                var tier = x.Tier.ToLowerInvariant() switch
+                var level = x.Tier.ToLowerInvariant() switch
                 {
                     "unstable" or "1" => s.UnstablePortalLevel,
                     "empowered" or "fractured" or "2" => s.FracturedPortalLevel,
@@ -46,7 +46,7 @@ internal sealed partial class ZalsavioUiHost
                 // A gate of zero or less adds nothing.
                 string gate = x.Gate > 0 ? $"   <color=#ffca72>PAUSED: CLEAR {x.Gate}% WAVE</color>" : "";
                 // The ID is cut to its first 8 characters. Shorter IDs show whole.
-                return $"<color=#d7b3ff><b>{source} — {x.Tier.ToUpperInvariant()} — LEVEL {tier}</b></color>  " +
+                return $"<color=#d7b3ff><b>{source} — {x.Tier.ToUpperInvariant()} — LEVEL {level}</b></color>  " +
                     $"<color=#ffca72><b>{state}</b></color>\n{x.Location} • {x.Region}\nPhase: {x.Phase}\nStability: <color=#c475ff>{x.Stability}%</color>{gate}\nID: {x.Id[..System.Math.Min(8, x.Id.Length)]}";
             });
         // Checked in order: unknown combat state, in combat, cooldown, no destinations. If
