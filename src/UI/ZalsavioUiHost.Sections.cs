@@ -86,10 +86,10 @@ internal sealed partial class ZalsavioUiHost
         int i = 0;
         foreach (var destination in destinations)
         {
-            string label = destination.Source.Equals("VoidKey", StringComparison.OrdinalIgnoreCase) ? "KEY" : "WORLD";
-            string text = destination.Ready ? $"TELEPORT TO {label} BREACH" : $"{label} — {(string.IsNullOrWhiteSpace(destination.Status) ? "UNAVAILABLE" : destination.Status.ToUpperInvariant())}";
+            string origin = destination.Source.Equals("VoidKey", StringComparison.OrdinalIgnoreCase) ? "KEY" : "WORLD";
+            string label = destination.Ready ? $"TELEPORT TO {origin} BREACH" : $"{origin} — {(string.IsNullOrWhiteSpace(destination.Status) ? "UNAVAILABLE" : destination.Status.ToUpperInvariant())}";
             // Buttons sit side by side 310 px apart: 292 px wide plus an 18 px gap.
-            var button = Button(_window.transform, text, new Vector2(48f + (i * 310f), -646f),
+            var button = Button(_window.transform, label, new Vector2(48f + (i * 310f), -646f),
                 new Vector2(292f, 40f), () => CommandService.Send($".zalsavio teleport {destination.PortalId}"));
             // A destination that isn't ready stays visible, disabled, with its status as the
             // label.
