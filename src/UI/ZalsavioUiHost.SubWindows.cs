@@ -174,7 +174,6 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
 
     private void BuildDepthWindow(ZalsavioUiState s)
     {
-        var list = _subWindow!;
         // With no progress for the viewed bracket, or a maximum below 1, depth 1 is still offered.
         var max = s.AbyssProgress.TryGetValue(_abyssViewBracket!, out var p) ? Math.Max(1, p.Item2) : 1;
         const int pageSize = 16;
@@ -190,13 +189,13 @@ internal sealed partial class ZalsavioUiHost : MonoBehaviour
             var target = depth;
             // Position within the page lays buttons out four per row, 184 apart, in rows 48 apart.
             var local = depth - first;
-            var button = Button(list.transform, $"DEPTH {target}",
+            var button = Button(_subWindow!.transform, $"DEPTH {target}",
                 new(24 + local % 4 * 184, -174 - local / 4 * 48), new(174, 38), () => { _abyssDepth = target; CloseSubWindow(); RemoveAbyssButtons(); Render(); });
             if (target == _abyssDepth) StyleButton(button, ButtonStyle.Selected);
             _subControls.Add(button);
         }
-        _subControls.Add(Button(list.transform, "PREVIOUS", new(210, -474), new(130, 32), () => { _depthPage = Math.Max(0, _depthPage - 1); BuildSubWindow(); }));
-        _subControls.Add(Button(list.transform, "NEXT", new(460, -474), new(130, 32), () => { _depthPage = Math.Min(pages - 1, _depthPage + 1); BuildSubWindow(); }));
+        _subControls.Add(Button(_subWindow.transform, "PREVIOUS", new(210, -474), new(130, 32), () => { _depthPage = Math.Max(0, _depthPage - 1); BuildSubWindow(); }));
+        _subControls.Add(Button(_subWindow.transform, "NEXT", new(460, -474), new(130, 32), () => { _depthPage = Math.Min(pages - 1, _depthPage + 1); BuildSubWindow(); }));
     }
 
     private void BuildPartyWindow(ZalsavioUiState s)
