@@ -272,7 +272,7 @@ internal sealed class PerkShopUiHost : MonoBehaviour
     [HideFromIl2Cpp]
     private static GameObject Button(Transform parent, string value, Vector2 pos, Vector2 size, Action action)
     {
-        GameObject g = Box(parent, "Button." + value, pos, size, GrimoireSkin.Inactive, new(0, 1)); Button button = g.AddComponent<Button>(); button.targetGraphic = g.GetComponent<Image>(); button.onClick.AddListener((UnityEngine.Events.UnityAction)action);
+        GameObject g = Box(parent, "Button." + value, pos, size, GrimoireSkin.Inactive, new(0, 1)); Button button = g.AddComponent<Button>(); button.targetGraphic = g.GetComponent<Image>(); button.onClick.AddListener(action);
         Text label = Label(g.transform, value, Vector2.zero, size, 13, GrimoireSkin.Text, TextAnchor.MiddleCenter); label.rectTransform.anchorMin = Vector2.zero; label.rectTransform.anchorMax = Vector2.one; label.rectTransform.pivot = new(.5f, .5f); label.rectTransform.anchoredPosition = Vector2.zero; label.rectTransform.sizeDelta = Vector2.zero;
         GrimoireSkin.Action(g, GrimoireSkin.PerkShop);
         return g;
