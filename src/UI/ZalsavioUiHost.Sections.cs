@@ -35,7 +35,7 @@ internal sealed partial class ZalsavioUiHost
                     _ => "ACTIVE WAVES"
                 };
                 // Same mapping as PortalLevel. An unknown tier shows level 0.
-                var tier = x.Tier.ToLowerInvariant() switch
+                var level = x.Tier.ToLowerInvariant() switch
                 {
                     "unstable" or "1" => s.UnstablePortalLevel,
                     "empowered" or "fractured" or "2" => s.FracturedPortalLevel,
@@ -46,7 +46,7 @@ internal sealed partial class ZalsavioUiHost
                 // A gate of zero or less adds nothing.
                 string gate = x.Gate > 0 ? $"   <color=#ffca72>PAUSED: CLEAR {x.Gate}% WAVE</color>" : "";
                 // The ID is cut to its first 8 characters. Shorter IDs show whole.
-                return $"<color=#d7b3ff><b>{source} — {x.Tier.ToUpperInvariant()} — LEVEL {tier}</b></color>  " +
+                return $"<color=#d7b3ff><b>{source} — {x.Tier.ToUpperInvariant()} — LEVEL {level}</b></color>  " +
                     $"<color=#ffca72><b>{state}</b></color>\n{x.Location} • {x.Region}\nPhase: {x.Phase}\nStability: <color=#c475ff>{x.Stability}%</color>{gate}\nID: {x.Id[..System.Math.Min(8, x.Id.Length)]}";
             });
         // Checked in order: unknown combat state, in combat, cooldown, no destinations. If
@@ -86,10 +86,10 @@ internal sealed partial class ZalsavioUiHost
         int i = 0;
         foreach (var destination in destinations)
         {
-            string label = destination.Source.Equals("VoidKey", StringComparison.OrdinalIgnoreCase) ? "KEY" : "WORLD";
-            string text = destination.Ready ? $"TELEPORT TO {label} BREACH" : $"{label} — {(string.IsNullOrWhiteSpace(destination.Status) ? "UNAVAILABLE" : destination.Status.ToUpperInvariant())}";
+            string origin = destination.Source.Equals("VoidKey", StringComparison.OrdinalIgnoreCase) ? "KEY" : "WORLD";
+            string label = destination.Ready ? $"TELEPORT TO {origin} BREACH" : $"{origin} — {(string.IsNullOrWhiteSpace(destination.Status) ? "UNAVAILABLE" : destination.Status.ToUpperInvariant())}";
             // Buttons sit side by side 310 px apart: 292 px wide plus an 18 px gap.
-            var button = Button(_window.transform, text, new Vector2(48f + (i * 310f), -646f),
+            var button = Button(_window.transform, label, new Vector2(48f + (i * 310f), -646f),
                 new Vector2(292f, 40f), () => CommandService.Send($".zalsavio teleport {destination.PortalId}"));
             // A destination that isn't ready stays visible, disabled, with its status as the
             // label.
