@@ -7,9 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Color = UnityEngine.Color;
-using MathF = UnityEngine.Mathf;
 using TMP_Text = TMPro.TMP_Text;
-using VectorU = UnityEngine.Vector3;
 
 namespace Grimoire.Services;
 
@@ -53,7 +51,7 @@ internal static partial class ZalsavioVisualService
 
         // The burst rises and falls as half a sine over the last 1.35 s before BurstUntil, peaking
         // at 0.42; shorter bursts start partway up that curve.
-        var burst = !Plugin.ReducedMotion.Value && now < visual.BurstUntil ? Mathf.Sin(Mathf.Clamp01((visual.BurstUntil - now) / 1.35f) * MathF.PI) * 0.42f : 0f;
+        var burst = !Plugin.ReducedMotion.Value && now < visual.BurstUntil ? Mathf.Sin(Mathf.Clamp01((visual.BurstUntil - now) / 1.35f) * Mathf.PI) * 0.42f : 0f;
 
         if (Plugin.ReducedMotion.Value)
         {
@@ -94,8 +92,8 @@ internal static partial class ZalsavioVisualService
             transitionScale *= visual.FailureClose ? fade * (0.82f + 0.18f * Mathf.Abs(Mathf.Sin(now * 19f))) : Mathf.SmoothStep(0f, 1f, fade);
         }
 
-        var beatPulse = 1f + Mathf.Sin(now * visual.CurrentPulse * MathF.PI * 2f) * (0.015f + 0.018f * visual.CurrentIntensity);
-        visual.Root.transform.localScale = VectorU.one * (visual.CurrentScale * transitionScale * beatPulse);
+        var beatPulse = 1f + Mathf.Sin(now * visual.CurrentPulse * Mathf.PI * 2f) * (0.015f + 0.018f * visual.CurrentIntensity);
+        visual.Root.transform.localScale = Vector3.one * (visual.CurrentScale * transitionScale * beatPulse);
         // Billboards the portal toward the camera around the vertical axis only; y is zeroed so
         // the portal never tilts, and the 0.01 guard skips LookRotation when the camera is almost
         // directly above, where the flat direction has no usable length.
@@ -177,7 +175,7 @@ internal static partial class ZalsavioVisualService
             line.endWidth = name == "PortalVoidTendril" || name == "PortalEnergyArc" ? width * 0.22f : width;
             if (name == "PortalGroundCorruption")
             {
-                line.transform.localScale = VectorU.one * Mathf.Min(1.55f, spread * visual.CurrentScale);
+                line.transform.localScale = Vector3.one * Mathf.Min(1.55f, spread * visual.CurrentScale);
             }
         }
 
@@ -188,9 +186,9 @@ internal static partial class ZalsavioVisualService
                 visual.Veil.rotation = camera.transform.rotation;
                 // The veil sits 2.15 above the portal and is pulled 0.08 toward the camera, so it
                 // draws in front of the rings.
-                visual.Veil.position = visual.Position + VectorU.up * 2.15f - camera.transform.forward * 0.08f;
+                visual.Veil.position = visual.Position + Vector3.up * 2.15f - camera.transform.forward * 0.08f;
             }
-            visual.Veil.localScale = VectorU.one * (0.01f * (1f + 0.018f * Mathf.Sin(now * visual.CurrentPulse * MathF.PI * 2f)));
+            visual.Veil.localScale = Vector3.one * (0.01f * (1f + 0.018f * Mathf.Sin(now * visual.CurrentPulse * Mathf.PI * 2f)));
             var veilImage = visual.Veil.GetComponentInChildren<RawImage>();
             if (veilImage != null)
             {
@@ -467,8 +465,8 @@ internal static partial class ZalsavioVisualService
             && em.HasComponent<LocalToWorld>(player))
         {
             var position = em.GetComponentData<LocalToWorld>(player).Position;
-            var point = new VectorU(position.x, position.y, position.z);
-            nearPortal = Visuals.Values.Any(v => v.Kind.Equals("Portal", System.StringComparison.OrdinalIgnoreCase) && VectorU.Distance(point, v.Position) < 10f);
+            var point = new Vector3(position.x, position.y, position.z);
+            nearPortal = Visuals.Values.Any(v => v.Kind.Equals("Portal", System.StringComparison.OrdinalIgnoreCase) && Vector3.Distance(point, v.Position) < 10f);
         }
 
         if (!nearPortal)

@@ -313,7 +313,7 @@ internal static partial class ZalsavioVisualService
             visual.ResolveAttempts++;
             // Back-off: fast (0.5 s) in the first 10 s after the token arrives, 2 s after that,
             // and 12 s once 8 attempts have been made, whatever the age.
-            visual.NextPresentationRetry = now + (visual.ResolveAttempts >= 8 ? 12f : now - visual.TokenReceivedTime < 10f ? .5f : 2f);
+            visual.NextPresentationRetry = now + (visual.ResolveAttempts >= MaxPresentationResolveAttempts ? 12f : now - visual.TokenReceivedTime < 10f ? .5f : 2f);
 
             PresentationEntry entry = null;
             if (nativePortal && TryResolveNativePortalPresentation(visual, now, out var nativeRoot))
