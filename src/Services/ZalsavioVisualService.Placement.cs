@@ -302,18 +302,18 @@ namespace Grimoire.Services
                 : visual.EffectScale * visual.PresentationMultiplier;
             SetWorldScale(visual.GroundAuraRoot, scale);
             int tendrils = 0;
-            foreach (LineRenderer ring in visual.Lines)
+            foreach (LineRenderer line in visual.Lines)
             {
-                if (!ring.gameObject.name.Equals("VoidCorruptionTendril", StringComparison.Ordinal))
+                if (!line.gameObject.name.Equals("VoidCorruptionTendril", StringComparison.Ordinal))
                     continue;
                 // In the compact profile only the first tendril stays active, because tendrils++
                 // == 0 is true just once; without it, every tendril is shown.
-                ring.gameObject.SetActive(!visual.CompactAuraProfile || tendrils++ == 0);
+                line.gameObject.SetActive(!visual.CompactAuraProfile || tendrils++ == 0);
                 if (visual.CompactAuraProfile)
                 {
-                    ring.startWidth = 0.028f; ring.endWidth = 0.006f;
-                    ring.startColor = new Color(0.48f, 0.01f, 1f, 0.52f);
-                    ring.endColor = new Color(1f, 0.12f, 0.92f, 0.12f);
+                    line.startWidth = 0.028f; line.endWidth = 0.006f;
+                    line.startColor = new Color(0.48f, 0.01f, 1f, 0.52f);
+                    line.endColor = new Color(1f, 0.12f, 0.92f, 0.12f);
                 }
             }
         }

@@ -342,8 +342,7 @@ internal static partial class ZalsavioVisualService
                !float.TryParse(f[4],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out float z))continue;
             // A changed non-zero hash means the server entity behind the token changed, so the
             // per-visual retries and the global lookup timers are reset to resolve it right away.
-            // A zero hash does not trigger this, yet it still replaces the stored hash on line
-            // 294.
+            // A zero hash does not trigger this, yet it still replaces the stored hash below.
             if(v.NetworkHash!=hash&&hash!=0){v.NextEntityLookup=0f;v.ResolveAttempts=0;v.NextPresentationRetry=0f;_nextEntityLookup=_nextPresentationIndex=0f;}
             Vector3 target=new(x,y,z);
             // Only a jump of more than 4 units (16 squared) marks the nearby set dirty, which
