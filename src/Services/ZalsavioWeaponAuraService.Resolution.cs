@@ -128,12 +128,12 @@ internal static partial class ZalsavioWeaponAuraService
         for (int i = 0; i < renderers.Length; i++)
         {
             var candidate = renderers[i];
-            // For Pistols the top two ranked renderers are flagged off-hand, matching the limit of
-            // 2. Every other class flags only the best-ranked one.
-            bool offHand = _weaponClass.Equals("Pistols", StringComparison.OrdinalIgnoreCase) ? i < 2 : i == 0;
+            // For Pistols the top two ranked renderers get spatial effects, matching the limit of
+            // 2. Every other class gives them only to the best-ranked one.
+            bool spatialEffects = _weaponClass.Equals("Pistols", StringComparison.OrdinalIgnoreCase) ? i < 2 : i == 0;
             // Renderers that are already bound keep their existing binding, which avoids creating
             // a duplicate overlay on each resolve.
-            if (!Bindings.Any(x => x.Renderer == candidate.Renderer)) Bind(candidate.Renderer, candidate.Path, offHand);
+            if (!Bindings.Any(x => x.Renderer == candidate.Renderer)) Bind(candidate.Renderer, candidate.Path, spatialEffects);
         }
 
         if (Bindings.Count > before) Plugin.LogSource.LogInfo($"Zalsavio glamour {_appearance} bound to {Bindings.Count} native {_weaponClass} renderer(s); detached fallback disabled.");
