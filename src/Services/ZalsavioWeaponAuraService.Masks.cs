@@ -85,7 +85,7 @@ internal static partial class ZalsavioWeaponAuraService
             target.CopyPropertiesFromMaterial(source);
             const string UberPrimaryEmissiveColorProperty = "_EmissiveColor";
             const string UberPrimaryEmissionColorProperty = "_EmissionColor";
-            const string normalMap = "_MaskMap";
+            const string MaskMapProperty = "_MaskMap";
             switch (test)
             {
                 case 1:
@@ -105,8 +105,8 @@ internal static partial class ZalsavioWeaponAuraService
                         target.SetColor(UberPrimaryEmissiveColorProperty, emissiveColor);
                     // An empty channel string means a plain white mask, so every channel is full
                     // strength.
-                    if (target.HasProperty(normalMap))
-                        target.SetTexture(normalMap, string.IsNullOrEmpty(maskChannels) ? Texture2D.whiteTexture : CreateChannelMask(maskChannels, MaskStrengths[_maskStrengthIndex]));
+                    if (target.HasProperty(MaskMapProperty))
+                        target.SetTexture(MaskMapProperty, string.IsNullOrEmpty(maskChannels) ? Texture2D.whiteTexture : CreateChannelMask(maskChannels, MaskStrengths[_maskStrengthIndex]));
                     break;
                 case 5:
                     if (target.HasProperty(UberPrimaryEmissionColorProperty))
@@ -122,10 +122,10 @@ internal static partial class ZalsavioWeaponAuraService
             string baseColor = ReadColor(target, "_BaseColor");
             string emissiveReadback = ReadColor(target, UberPrimaryEmissiveColorProperty);
             string emissionReadback = ReadColor(target, UberPrimaryEmissionColorProperty);
-            string emissionMaskReadback = target.HasProperty(normalMap) ? target.GetTexture(normalMap)?.name ?? "none" : "unsupported";
+            string emissionMaskReadback = target.HasProperty(MaskMapProperty) ? target.GetTexture(MaskMapProperty)?.name ?? "none" : "unsupported";
             // MaterialInstanceSameAsPrevious compares the id captured before the writes, showing
             // whether the material instance was replaced during the test.
-            Plugin.LogSource.LogInfo($"[WeaponAura HDR Test] RendererId={binding.Renderer.GetInstanceID()} MaterialId={materialId} Shader={target.shader?.name ?? "none"} test={(string.IsNullOrEmpty(maskChannels) ? $"TEST_{test}" : $"MASK_{maskChannels}_{MaskStrengths[_maskStrengthIndex]:0.00}")} _BaseColor={baseColor} {UberPrimaryEmissiveColorProperty}={emissiveReadback} {UberPrimaryEmissionColorProperty}={emissionReadback} {normalMap}={emissionMaskReadback} Keywords={string.Join(',', target.shaderKeywords)} MaterialInstanceSameAsPrevious={materialId == target.GetInstanceID()} EmissiveSurfaceVisible=MANUAL BloomVisible=MANUAL");
+            Plugin.LogSource.LogInfo($"[WeaponAura HDR Test] RendererId={binding.Renderer.GetInstanceID()} MaterialId={materialId} Shader={target.shader?.name ?? "none"} test={(string.IsNullOrEmpty(maskChannels) ? $"TEST_{test}" : $"MASK_{maskChannels}_{MaskStrengths[_maskStrengthIndex]:0.00}")} _BaseColor={baseColor} {UberPrimaryEmissiveColorProperty}={emissiveReadback} {UberPrimaryEmissionColorProperty}={emissionReadback} {MaskMapProperty}={emissionMaskReadback} Keywords={string.Join(',', target.shaderKeywords)} MaterialInstanceSameAsPrevious={materialId == target.GetInstanceID()} EmissiveSurfaceVisible=MANUAL BloomVisible=MANUAL");
         }
     }
 
