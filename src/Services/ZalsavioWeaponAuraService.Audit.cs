@@ -36,10 +36,10 @@ internal static partial class ZalsavioWeaponAuraService
         // Warns and stops when the local entity is missing or has no world transform, since every
         // later step needs the player position.
         if(!CommandService.TryGetLocal(out var em,out var c)||!em.Exists(c)||!em.HasComponent<LocalToWorld>(c)){Plugin.LogSource.LogWarning("[Unarmed Hand Audit] Local player is unavailable.");return;}
-        var p=em.GetComponentData<LocalToWorld>(c).Position;var pp=new Vector3(p.x,p.y,p.z);var root=FindLocalSkeletonRoot(pp);if(root==null){Plugin.LogSource.LogWarning("[Unarmed Hand Audit] Active local presentation/skeleton root not found.");return;}
+        var p=em.GetComponentData<LocalToWorld>(c).Position;var player=new Vector3(p.x,p.y,p.z);var root=FindLocalSkeletonRoot(player);if(root==null){Plugin.LogSource.LogWarning("[Unarmed Hand Audit] Active local presentation/skeleton root not found.");return;}
         // Anchors are re-resolved before counting and logging so the audit reflects the current
         // pose rather than a stale cache.
-        ResolveUnarmed(pp,true);
+        ResolveUnarmed(player,true);
         var candidateCount=root.GetComponentsInChildren<Transform>(true).Count(t=>new[]{"Hand","Wrist","Index","Middle","Ring","Pinky","Thumb"}.Any(x=>t.name.Contains(x,StringComparison.OrdinalIgnoreCase))&&!OwnedPath(ForwardPath(t)));
         // The rejected count assumes six accepted anchors per hand, so with two hands and 15
         // matching bones it logs 3; Math.Max keeps it from going negative when fewer bones match.

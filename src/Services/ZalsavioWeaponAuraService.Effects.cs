@@ -76,10 +76,10 @@ namespace Grimoire.Services
                 _effectMaterial = new Material(shader) { name = "Grimoire.ZalsavioWeaponGlamour.Instance" };
             }
             var bounds = binding.LocalBounds;
-            var axis4 = DominantAxis(bounds.size);
+            var axis = DominantAxis(bounds.size);
             // Half the bounds along the dominant axis, floored at 0.25; e.g. extents (0.1, 0.6,
             // 0.1) on the Y axis give a length of 0.6.
-            var length = Mathf.Max(0.25f, Vector3.Scale(bounds.extents, Abs(axis4)).magnitude);
+            var length = Mathf.Max(0.25f, Vector3.Scale(bounds.extents, Abs(axis)).magnitude);
             var visualHost = new GameObject("Grimoire.Zalsavio.GeometryAura");
             visualHost.transform.SetParent(binding.MeshTransform, false);
             visualHost.transform.localPosition = bounds.center;
@@ -89,7 +89,7 @@ namespace Grimoire.Services
             go.transform.SetParent(binding.MeshTransform, false);
             // Puts the trail at the tip of the mesh along its dominant axis rather than at its
             // centre.
-            go.transform.localPosition = bounds.center + axis4 * length;
+            go.transform.localPosition = bounds.center + axis * length;
             // A rejected anchor is counted and the trail object destroyed, but the geometry host
             // above stays assigned to Effects.
             if (!AnchorValid(binding.Renderer, go.transform.position, length)) { binding.InvalidAnchors++; UnityEngine.Object.Destroy(go); return; }

@@ -117,14 +117,13 @@ namespace Grimoire.Services
                 Plugin.LogSource.LogInfo($"[WeaponAura] Voidforged Gauntlets hand anchors resolved: left={validated[0].Hand.name} right={validated[1].Hand.name}");
                 Plugin.LogSource.LogInfo("[WeaponAura] Voidforged Gauntlets bound to 2 hand anchors.");
             }
-            // Despite the name, this is the owned flag: the appearance is in the unlocked set.
-            bool sel=ZalsavioStateService.State.UnlockedWeaponAppearances.Contains("VoidforgedGauntlets");
-            bool choosen=ZalsavioStateService.State.SelectedWeaponAppearances.TryGetValue("Unarmed",out var app)&&app.Equals("VoidforgedGauntlets",StringComparison.OrdinalIgnoreCase);
-            int fgc=UnarmedAnchors.Count(x=>x.GroupedFingerCore!=null),thumbs=UnarmedAnchors.Sum(x=>x.Fingers.Count(f=>f.Name.StartsWith("Thumb",StringComparison.Ordinal)));
+            bool owned=ZalsavioStateService.State.UnlockedWeaponAppearances.Contains("VoidforgedGauntlets");
+            bool selected=ZalsavioStateService.State.SelectedWeaponAppearances.TryGetValue("Unarmed",out var app)&&app.Equals("VoidforgedGauntlets",StringComparison.OrdinalIgnoreCase);
+            int fingerGroups=UnarmedAnchors.Count(x=>x.GroupedFingerCore!=null),thumbs=UnarmedAnchors.Sum(x=>x.Fingers.Count(f=>f.Name.StartsWith("Thumb",StringComparison.Ordinal)));
             int pieces=UnarmedAnchors.Sum(CountGauntletPieces);
-            _lastClassAudit=$"Class=Unarmed AuraId=VoidforgedGauntlets GeometryMode=GENERATED_GAUNTLET Owned={sel} Selected={choosen} Hands=2/2 ForearmPieces={UnarmedAnchors.Count(x=>x.BracerCore!=null)} WristPieces={UnarmedAnchors.Count(x=>x.CuffCore!=null)} HandPlates={UnarmedAnchors.Count} KnucklePieces={UnarmedAnchors.Count(x=>x.Knuckle!=null)} FingerGroups={fgc} ThumbPieces={thumbs} Pieces={pieces} Trails=2 Certification=VISUAL_PENDING Rings=REMOVED FailureStage=NONE";
+            _lastClassAudit=$"Class=Unarmed AuraId=VoidforgedGauntlets GeometryMode=GENERATED_GAUNTLET Owned={owned} Selected={selected} Hands=2/2 ForearmPieces={UnarmedAnchors.Count(x=>x.BracerCore!=null)} WristPieces={UnarmedAnchors.Count(x=>x.CuffCore!=null)} HandPlates={UnarmedAnchors.Count} KnucklePieces={UnarmedAnchors.Count(x=>x.Knuckle!=null)} FingerGroups={fingerGroups} ThumbPieces={thumbs} Pieces={pieces} Trails=2 Certification=VISUAL_PENDING Rings=REMOVED FailureStage=NONE";
             Plugin.LogSource.LogInfo($"[WeaponAura NewClass Audit] {_lastClassAudit}");
-            Plugin.LogSource.LogInfo($"[WeaponAura Unarmed] AuraId=VoidforgedGauntlets ForearmPieces={UnarmedAnchors.Count(x=>x.BracerCore!=null)} WristPieces={UnarmedAnchors.Count(x=>x.CuffCore!=null)} HandPlates={UnarmedAnchors.Count} KnucklePieces={UnarmedAnchors.Count(x=>x.Knuckle!=null)} FingerGroups={fgc} ThumbPieces={thumbs} GeometryMode=GENERATED_GAUNTLET BindResult=SUCCESS");
+            Plugin.LogSource.LogInfo($"[WeaponAura Unarmed] AuraId=VoidforgedGauntlets ForearmPieces={UnarmedAnchors.Count(x=>x.BracerCore!=null)} WristPieces={UnarmedAnchors.Count(x=>x.CuffCore!=null)} HandPlates={UnarmedAnchors.Count} KnucklePieces={UnarmedAnchors.Count(x=>x.Knuckle!=null)} FingerGroups={fingerGroups} ThumbPieces={thumbs} GeometryMode=GENERATED_GAUNTLET BindResult=SUCCESS");
             ApplyGauntletVisibility();
         }
 
