@@ -160,10 +160,10 @@ internal static partial class ZalsavioWeaponAuraService
             // Fist speed is world motion minus the player's own movement, so walking or riding
             // alone does not start a trail.
             Vector3 raw = center;
-            var contactMotion = hasPlayer && a.HasPreviousPlayer ? player - a.PreviousPlayer : Vector3.zero;
+            var playerMotion = hasPlayer && a.HasPreviousPlayer ? player - a.PreviousPlayer : Vector3.zero;
             // On the first frame for an anchor, speed is 0. A dt of zero would divide by zero
             // here.
-            float computedSpeed = a.HasPrevious ? (raw - a.Previous - contactMotion).magnitude / dt : 0f;
+            float computedSpeed = a.HasPrevious ? (raw - a.Previous - playerMotion).magnitude / dt : 0f;
             // A fast punch, over 1.55 units per second, keeps the trail eligible for 0.16 s.
             // Emitting also needs speed above 1, so the trail stops as soon as the fist slows.
             if (computedSpeed > 1.55f) a.HoldUntil = now + .16f;
@@ -205,11 +205,11 @@ internal static partial class ZalsavioWeaponAuraService
         // A near-zero direction would give an undefined rotation and normalized vector, so the
         // segment keeps its last pose.
         if (direction.sqrMagnitude < .00001f) return;
-        float side = Mathf.Max(.025f, direction.magnitude*segment.LengthMultiplier);
+        float length = Mathf.Max(.025f, direction.magnitude*segment.LengthMultiplier);
         float blend = dt <= 0 ? 1 : 1 - Mathf.Exp(-dt * 24);
         // The box is centered slightly past its midpoint (0.52 of its length) from the start bone,
         // so it overlaps the next joint a little.
-        var worldCenter = segment.Start.position + direction.normalized * side*.52f;
+        var worldCenter = segment.Start.position + direction.normalized * length*.52f;
         var localCenter = a.Root.transform.InverseTransformPoint(worldCenter);
         var localDirection = a.Root.transform.InverseTransformDirection(direction.normalized);
         // Boxes are modelled along local X, so X is rotated onto the bone direction and scale.x
@@ -219,7 +219,7 @@ internal static partial class ZalsavioWeaponAuraService
             Vector3.Lerp(segment.Core.transform.localPosition, localCenter, blend);
         segment.Core.transform.localRotation =
             Quaternion.Slerp(segment.Core.transform.localRotation, rotation, blend);
-        segment.Core.transform.localScale = new Vector3(side, segment.Width, segment.Thickness);
+        segment.Core.transform.localScale = new Vector3(length, segment.Width, segment.Thickness);
         segment.Outline.transform.localPosition = segment.Core.transform.localPosition;
         segment.Outline.transform.localRotation = segment.Core.transform.localRotation;
         segment.Outline.transform.localScale =
@@ -303,8 +303,7 @@ internal static partial class ZalsavioWeaponAuraService
             // line, so animation can offset them each frame.
             var buffer = new Il2CppStructArray<Vector3>(line.positionCount);
             line.GetPositions(buffer);
-            var positions = buffer.ToArray();
-            b.BaseLinePositions[line] = positions;
+            b.BaseLinePositions[line] = buffer.ToArray();
         }
     }
 
