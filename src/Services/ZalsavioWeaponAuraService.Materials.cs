@@ -240,7 +240,7 @@ internal static partial class ZalsavioWeaponAuraService
 
     static void ApplySelectedColor(Binding binding)
     {
-        foreach (var material in binding.AuraMaterials!.Where(x => x != null).Cast<Material>())
+        foreach (var material in binding.AuraMaterials!.Where(x => x != null))
         {
             // A masked material gets a dark base lerped 18% toward the surface color. Otherwise
             // the original is lerped 34% toward it. The original alpha is kept either way.
