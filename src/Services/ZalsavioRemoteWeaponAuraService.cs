@@ -233,19 +233,19 @@ namespace Grimoire.Services {
             if(originalMaterials.Length==0||originalMaterials.All(m=>m==null))return false;
             // When the ownership check rejects the current material set, nothing is cloned.
             if(!ZalsavioAuraMaterialOwnership.Trustworthy(originalMaterials,renderer.GetInstanceID()))return false;
-            var owner=new RemoteEffect{Native=renderer,Original=original,OriginalSharedMaterials=originalMaterials.ToArray(),Primary=primary,Secondary=secondary,Intensity=intensity};
+            var effect=new RemoteEffect{Native=renderer,Original=original,OriginalSharedMaterials=originalMaterials.ToArray(),Primary=primary,Secondary=secondary,Intensity=intensity};
             // The effect is added before the try block and stays in the list even when creation
             // throws. Every exit after this point returns true, so the renderer is counted, and
             // the duplicate check keeps it from being retried while the effect lives.
-            binding.Effects.Add(owner);
+            binding.Effects.Add(effect);
             try{
-                owner.AuraMaterials=new Material[originalMaterials.Length];CloneAuraMaterials(owner,renderer,originalMaterials,owner.MaskLeases);
-                renderer.sharedMaterials=owner.AuraMaterials;
+                effect.AuraMaterials=new Material[originalMaterials.Length];CloneAuraMaterials(effect,renderer,originalMaterials,effect.MaskLeases);
+                renderer.sharedMaterials=effect.AuraMaterials;
                 // Creating is cleared only after the swap, so ValidateMaterials ignores half-built
                 // effects.
-                var root=new GameObject("Grimoire.Zalsavio.RemoteWeaponAura");root.transform.SetParent(renderer.transform,false);binding.Roots.Add(root);owner.Root=root;owner.Creating=false;owner.GlowOverlay=ZalsavioGlowOverlay.Create(renderer,binding.WeaponClass,renderer.GetInstanceID());
-                var authored=WeaponAuraColorProfile.Get(binding.ColorId);owner.GlowOverlay?.SetProductionColor(authored.Outline,authored.OutlineIntensity);
-                CacheEffectComponents(owner);
+                var root=new GameObject("Grimoire.Zalsavio.RemoteWeaponAura");root.transform.SetParent(renderer.transform,false);binding.Roots.Add(root);effect.Root=root;effect.Creating=false;effect.GlowOverlay=ZalsavioGlowOverlay.Create(renderer,binding.WeaponClass,renderer.GetInstanceID());
+                var authored=WeaponAuraColorProfile.Get(binding.ColorId);effect.GlowOverlay?.SetProductionColor(authored.Outline,authored.OutlineIntensity);
+                CacheEffectComponents(effect);
                 if(ZalsavioAuraSurfaceTuning.SurfaceOnly||!TryGeometry(renderer,binding.WeaponClass,out var mesh,out var bounds,out var meshTransform)||!spatial){return true;}
                 var shader=Shader.Find("Sprites/Default")??Shader.Find("Unlit/Color");
                 if(shader==null){return true;}
@@ -256,25 +256,25 @@ namespace Grimoire.Services {
                 // (0.1, 1.2, 0.05): axis y, length max(.12, .6) = .6, expansion clamp(.1*.18 =
                 // .018) = .025. The trail then sits .492 along +y from the centre, with start
                 // width .0425 at intensity 1.
-                var native=bounds.size;int axis=native.x>=native.y&&native.x>=native.z?0:native.y>=native.z?1:2;
-                float length=Mathf.Max(.12f,(axis==0?native.x:axis==1?native.y:native.z)*.5f),expansion=Mathf.Clamp(Mathf.Min(Mathf.Max(native.x,native.z),native.y)*.18f,.025f,.13f);
+                var size=bounds.size;int axis=size.x>=size.y&&size.x>=size.z?0:size.y>=size.z?1:2;
+                float length=Mathf.Max(.12f,(axis==0?size.x:axis==1?size.y:size.z)*.5f),expansion=Mathf.Clamp(Mathf.Min(Mathf.Max(size.x,size.z),size.y)*.18f,.025f,.13f);
                 var direction=axis==0?Vector3.right:axis==1?Vector3.up:Vector3.forward;
 
                 // The root moves under the mesh transform, so the trail follows the actual mesh
                 // even when the geometry was found on another object. The root stays in
                 // binding.Roots for teardown.
-                var trailObject=root;trailObject.transform.SetParent(meshTransform,false);
-                var widthToken=binding.WeaponClass.ToLowerInvariant();
+                root.transform.SetParent(meshTransform,false);
+                var lowerClass=binding.WeaponClass.ToLowerInvariant();
                 // These classes get the recoloured surface and glow but no swing trail.
-                if(widthToken=="longbow" || widthToken=="crossbow" || widthToken=="pistols" || widthToken=="whip"){return true;}
-                var trail=new GameObject("MotionTrail");trail.transform.SetParent(trailObject.transform,false);
+                if(lowerClass=="longbow" || lowerClass=="crossbow" || lowerClass=="pistols" || lowerClass=="whip"){return true;}
+                var trail=new GameObject("MotionTrail");trail.transform.SetParent(root.transform,false);
                 trail.transform.localPosition=bounds.center+direction*length*.82f;
                 // The trail starts off; UpdateMotion turns emission on only during a detected
                 // swing.
-                var renderedTrail=trail.AddComponent<TrailRenderer>();renderedTrail.material=_material;renderedTrail.time=.22f;renderedTrail.startWidth=expansion*1.7f*intensity;renderedTrail.endWidth=0f;renderedTrail.minVertexDistance=.035f;renderedTrail.startColor=new Color(primary.r,primary.g,primary.b,.72f);renderedTrail.endColor=new Color(secondary.r,secondary.g,secondary.b,0f);ZalsavioWeaponAuraService.RegisterOwnedRenderer(renderedTrail);renderedTrail.emitting=false;owner.Trail=renderedTrail;CacheEffectComponents(owner);
+                var renderedTrail=trail.AddComponent<TrailRenderer>();renderedTrail.material=_material;renderedTrail.time=.22f;renderedTrail.startWidth=expansion*1.7f*intensity;renderedTrail.endWidth=0f;renderedTrail.minVertexDistance=.035f;renderedTrail.startColor=new Color(primary.r,primary.g,primary.b,.72f);renderedTrail.endColor=new Color(secondary.r,secondary.g,secondary.b,0f);ZalsavioWeaponAuraService.RegisterOwnedRenderer(renderedTrail);renderedTrail.emitting=false;effect.Trail=renderedTrail;CacheEffectComponents(effect);
                 return true;
             }catch(Exception exception){
-                owner.GlowOverlay?.Dispose();ZalsavioAuraMaterialOwnership.RestoreOwnedSlots(renderer,owner.OriginalSharedMaterials,owner.AuraMaterials);ZalsavioAuraMaterialOwnership.Release(owner);foreach(var lease in owner.MaskLeases)lease.Dispose();owner.MaskLeases.Clear();owner.Creating=false;owner.Failed=true;
+                effect.GlowOverlay?.Dispose();ZalsavioAuraMaterialOwnership.RestoreOwnedSlots(renderer,effect.OriginalSharedMaterials,effect.AuraMaterials);ZalsavioAuraMaterialOwnership.Release(effect);foreach(var lease in effect.MaskLeases)lease.Dispose();effect.MaskLeases.Clear();effect.Creating=false;effect.Failed=true;
                 Plugin.LogSource.LogWarning($"[WeaponAura] Remote binding failed safely rendererId={renderer.GetInstanceID()}: {exception.Message}");
                 return true;
             }
@@ -320,14 +320,14 @@ namespace Grimoire.Services {
             return result;
         }
 
-        static void CloneAuraMaterials(RemoteEffect owner,Renderer renderer,Material[] originals,List<ZalsavioMaskAlphaService.Lease> leases){
+        static void CloneAuraMaterials(RemoteEffect effect,Renderer renderer,Material[] originals,List<ZalsavioMaskAlphaService.Lease> leases){
             for(int i=0;i<originals.Length;i++){
                 var source=originals[i];if(source==null)continue;
-                var aura=ZalsavioAuraMaterialOwnership.Create(owner,renderer.GetInstanceID(),i,source);owner.AuraMaterials[i]=aura;
+                var aura=ZalsavioAuraMaterialOwnership.Create(effect,renderer.GetInstanceID(),i,source);effect.AuraMaterials[i]=aura;
                 // The first colour property found is tinted 34% toward the primary colour, keeping
                 // the original alpha.
-                foreach(string property in new[]{"_BaseColor","_Color","_TintColor"})if(aura.HasProperty(property)){var original=aura.GetColor(property);var tint=Color.Lerp(original,owner.Primary,.34f);tint.a=original.a;aura.SetColor(property,tint);break;}
-                foreach(string property in new[]{"_EmissiveColor","_EmissionColor"})if(aura.HasProperty(property)){var emissive=owner.Secondary*2f;emissive.a=1f;aura.SetColor(property,emissive);break;}
+                foreach(string property in new[]{"_BaseColor","_Color","_TintColor"})if(aura.HasProperty(property)){var original=aura.GetColor(property);var tint=Color.Lerp(original,effect.Primary,.34f);tint.a=original.a;aura.SetColor(property,tint);break;}
+                foreach(string property in new[]{"_EmissiveColor","_EmissionColor"})if(aura.HasProperty(property)){var emissive=effect.Secondary*2f;emissive.a=1f;aura.SetColor(property,emissive);break;}
                 // Mask-matching materials get an alpha-only mask lease and a darker tint, 18% from
                 // near-black toward the primary colour.
                 if(ZalsavioMaskAlphaService.Matches(source)){
@@ -336,8 +336,8 @@ namespace Grimoire.Services {
                         leases.Add(lease);
                         aura.SetTexture("_MaskMap",lease.Texture);
                         ZalsavioAuraSurfaceTuning.Apply(aura);
-                        foreach(string property in new[]{"_BaseColor","_Color","_TintColor"})if(aura.HasProperty(property)){var original=aura.GetColor(property);var tint=Color.Lerp(new Color(.018f,.014f,.028f,1f),owner.Primary,.18f);tint.a=original.a;aura.SetColor(property,tint);break;}
-                        foreach(string property in new[]{"_EmissiveColor","_EmissionColor"})if(aura.HasProperty(property)){var emissive=owner.Secondary*2f;emissive.a=1f;aura.SetColor(property,emissive);break;}
+                        foreach(string property in new[]{"_BaseColor","_Color","_TintColor"})if(aura.HasProperty(property)){var original=aura.GetColor(property);var tint=Color.Lerp(new Color(.018f,.014f,.028f,1f),effect.Primary,.18f);tint.a=original.a;aura.SetColor(property,tint);break;}
+                        foreach(string property in new[]{"_EmissiveColor","_EmissionColor"})if(aura.HasProperty(property)){var emissive=effect.Secondary*2f;emissive.a=1f;aura.SetColor(property,emissive);break;}
                     }
                 }
             }
