@@ -130,16 +130,16 @@ namespace Grimoire.Services
                 {
                     // Skinned meshes use their live world bounds. The small epsilon keeps the
                     // ratio finite when the native renderer's bounds have zero size.
-                    int du=Distance(exact,t);var bounds=skin!=null?skin.bounds:WorldBounds(t,mesh.bounds);float centerDelta=Vector3.Distance(native.bounds.center,bounds.center);float ratio=(bounds.size.magnitude+1e-3f)/(native.bounds.size.magnitude+1e-3f);
+                    int steps=Distance(exact,t);var bounds=skin!=null?skin.bounds:WorldBounds(t,mesh.bounds);float centerDelta=Vector3.Distance(native.bounds.center,bounds.center);float ratio=(bounds.size.magnitude+1e-3f)/(native.bounds.size.magnitude+1e-3f);
                     // Candidates below 75 are rejected later. Example: the native renderer's own
                     // mesh has distance 0, center delta 0 and ratio 1, so it scores 100 + 80 + 15
                     // plus 8 per shared name token, about 203. A sibling that is twice the size
                     // and 0.5 units away scores 100 − 20 − 6 − 12.5 + 15 ≈ 76.
-                    float score=100-du*10-centerDelta*12f-Mathf.Abs(Mathf.Log(Mathf.Max(1e-3f,ratio)))*18f+NameScore(exact.name,t.name,weaponClass);
+                    float score=100-steps*10-centerDelta*12f-Mathf.Abs(Mathf.Log(Mathf.Max(1e-3f,ratio)))*18f+NameScore(exact.name,t.name,weaponClass);
                     if(t==exact)score+=80;
                     if(t.parent==exact.parent)score+=15;
                     var r=t.GetComponent<Renderer>();if(r!=null&&r.sharedMaterials.Any(m=>native.sharedMaterials.Contains(m)))score+=20;
-                    candidates.Add((provider,mesh,skin,mode,score,$"distance={du},centerDelta={centerDelta:0.###},sizeRatio={ratio:0.###}"));
+                    candidates.Add((provider,mesh,skin,mode,score,$"distance={steps},centerDelta={centerDelta:0.###},sizeRatio={ratio:0.###}"));
                 }
             }
             // With no candidates, top is the default tuple with a null Mesh. The check below
@@ -160,10 +160,10 @@ namespace Grimoire.Services
             }
             // Only two labels are possible here because scores below 75 have already returned
             // null.
-            string weak=top.Score>=130?"STRONG_MATCH":"POSSIBLE_MATCH";
+            string match=top.Score>=130?"STRONG_MATCH":"POSSIBLE_MATCH";
             if(audit||(deep&&Plugin.WeaponAuraDiagnostics.Value))
-                Plugin.LogSource.LogInfo($"[WeaponAura Geometry Resolved] WeaponClass={weaponClass} Root={Path(root)} SourceRenderer={native.GetInstanceID()} Provider={TypeName(top.Provider)}/{top.Provider.GetInstanceID()} Mesh={top.Mesh.name}/{top.Mesh.GetInstanceID()} Vertices={top.Mesh.vertexCount} SubMeshes={top.Mesh.subMeshCount} Mode={top.Mode} Classification={weak} Score={top.Score:0.0}");
-            return new(top.Provider,top.Mesh,top.Skin,top.Mode,weak,top.Score);
+                Plugin.LogSource.LogInfo($"[WeaponAura Geometry Resolved] WeaponClass={weaponClass} Root={Path(root)} SourceRenderer={native.GetInstanceID()} Provider={TypeName(top.Provider)}/{top.Provider.GetInstanceID()} Mesh={top.Mesh.name}/{top.Mesh.GetInstanceID()} Vertices={top.Mesh.vertexCount} SubMeshes={top.Mesh.subMeshCount} Mode={top.Mode} Classification={match} Score={top.Score:0.0}");
+            return new(top.Provider,top.Mesh,top.Skin,top.Mode,match,top.Score);
         }
 
     }
