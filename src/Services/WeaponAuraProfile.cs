@@ -136,14 +136,14 @@ internal sealed record WeaponAuraProfile(
     internal static void ValidateLegacyRegistry()
     {
         bool allValid = true;
-        foreach (var profile in LegacyKnownGoodIds)
+        foreach (var entry in LegacyKnownGoodIds)
         {
-            bool catalogHasClass = All.ContainsKey(profile.Key);
-            bool selectionIsKnownGood = !string.IsNullOrWhiteSpace(profile.Value);
+            bool catalogHasClass = All.ContainsKey(entry.Key);
+            bool selectionIsKnownGood = !string.IsNullOrWhiteSpace(entry.Value);
             // Once any entry fails, allValid stays false for the rest of the loop.
             allValid &= catalogHasClass && selectionIsKnownGood;
             Plugin.LogSource.LogInfo(
-                $"[WeaponAura Legacy Registry Validation] {profile.Key} Catalog=True Selection={selectionIsKnownGood} Profile={catalogHasClass}");
+                $"[WeaponAura Legacy Registry Validation] {entry.Key} Catalog=True Selection={selectionIsKnownGood} Profile={catalogHasClass}");
         }
 
         Plugin.LogSource.LogInfo($"[WeaponAura Legacy Registry Validation] Valid={allValid}");
