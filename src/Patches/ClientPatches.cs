@@ -28,7 +28,7 @@ internal static class ClientPatches
     {
         var blockAbilities = Plugin.IsPointerOverUiPanel || Plugin.IsZalsavioTextInputFocused;
         // Suppression applies while blocked, and also during the grace period below.
-        var allowSingleBypass = blockAbilities;
+        var suppressInput = blockAbilities;
         var now = Time.realtimeSinceStartupAsDouble;
         if (blockAbilities)
         {
@@ -53,7 +53,7 @@ internal static class ClientPatches
                 // suppressed only if held, and at 10.80 the timer clears.
                 if (elapsed < 0.15 || (Input.GetMouseButton(0) && elapsed < 0.75))
                 {
-                    allowSingleBypass = true;
+                    suppressInput = true;
                 }
                 else
                 {
@@ -64,7 +64,7 @@ internal static class ClientPatches
 
         // This is stored after the branch above, which reads last frame's value.
         _abilityWasBlocked = blockAbilities;
-        if (!allowSingleBypass)
+        if (!suppressInput)
         {
             return true;
         }
