@@ -274,8 +274,8 @@ static class DamageMeterService
                     long key = ((long)e.Index << 32) | (uint)e.Version;
                     // TryAdd makes each cast event count once.
                     if (!_seenCasts.TryAdd(key, now)) continue;
-                    var e_evt = em.GetComponentData<AbilityCastStartedEvent>(e);
-                    if (e_evt.Character == character) RememberCast(em, e_evt.AbilityGroup, e_evt.Ability, now);
+                    var castEvent = em.GetComponentData<AbilityCastStartedEvent>(e);
+                    if (castEvent.Character == character) RememberCast(em, castEvent.AbilityGroup, castEvent.Ability, now);
                 }
             }
             finally { events.Dispose(); }
