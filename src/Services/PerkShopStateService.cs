@@ -149,7 +149,7 @@ internal static class PerkShopStateService
 			Changed?.Invoke();
 			return true;
 		}
-		bool actual = _pending switch
+		bool isExpectedReply = _pending switch
 		{
 			"stats" => text.StartsWith("=== Stat Keys Page ", StringComparison.OrdinalIgnoreCase),
 			"packs" => text.StartsWith("=== Pack Keys (", StringComparison.OrdinalIgnoreCase),
@@ -158,7 +158,7 @@ internal static class PerkShopStateService
 			"statdetail" or "packdetail" or "buffdetail" => text.StartsWith("=== ", StringComparison.Ordinal) || text.StartsWith("Pack: ", StringComparison.OrdinalIgnoreCase),
 			_ => false
 		};
-		if (!actual)
+		if (!isExpectedReply)
 			return false;
 		SeenServer = true;
 		switch (_pending)
