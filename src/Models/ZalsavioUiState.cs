@@ -114,10 +114,10 @@ internal sealed class ZalsavioUiState
     /// </summary>
     internal readonly Dictionary<string, ZalsavioMapMarkerUiState> MapMarkers = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// Tuple values are copied out on read. To change the name, level or elite flag, write a whole
+    /// Tuple values are copied out on read. To change the name, level or defeated flag, write a whole
     /// new tuple back under the same key.
     /// </summary>
-    internal readonly Dictionary<int, (string Name, int Level, bool Elite)> Manifestations = new();
+    internal readonly Dictionary<int, (string Name, int Level, bool Defeated)> Manifestations = new();
     internal readonly Dictionary<string, ZalsavioSiteUiState> Sites = new(StringComparer.OrdinalIgnoreCase);
     internal readonly Dictionary<string, ZalsavioPoolUiState> Pools = new(StringComparer.OrdinalIgnoreCase);
     internal int SiteCount;
@@ -232,9 +232,9 @@ internal sealed class ZalsavioUiState
     internal int AbyssVictoryDepth;
     internal int AbyssFailureDepth;
     /// <summary>
-    /// Tuple values: write a whole new tuple back to change depth, kills, guardians or time.
+    /// Tuple values: write a whole new tuple back to change cleared, unlocked, best depth or time.
     /// </summary>
-    internal readonly Dictionary<string, (int Depth, int Kills, int Guardians, float Time)> AbyssProgress =
+    internal readonly Dictionary<string, (int Cleared, int Unlocked, int BestDepth, float BestTime)> AbyssProgress =
         new(StringComparer.OrdinalIgnoreCase);
     internal readonly List<AbyssMilestoneUiState> AbyssMilestones = new();
     internal readonly List<AbyssLeaderboardUiState> AbyssLeaderboard = new();
