@@ -247,8 +247,7 @@ internal static class NameplateTitleService
                 return;
             }
 
-            var local = entityManager.GetComponentData<LocalToWorld>(character);
-            var position = local.Position;
+            var position = entityManager.GetComponentData<LocalToWorld>(character).Position;
             var worldPosition = new Vector3(position.x, position.y, position.z);
             // The rendered model's position is preferred over the entity transform when one is
             // found, so the overlay follows what is drawn on screen.
